@@ -1,0 +1,68 @@
+using System;
+using System.Web.Security;
+using OBBEVEX.Internal.MVC.Interfaces;
+using CALLANIA.Enterprise.Security;
+
+
+namespace OBBEVEX.Internal.MVC.Common
+{
+    public class MemberShipDetails : IMembershipService
+    {
+        /// <summary>
+        /// Returns null instead of throwing when the lookup fails, after logging the exception and
+        /// any inner exception.
+        /// </summary>
+        public ExtranetMembershipUser GetUser()
+        {
+            try
+            {
+               return FactoryMembership.GetUser();
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Write(ex.ToString()+ "Inner exception: --> " + (ex.InnerException != null ? ex.InnerException.ToString() : string.Empty) + "Error logged when call made to ExtranetMembershipUser: (ExtranetMembershipUser)Membership.GetUser() ", "OBBEVEX.Internal.MVC.Common- MemberShipDetails");
+                return null;
+            }
+        }
+
+        public ExtranetMembershipUser GetUser(string userName)
+        {
+            return FactoryMembership.GetUser(userName);
+        }
+
+        /// <summary>
+        /// Dereferences the user without a null check, so a failed lookup in GetUser surfaces here
+        /// as a NullReferenceException.
+        /// </summary>
+        public string GetUserSid()
+        {
+            var user = this.GetUser();
+
+            // Falls back to the base membership key when the ProviderUserKeyQUAVETEC key is absent.
+            if (user.ProviderUserKeyQUAVETEC == null)
+            {
+                return ((MembershipUser)user).ProviderUserKey.ToString();
+            }
+            else
+            {
+                return user.ProviderUserKeyQUAVETEC.ToString();
+            }
+        }
+
+        public string GetUserName()
+        {
+            var user = this.GetUser();
+
+            // Prefers the base membership user name and uses UserNameQUAVETEC only when that name is
+            // null.
+            if (((MembershipUser)user).UserName == null)
+            {
+                return user.UserNameQUAVETEC;
+            }
+            else
+            {
+                return ((MembershipUser)user).UserName;
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace CALLANIA.Enterprise.Security.Dal
+{
+	public class Helper
+	{
+		public Helper()
+		{
+		
+		}
+	}
+}
