@@ -39,7 +39,7 @@ namespace OBBEVEX.Internal.MVC.Common
         /// <summary>
         /// Same entry as the three-argument overload, without the "Data Values" line.
         /// </summary>
-        static public bool Write(System.String ExceptionMessage, System.String Module)
+        static public bool Write(System.String ExceptionMessage, System.String Module = "")
         {
             AppSettingsReader r = new AppSettingsReader();
             string logFilePath = System.Convert.ToString(r.GetValue("ErrorPath", typeof(string)));

@@ -373,6 +373,22 @@ namespace CALLANIA.Enterprise.Security {
             }
         }
 
+        public override bool CreateScope(string applicationName, string scopeName)
+        {
+            // The SQL store has no scopes; every call in this provider works at application level.
+            throw new NotSupportedException();
+        }
+
+        public override bool DeleteScope(string applicationName, string scopeName)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> ListApplicationScopes()
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Determine if an application exists in the authorization store.
         /// </summary>

@@ -435,7 +435,8 @@ namespace CALLANIA.Enterprise.Security
 
                     using (deGroup)
                     {
-                        deGroup.Properties["groupType"].Add(unchecked((int)(uint)groupType));
+                        deGroup.Properties["objectClass"].Value = "group";
+                        deGroup.Properties["groupType"].Add(unchecked((int)(uint)groupType).ToString());
 
                         if (!string.IsNullOrEmpty(delegationGroupDescription))
                         {
@@ -530,21 +531,15 @@ namespace CALLANIA.Enterprise.Security
 
                         if (deGroup.Properties.Contains("applicationNames"))
                         {
-                            deGroup.Properties["applicationNames"].Value = applicationNames.ToArray();
+                            deGroup.Properties["applicationNames"].Clear();
                         }
-                        else
-                        {
-                            deGroup.Properties["applicationNames"].AddRange(applicationNames.ToArray());
-                        }
+                        deGroup.Properties["applicationNames"].AddRange(applicationNames.ToArray());
 
                         if (deGroup.Properties.Contains("member"))
                         {
-                            deGroup.Properties["member"].Value = getUserDNs(memberNames);
+                            deGroup.Properties["member"].Clear();
                         }
-                        else
-                        {
-                            deGroup.Properties["member"].AddRange(getUserDNs(memberNames));
-                        }
+                        deGroup.Properties["member"].AddRange(getUserDNs(memberNames));
 
                         deGroup.CommitChanges();
                     }

@@ -7,6 +7,7 @@ using System.Runtime.Remoting;
 using System.Web;
 using System.Web.Security;
 using Unity;
+using OBBEVEX.Internal.MVC.Interfaces;
 
 namespace CALLANIA.Enterprise.Security
 {

@@ -1,6 +1,4 @@
 using DataAccessHandler;
-using CYBEDORSecurity;
-using CALLANIA.Enterprise.Identity.Dal;
 using System;
 using System.Collections.Generic;
 using System.Data;
