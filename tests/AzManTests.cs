@@ -160,6 +160,94 @@ namespace Security.Tests
             Assert.Contains("not defined", Messages(Assert.Throws<ProviderException>(() => p.TaskExists("Nope", "T"))));
         }
 
+        const string Jdoe = "jdoe@callania.local", Asmith = "asmith@callania.local";   // slapd's seeded users
+
+        static APIManagementprovider UserStore()
+        {
+            var p = Provider<APIManagementprovider>();
+            p.CreateApplication("Claims", "", "", null);
+            p.CreateOperation("Claims", "Read", "", 1);
+            p.CreateRole("Claims", "Clerk", "", null, null, new List<string> { "Read" });
+            p.CreateRole("Claims", "Auditor", "", null, null, null);
+            return p;
+        }
+
+        [Fact] // job 2: users through Membership.GetUser (the [directory] provider over slapd) and their SIDs
+        public void ApiProvider_AssignsDirectoryUsersToRolesBySid()
+        {
+            var p = UserStore();
+            Assert.True(p.SetUserApplicationRoles(Jdoe, "Claims", new List<string> { "Clerk", "Auditor" }));
+            var roles = p.ListUserApplicationRoles(Jdoe, "Claims", true);
+            Assert.Equal(new[] { "Clerk", "Auditor" }, roles.Select(r => r.Name));
+            Assert.Equal(new[] { "Read" }, roles[0].OperationNames);
+
+            Assert.True(p.SetApplicationRoleUsers("Clerk", "Claims", new List<string> { Asmith, "nobody@callania.local" }));
+            Assert.Equal(new[] { Asmith }, p.ListApplicationRoleUsers("Clerk", "Claims").Select(u => u.UserName));
+            Assert.Equal(new[] { "Auditor" }, p.ListUserApplicationRoles(Jdoe, "Claims", false).Select(r => r.Name));
+            Assert.Equal("S-1-5-21-3623811015-3361044348-30300820-1101",
+                XDocument.Load(StorePath).Descendants("AzRole").Single(r => (string)r.Attribute("Name") == "Auditor").Element("Member").Value);
+        }
+
+        [Fact]
+        public void UserCalls_RefuseUnknownUsersRolesAndCommas()
+        {
+            var p = UserStore();
+            p.SetUserApplicationRoles(Jdoe, "Claims", new List<string> { "Clerk" });
+            Assert.Contains("does not exist in the membership", Assert.Throws<ProviderException>(() => p.SetUserApplicationRoles("nobody@callania.local", "Claims", new List<string>())).Message);
+            Assert.Contains("does not exist in the membership", Assert.Throws<ProviderException>(() => p.ListUserApplicationRoles("nobody@callania.local", "Claims", false)).Message);
+            Assert.Contains("Role Boss does not exist", Assert.Throws<ProviderException>(() => p.SetUserApplicationRoles(Jdoe, "Claims", new List<string> { "Auditor", "Boss" })).Message);
+            Assert.Equal(new[] { "Clerk" }, p.ListUserApplicationRoles(Jdoe, "Claims", false).Select(r => r.Name));   // untouched
+            Assert.Contains("commas", Assert.Throws<ProviderException>(() => p.SetUserApplicationRoles("a,b", "Claims", new List<string>())).Message);
+            Assert.Contains("commas", Assert.Throws<ProviderException>(() => p.ListApplicationRoleUsers("a,b", "Claims")).Message);
+            Assert.Contains("not defined", Assert.Throws<ProviderException>(() => p.SetApplicationRoleUsers("Clerk", "Nope", new List<string>())).Message);
+            Assert.Contains("Unable to get Users in Role", Assert.Throws<ProviderException>(() => p.ListApplicationRoleUsers("Boss", "Claims")).Message);
+            // An empty list takes the user out of every role.
+            Assert.True(p.SetUserApplicationRoles(Jdoe, "Claims", new List<string>()));
+            Assert.Empty(p.ListUserApplicationRoles(Jdoe, "Claims", false));
+        }
+
+        static string[] Members(string role)
+        {
+            return App("PCS").Elements("AzRole").Single(r => (string)r.Attribute("Name") == role).Elements("Member").Select(m => m.Value).ToArray();
+        }
+
+        [Fact] // job 4: the seeded SQL store (PCS, users jdoe and asmith) and an AzMan store holding PCS
+        public void ExtranetProvider_WritesOperationsAndRoleMembersToTheAzManStore()
+        {
+            var api = Provider<APIManagementprovider>();
+            api.CreateApplication("PCS", "", "", null);
+            api.CreateRole("PCS", "Reader", "", null, null, null);
+            var p = new ExtranetAuthorizationManagementProvider();
+            p.Initialize("extranet", new NameValueCollection { { "connectionStringName", "AzManStore" } });
+            try
+            {
+                Assert.True(p.CreateOperation("PCS", "ExportComplaint", "Export", 40));
+                Assert.Equal(40, api.GetOperation("PCS", "ExportComplaint").Identifier);
+                Assert.True(p.OperationNameExists("PCS", "ExportComplaint"));
+            }
+            finally { p.DeleteOperation("PCS", "ExportComplaint"); }
+
+            Assert.True(p.SetApplicationRoleUsers("Reader", "PCS", new List<string> { "jdoe", "asmith" }));
+            Assert.Equal(new[] { "11111111-1111-1111-1111-111111111111", "22222222-2222-2222-2222-222222222222" }, Members("Reader"));
+            Assert.True(p.SetApplicationRoleUsers("Reader", "PCS", new List<string> { "asmith" }));
+            Assert.Equal(new[] { "22222222-2222-2222-2222-222222222222" }, Members("Reader"));
+        }
+
+        [Fact]
+        public void ExtranetProvider_RefusesDuplicatesAndUnknownNames()
+        {
+            var api = Provider<APIManagementprovider>();
+            api.CreateApplication("PCS", "", "", null);
+            var p = new ExtranetAuthorizationManagementProvider();
+            p.Initialize("extranet", new NameValueCollection { { "connectionStringName", "AzManStore" } });
+            Assert.Contains("already defined", Assert.Throws<ProviderException>(() => p.CreateOperation("PCS", "ViewComplaint", "", 41)).Message);
+            Assert.Contains("already defined", Assert.Throws<ProviderException>(() => p.CreateOperation("PCS", "NewOne", "", 1)).Message);
+            Assert.Empty(api.ListApplicationOperations("PCS"));
+            Assert.Contains("may not be NULL", Assert.Throws<ProviderException>(() => p.SetApplicationRoleUsers("", "PCS", new List<string>())).Message);
+            Assert.Contains("not defined in the authorization store", Assert.Throws<ProviderException>(() => p.SetApplicationRoleUsers("Reader", "Nope", new List<string>())).Message);
+            Assert.Contains("Unable to add users", Assert.Throws<ProviderException>(() => p.SetApplicationRoleUsers("Reader", "PCS", new List<string>())).Message);
+        }
+
         [Fact] // job 3: needs the AuthApi stand-in on 127.0.0.1:8888 (run.sh starts it)
         public void GetAuthToken_ReturnsTheServiceToken()
         {

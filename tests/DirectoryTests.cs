@@ -4,7 +4,8 @@ using System.Collections.Specialized;
 using System.Configuration.Provider;
 using System.Linq;
 using System.Security.Principal;
-using System.Threading;
+using System.IO;
+using System.Web;
 using System.Web.Security;
 using CALLANIA.Enterprise.Security;
 using Xunit;
@@ -179,8 +180,13 @@ namespace Security.Tests
         [Fact]
         public void FactoryMembership_GetUserByContextCookie_WithoutCookie_GivesTheSignedInDirectoryUser()
         {
-            var previous = Thread.CurrentPrincipal;
-            Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(Dproxy), new string[0]);
+            // Membership.GetUser() takes the request's signed-in user; Mono's web configuration then wants the application's paths.
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null))
+            {
+                User = new GenericPrincipal(new GenericIdentity(Dproxy), new string[0])
+            };
             try
             {
                 var user = FactoryMembership.GetUserByContextCookie(null);
@@ -189,7 +195,7 @@ namespace Security.Tests
             }
             finally
             {
-                Thread.CurrentPrincipal = previous;
+                HttpContext.Current = null;
             }
         }
     }

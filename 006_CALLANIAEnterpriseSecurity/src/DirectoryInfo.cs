@@ -77,7 +77,7 @@ namespace CALLANIA.Enterprise.Security
                                              : ActiveDirectoryConnectionProtection.Ssl;
 
             // The partition holding the container is the longest naming context the container DN ends with.
-            foreach (object namingContext in rootDse.Properties["namingContexts"])
+            foreach (object namingContext in (System.Collections.IEnumerable)rootDse.Properties["namingContexts"] ?? new object[0])
             {
                 string nc = namingContext as string;
                 if (nc != null && CreationContainerDN.EndsWith(nc, StringComparison.OrdinalIgnoreCase)
@@ -187,11 +187,17 @@ namespace CALLANIA.Enterprise.Security
 
         private static string First(ResultPropertyValueCollection values)
         {
-            return values.Count > 0 ? values[0] as string : null;
+            return values != null && values.Count > 0 ? values[0] as string : null;
         }
 
         private static bool Contains(ResultPropertyValueCollection values, string value)
         {
+            // Mono hands back null, not an empty collection, for an attribute the entry lacks.
+            if (values == null)
+            {
+                return false;
+            }
+
             foreach (object item in values)
             {
                 if (string.Equals(item as string, value, StringComparison.Ordinal))

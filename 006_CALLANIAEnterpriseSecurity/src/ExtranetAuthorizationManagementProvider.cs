@@ -1441,7 +1441,7 @@ namespace CALLANIA.Enterprise.Security {
                                 if (user != null)
                                 {
                                     //Get User SID 
-                                    var objADMIdentityMember = user.ProviderUserKey.ToString();
+                                    var objADMIdentityMember = user.ProviderUserKey == null ? user.ProviderUserKeyQUAVETEC : user.ProviderUserKey.ToString();
                                     //Add User               
                                     azRole.AddMember(objADMIdentityMember, null);
                                 }

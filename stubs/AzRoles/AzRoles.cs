@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Xml.Linq;
 
 namespace Microsoft.Interop.Security.AzRoles
@@ -189,10 +188,13 @@ namespace Microsoft.Interop.Security.AzRoles
             return owner.Elements(kind).Select(l => (object)l.Value).ToArray();
         }
 
+        // Members and client contexts are keyed by the account's key string as the caller gives it (a SID, or the
+        // GUID key the SQL users carry); an empty key names no account.
         internal static string Sid(string sid)
         {
-            try { return new SecurityIdentifier(sid).Value; }
-            catch (Exception ex) { throw new COMException("Not a SID: " + sid + " (" + ex.Message + ")", InvalidSid); }
+            if (string.IsNullOrEmpty(sid))
+                throw new COMException("No account key given.", InvalidSid);
+            return sid;
         }
     }
 

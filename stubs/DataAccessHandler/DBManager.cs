@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Npgsql;
 
@@ -118,6 +119,12 @@ namespace DataAccessHandler
             foreach (var p in list)
             {
                 p.ParameterName = p.ParameterName.TrimStart('@');
+                // SqlClient converts a value to the parameter's DbType when it runs (a string sent as
+                // Int16); Npgsql does not, so convert here.
+                Type clrType = p.DbType == DbType.Int16 ? typeof(short) : p.DbType == DbType.Int32 ? typeof(int)
+                    : p.DbType == DbType.Int64 ? typeof(long) : p.DbType == DbType.Boolean ? typeof(bool) : null;
+                if (clrType != null && p.Value != null && p.Value != DBNull.Value && p.Value.GetType() != clrType)
+                    p.Value = Convert.ChangeType(p.Value, clrType, CultureInfo.InvariantCulture);
                 command.Parameters.Add(p);
             }
             return command;

@@ -80,7 +80,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             data.Add(Tuple.Create<string, string, string>("", "", ""));
             // The using block disposes dbLocal when it ends, so that connection is released after
             // each call.
-            using (DBManager db = dbLocal)
+            using (DBManager db = dbLocal = new DBManager("AspNetSQLProvider"))
             {
                 List<IDbDataParameter> paraList = new List<IDbDataParameter>();
 
