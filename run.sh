@@ -26,6 +26,7 @@ install_deps() {
 
 build() {
     dotnet build "$ROOT/tests/Security.Tests.csproj" -nologo -v q
+    dotnet build "$ROOT/examples/SecurityExample.csproj" -nologo -v q
 }
 
 # --- PostgreSQL: databases security and oitshare on 127.0.0.1:5433 ---
@@ -103,7 +104,7 @@ stop_pid() { [ -f "$1" ] && kill "$(cat "$1")" 2>/dev/null; rm -f "$1"; }
 start_site() {
     stop_site
     mkdir -p "$RUN/nginx" "$RUN/site-tmp" "$SITE_LOG"
-    python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:2525 >>"$RUN/smtp.log" 2>&1 &
+    python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:2525 >"$RUN/smtp.log" 2>&1 &
     echo $! >"$RUN/smtp.pid"
     (cd "$ROOT/web" && TMPDIR="$RUN/site-tmp" exec fastcgi-mono-server4 --applications=/:"$ROOT/web" \
         --socket=tcp:127.0.0.1:9000 >>"$RUN/fastcgi.log" 2>&1) &

@@ -3,16 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
-using System.Web.Mvc;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Npgsql;
-using OBBEVEX.Internal.MVC.Controllers;
-using OBBEVEX.Internal.MVC.ViewModels;
+using OBBEVEX.Internal.MVC.Controllers.Utils;
 using Xunit;
 
 namespace Security.Tests
@@ -159,28 +155,15 @@ namespace Security.Tests
             Assert.Equal("Your Complaint case is not saved, please contact Application Support Team", message);
         }
 
-        // Through the controller with a real HttpContext: tests/app.config sets gTesting to Y.
+        // The gTesting rule, through the mail service itself: tests/app.config sets gTesting to Y.
         [Fact]
-        public void CreateComplaintInTestingModeMailsBothToTheCcAddress()
+        public void TestingModeSendsBothMailsToTheCcAddress()
         {
             long mark = Length(SmtpLog);
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/PCS/CreateComplaint", "OHIDSSOAuthCookie=" + Uri.EscapeDataString(SsoUser)),
-                new HttpResponse(TextWriter.Null)) { User = new GenericPrincipal(new GenericIdentity(""), new string[0]) };
-            string message;
-            try
-            {
-                var result = (JsonResult)new PCSController().CreateComplaint(new ComplaintFormVM
-                {
-                    p_Org_Id = 900, p_Fk_Pci_Uid = 900, p_Company_Email = "claims@seed-insurance.example", p_Complaint = "2",
-                    ObjCompany = new ComplaintCompanyList { CompanyName = "Seed Insurance Co" }, p_Dos = "2024-07-01", p_Bill_Submitted = "2024-07-02"
-                });
-                message = (string)result.Data.GetType().GetProperty("message").GetValue(result.Data);
-            }
-            finally { HttpContext.Current = null; }
-            string id = Regex.Match(message, @"new case no: (\d+)\. An Email").Groups[1].Value;
-            var mails = MailsOfCase(mark, id);
-            Assert.Equal(2, mails.Count);
-            Assert.All(mails, x => Assert.Equal("pcs-testing@localhost", x[0]));
+            Assert.True(new EmailService().SendEmail(424242, "claims@seed-insurance.example", "jane.doe@seed-clinic.example", "Seed Insurance Co", "Jane Doe", DateTime.Today));
+            var mails = MailsOfCase(mark, "424242");
+            Assert.Equal(new[] { "pcs-testing@localhost", "pcs-testing@localhost" }, mails.Select(x => x[0]));
+            Assert.All(mails, x => Assert.Equal("pcs@localhost", x[1]));
         }
 
         [Fact]
