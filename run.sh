@@ -25,8 +25,8 @@ install_deps() {
 }
 
 build() {
-    dotnet build "$ROOT/tests/Security.Tests.csproj" -nologo -v q
-    dotnet build "$ROOT/examples/SecurityExample.csproj" -nologo -v q
+    dotnet build "$ROOT/tests/Security.Tests.csproj" -nologo -v q -clp:ErrorsOnly
+    dotnet build "$ROOT/examples/SecurityExample.csproj" -nologo -v q -clp:ErrorsOnly
 }
 
 # --- PostgreSQL: databases security and oitshare on 127.0.0.1:5433 ---
@@ -124,12 +124,27 @@ stop_site() {
     stop_pid "$RUN/smtp.pid"
 }
 
-run_tests() {
-    local runner
-    runner="$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)"
+seed_tests() {
     psql_run -d security -f "$ROOT/tests/data/security-seed.sql" >/dev/null
     psql_run -d oitshare -f "$ROOT/tests/data/complaints-seed.sql" >/dev/null
-    (cd "$ROOT/tests/bin" && mono "$runner" Security.Tests.dll "$@")
+}
+# The runner runs in the tests' folder and domain (-noappdomain), with their config as its own. Mono's LDAP client
+# (Novell.Directory.Ldap) races with its reader thread when it disconnects: the legacy policy keeps an exception
+# on that thread from ending the process, and a run that Mono aborts all the same is run once more on fresh data.
+run_tests() {
+    local tools=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472 bin="$ROOT/tests/bin" rc=0
+    cp "$tools"/xunit.console.exe "$tools"/xunit.runner.*.dll "$bin"/
+    sed 's|<runtime>|<runtime><legacyUnhandledExceptionPolicy enabled="1" />|' "$bin/Security.Tests.dll.config" \
+        >"$bin/xunit.console.exe.config"
+    seed_tests
+    (cd "$bin" && mono xunit.console.exe Security.Tests.dll -noappdomain "$@") || rc=$?
+    if [ $rc -ge 128 ]; then
+        echo "Mono aborted the test run (exit $rc); running the tests once more on fresh data"
+        load_db && seed_tests && start_ldap
+        rc=0
+        (cd "$bin" && mono xunit.console.exe Security.Tests.dll -noappdomain "$@") || rc=$?
+    fi
+    return $rc
 }
 
 case "${1:-test}" in
