@@ -99,7 +99,8 @@ namespace CALLANIA.Enterprise.Security
                     return null;
                 }
 
-                using (DirectoryEntry deUser = found.GetDirectoryEntry())
+                using (DirectoryEntry deUser = new ClosingDirectoryEntry(found.Path, _directoryInfo.Username, _directoryInfo.Password,
+                                                                       _directoryInfo.AuthenticationTypes))
                 {
                     // Here the SID is kept in its string form (S-1-5-...); a directory that hands back the binary form gives bytes.
                     object sidValue = deUser.Properties["objectSid"].Value;
