@@ -55,7 +55,7 @@ namespace Security.Tests
             Assert.Throws<ArgumentNullException>(() => new AuthorizationProviderCollection().Add(null));
 
             var provider = new ExtranetAuthorizationProvider();
-            provider.Initialize("auth", new System.Collections.Specialized.NameValueCollection());
+            provider.Initialize("auth", new System.Collections.Specialized.NameValueCollection { { "applicationName", "PCS" } });
             var collection = new AuthorizationProviderCollection();
             collection.Add(provider);
             Assert.Same(provider, collection["auth"]);

@@ -176,6 +176,7 @@ namespace Security.Tests
             Assert.Throws<ProviderException>(() => p.IsUserInRoles("id", "PCS", null, AuthorizationMode.Identifier));
             Request(signedIn: "nobody");
             Assert.Contains("may not be null", Assert.Throws<ProviderException>(() => p.AreOperationsAuthorized("", null, AuthorizationMode.Identifier)).Message);
+            Assert.Throws<ProviderException>(() => new ExtranetAuthorizationProvider().Initialize("auth", new NameValueCollection()));
         }
 
         static ExtranetAuthorizationManagementProvider Management()

@@ -47,7 +47,7 @@ namespace CALLANIA.Enterprise.Security
             // setup is applied first.
             base.Initialize(name, config);
 
-            if (string.IsNullOrEmpty("applicationName")) throw new ProviderException("ExtranetAuthorizationProvider requires applicationName setting.");
+            if (string.IsNullOrEmpty(config["applicationName"])) throw new ProviderException("ExtranetAuthorizationProvider requires applicationName setting.");
 
             // ApplicationName comes straight from config, and both authorization methods query the
             // store under this name.
