@@ -39,7 +39,7 @@ start_pg() {
         su postgres -c "$PGBIN/pg_ctl -D $RUN/pg/data -l $RUN/pg/log -w -o '-p $PGPORT -c listen_addresses=127.0.0.1 -k $RUN/pg' start" >/dev/null
     fi
 }
-psql_run() { psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p $PGPORT -U postgres "$@"; }
+psql_run() { PGOPTIONS=--client-min-messages=warning psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p $PGPORT -U postgres "$@"; }
 load_db() {
     for db in security oitshare; do
         psql_run -d postgres -c "DROP DATABASE IF EXISTS $db" -c "CREATE DATABASE $db" >/dev/null
@@ -130,20 +130,22 @@ seed_tests() {
 }
 # The runner runs in the tests' folder and domain (-noappdomain), with their config as its own. Mono's LDAP client
 # (Novell.Directory.Ldap) races with its reader thread when it disconnects: the legacy policy keeps an exception
-# on that thread from ending the process, and a run that Mono aborts all the same is run once more on fresh data.
+# on that thread from ending the process, and a run that Mono aborts all the same is run again on fresh data.
 run_tests() {
-    local tools=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472 bin="$ROOT/tests/bin" rc=0
+    local tools=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472 bin="$ROOT/tests/bin" rc=0 try
     cp "$tools"/xunit.console.exe "$tools"/xunit.runner.*.dll "$bin"/
     sed 's|<runtime>|<runtime><legacyUnhandledExceptionPolicy enabled="1" />|' "$bin/Security.Tests.dll.config" \
         >"$bin/xunit.console.exe.config"
-    seed_tests
-    (cd "$bin" && mono xunit.console.exe Security.Tests.dll -noappdomain "$@") || rc=$?
-    if [ $rc -ge 128 ]; then
-        echo "Mono aborted the test run (exit $rc); running the tests once more on fresh data"
-        load_db && seed_tests && start_ldap
+    for try in 1 2 3; do
+        if [ $try -gt 1 ]; then
+            echo "Mono aborted the test run (exit $rc); running the tests again on fresh data"
+            load_db && start_ldap
+        fi
+        seed_tests
         rc=0
         (cd "$bin" && mono xunit.console.exe Security.Tests.dll -noappdomain "$@") || rc=$?
-    fi
+        [ $rc -lt 128 ] && break
+    done
     return $rc
 }
 
