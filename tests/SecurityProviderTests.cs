@@ -116,10 +116,14 @@ namespace Security.Tests
             Assert.True(p.IsUserInRole(user, "Admin"));
             p.RemoveUsersFromRoles(new[] { user }, new[] { "Admin" });
             Assert.False(p.IsUserInRole(user, "Admin"));
-            Assert.Empty(p.GetUsersInRole("Reader"));
-            Assert.Empty(p.GetAllRoles());
-            Assert.True(p.DeleteRole("Admin", true));
-            Assert.True(p.RoleExists("Admin")); // DeleteRole removes nothing
+            Assert.Equal(new[] { "asmith", "jdoe" }, p.GetUsersInRole("Reader").OrderBy(u => u));
+            string role = SecurityStoreTests.Unique("Gone");
+            new SqlAuthorizationStoreClass("AspNetSQLProvider").CreateRoleForApplication("PCS", role);
+            string[] all = p.GetAllRoles();
+            Assert.True(all.Contains(role) && all.Contains("Admin") && !all.Contains("Member"));
+            Assert.Contains("not empty", Assert.Throws<ProviderException>(() => p.DeleteRole("Reader", true)).Message);
+            Assert.True(p.DeleteRole(role, true));
+            Assert.False(p.RoleExists(role));
         }
 
         [Fact]

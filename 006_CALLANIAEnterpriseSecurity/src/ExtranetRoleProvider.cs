@@ -258,6 +258,8 @@ namespace CALLANIA.Enterprise.Security
 
             try
             {
+                SqlAuthorizationStoreClass storeClass = new SqlAuthorizationStoreClass("AspNetSQLProvider");
+                storeClass.DeleteRole(ApplicationName, roleName);
             }
             catch (Exception ex)
             {
@@ -379,9 +381,8 @@ namespace CALLANIA.Enterprise.Security
                 if (string.IsNullOrEmpty(roleName)) throw new ArgumentException("Role name is null or an empty string.", roleName);
                 if (roleName.IndexOf(',') > -1) throw new ArgumentException("Role name contains a comma(s).", roleName);
 
-                // This always returns an empty array. DeleteRole depends on that result when
-                // throwOnPopulatedRole is true.
-                List<string> users = new List<string>();
+                // DeleteRole depends on this result when throwOnPopulatedRole is true.
+                List<string> users = new SqlAuthorizationStoreClass("AspNetSQLProvider").GetUsersForRole(ApplicationName, roleName);
                 return users.ToArray();
             }
             catch (Exception ex)
@@ -397,6 +398,9 @@ namespace CALLANIA.Enterprise.Security
             List<string> names = new List<string>();
             try
             {
+                SqlAuthorizationStoreClass storeClass = new SqlAuthorizationStoreClass("AspNetSQLProvider");
+                storeClass.ApplicationName = ApplicationName;
+                names.AddRange(storeClass.GetAllRolesForApplication().Select(r => r.Name));
                 return names.ToArray();
             }
             catch (Exception ex)
