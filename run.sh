@@ -35,10 +35,10 @@ PGDIR="/tmp/security-pg-$(echo "$ROOT" | md5sum | cut -c1-8)"
 start_pg() {
     mkdir -p "$PGDIR" && chown postgres "$PGDIR"
     if [ ! -f "$PGDIR/data/PG_VERSION" ]; then
-        su postgres -c "$PGBIN/initdb -D $PGDIR/data -U postgres --auth=trust" >/dev/null
+        su postgres -c "cd / && $PGBIN/initdb -D $PGDIR/data -U postgres --auth=trust" >/dev/null
     fi
-    if ! su postgres -c "$PGBIN/pg_ctl -D $PGDIR/data status" >/dev/null 2>&1; then
-        su postgres -c "$PGBIN/pg_ctl -D $PGDIR/data -l $PGDIR/log -w -o '-p $PGPORT -c listen_addresses=127.0.0.1 -k $PGDIR' start" >/dev/null
+    if ! su postgres -c "cd / && $PGBIN/pg_ctl -D $PGDIR/data status" >/dev/null 2>&1; then
+        su postgres -c "cd / && $PGBIN/pg_ctl -D $PGDIR/data -l $PGDIR/log -w -o '-p $PGPORT -c listen_addresses=127.0.0.1 -k $PGDIR' start" >/dev/null
     fi
 }
 psql_run() { PGOPTIONS=--client-min-messages=warning psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p $PGPORT -U postgres "$@"; }
@@ -49,7 +49,7 @@ load_db() {
     psql_run -d security -f "$ROOT/db/security.sql" >/dev/null
     psql_run -d oitshare -f "$ROOT/db/complaints.sql" >/dev/null
 }
-stop_pg() { su postgres -c "$PGBIN/pg_ctl -D $PGDIR/data -m fast stop" >/dev/null 2>&1 || true; }
+stop_pg() { su postgres -c "cd / && $PGBIN/pg_ctl -D $PGDIR/data -m fast stop" >/dev/null 2>&1 || true; }
 
 # --- [azman] token service stand-in (stubs/AuthApi) on 127.0.0.1:8888 ---
 AUTHAPI="$ROOT/stubs/AuthApi/bin/Debug/net48/AuthApi.exe"
