@@ -232,7 +232,7 @@ namespace CALLANIA.Enterprise.Security
         /// </summary>
         /// <param name="value">The value to escape.</param>
         /// <returns>The escaped value.</returns>
-        private static string EscapeLdapFilterValue(string value)
+        internal static string EscapeLdapFilterValue(string value)
         {
             if (string.IsNullOrEmpty(value))
             {

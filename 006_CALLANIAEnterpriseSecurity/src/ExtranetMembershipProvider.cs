@@ -5,7 +5,6 @@ using System.Configuration.Provider;
 using System.DirectoryServices;
 using System.Net;
 using System.Security.Principal;
-using System.Text;
 using System.Web.Security;
 using SearchScope = System.DirectoryServices.SearchScope;
 
@@ -61,7 +60,7 @@ namespace CALLANIA.Enterprise.Security
                 throw new ArgumentException("Membership_UserName_must_not_be_empty", "username");
             }
 
-            return FindUser(string.Format("(&(objectClass=user)(userPrincipalName={0}))", Escape(username)));
+            return FindUser(string.Format("(&(objectClass=user)(userPrincipalName={0}))", ExtranetDelegationManagementProvider.EscapeLdapFilterValue(username)));
         }
 
         /// <summary>Gets the user whose SID is <paramref name="providerUserKey"/> (a SecurityIdentifier); null when there is none.</summary>
@@ -73,7 +72,7 @@ namespace CALLANIA.Enterprise.Security
                 throw new ArgumentException("ADMembership_InvalidProviderUserKey", "providerUserKey");
             }
 
-            return FindUser(string.Format("(&(objectClass=user)(objectSid={0}))", Escape(sid.Value)));
+            return FindUser(string.Format("(&(objectClass=user)(objectSid={0}))", ExtranetDelegationManagementProvider.EscapeLdapFilterValue(sid.Value)));
         }
 
         private ExtranetMembershipUser FindUser(string filter)
@@ -127,19 +126,6 @@ namespace CALLANIA.Enterprise.Security
             {
                 holder.Close();
             }
-        }
-
-        private static string Escape(string value)
-        {
-            var builder = new StringBuilder();
-            foreach (char c in value)
-            {
-                builder.Append(c == '\\' || c == '*' || c == '(' || c == ')' || c == '\0'
-                                   ? "\\" + ((int)c).ToString("x2")
-                                   : c.ToString());
-            }
-
-            return builder.ToString();
         }
 
         #region Not supported
