@@ -12,6 +12,8 @@ PGBIN=/usr/lib/postgresql/15/bin
 PGPORT=5433
 export MONO_IOMAP=all
 mkdir -p "$RUN"
+# Stops the process named by a pidfile, if any, and drops the file.
+stop_pid() { [ -f "$1" ] && kill "$(cat "$1")" 2>/dev/null; rm -f "$1"; }
 
 install_deps() {
     local need=""
@@ -60,10 +62,7 @@ start_authapi() {
     for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/8888) 2>/dev/null && return 0; sleep 0.2; done
     echo "AuthApi did not start, see $RUN/authapi.log" >&2; return 1
 }
-stop_authapi() {
-    [ -f "$RUN/authapi.pid" ] && kill "$(cat "$RUN/authapi.pid")" 2>/dev/null || true
-    rm -f "$RUN/authapi.pid"
-}
+stop_authapi() { stop_pid "$RUN/authapi.pid"; }
 # --- end [azman] ---
 
 # --- [directory] ADAM stand-in: slapd on 127.0.0.1:3389 (stubs/ldap), data under .run/ldap, reseeded at each start ---
@@ -102,7 +101,6 @@ stop_servers() {
 
 # --- [site] the Provider Complaint System: SMTP receiver, fastcgi-mono-server4, nginx on 127.0.0.1:8080 ---
 SITE_LOG=/tmp/pcs-site-log   # ErrorPath in web/Web.config
-stop_pid() { [ -f "$1" ] && kill "$(cat "$1")" 2>/dev/null; rm -f "$1"; }
 start_site() {
     stop_site
     mkdir -p "$RUN/nginx" "$RUN/site-tmp" "$SITE_LOG"
