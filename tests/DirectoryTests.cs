@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Configuration.Provider;
 using System.Linq;
 using System.Security.Principal;
-using System.IO;
 using System.Web;
 using System.Web.Security;
 using CALLANIA.Enterprise.Security;
@@ -180,13 +179,8 @@ namespace Security.Tests
         [Fact]
         public void FactoryMembership_GetUserByContextCookie_WithoutCookie_GivesTheSignedInDirectoryUser()
         {
-            // Membership.GetUser() takes the request's signed-in user; Mono's web configuration then wants the application's paths.
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null))
-            {
-                User = new GenericPrincipal(new GenericIdentity(Dproxy), new string[0])
-            };
+            // Membership.GetUser() takes the request's signed-in user.
+            SecurityProviderTests.Request(signedIn: Dproxy);
             try
             {
                 var user = FactoryMembership.GetUserByContextCookie(null);

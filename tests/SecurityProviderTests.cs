@@ -29,7 +29,7 @@ namespace Security.Tests
         }
 
         // A request as ASP.NET hands it over: the SSO cookie (in a cookie or the query), a signed-in name, a session.
-        static HttpContext Request(string cookie = null, string signedIn = "", bool inQuery = false, bool current = true)
+        internal static HttpContext Request(string cookie = null, string signedIn = "", bool inQuery = false, bool current = true)
         {
             // The site's virtual and physical root, as the ASP.NET host sets them; without them Mono's web
             // configuration (which ConfigurationManager turns to while a request is current) cannot open.
