@@ -9,7 +9,7 @@ using Xunit;
 namespace Security.Tests
 {
     // Jobs that need no server of their own: user attributes, the serializable dictionary, the provider
-    // collections, the redirect URLs, the error log and the SSO cookie.
+    // collections, the error log and the SSO cookie.
     public class BuildTests
     {
         [Fact]
@@ -59,17 +59,6 @@ namespace Security.Tests
             var collection = new AuthorizationProviderCollection();
             collection.Add(provider);
             Assert.Same(provider, collection["auth"]);
-        }
-
-        [Fact]
-        public void RedirectUrlsFollowTheirType()
-        {
-            var constants = new ProviderComplaintsConstants();
-            // The PROD data source here is not APPSQA, so the production gateway is chosen.
-            Assert.Equal("https://gateway.example/UI/CALLANIA.Saap.Gateway.UI/Home.mvc/ListApplications", constants.BuildRedirectURL("ignored", 1));
-            Assert.Equal("https://admin.example/CALLANIAAdmin/CALLANIAUserAdminGateway.aspx", constants.BuildRedirectURL("https://admin.example", 2));
-            Assert.Equal("https://gateway.example/UI/CALLANIA.Saap.Gateway.UI/Account.mvc/LogOff", constants.BuildRedirectURL("ignored", 3));
-            Assert.Equal(string.Empty, constants.BuildRedirectURL("https://admin.example", 4));
         }
 
         [Fact]

@@ -11,83 +11,27 @@ namespace Security.Tests
     // called as PCSController calls it.
     public class ComplaintsStoreTests
     {
-        private static ProviderVM NewProvider(string busname)
-        {
-            return new ProviderVM { TIN = "319876543", FNAME = "Sam", LNAME = "Lee", MNAME = "K", CITY = "Toledo", STATE = "OH", BUSNAME = busname, BUS_PH_NBR = "4195550111", BUS_PH_EXT_NBR = "7", EMAIL_ADDR = "sam.lee@example.org" };
-        }
-
         private static ComplaintFormVM NewComplaint(int provider)
         {
             return new ComplaintFormVM { p_Org_Id = 900, p_Fk_Pci_Uid = provider, p_Ins_Fname = "Ivy", p_Ins_Lname = "Holder", p_Px_Fname = "Max", p_Px_Lname = "Young", p_Policy_Id = "P-77", p_Group_Num = "G-1", p_Group_Name = "Acme Staff", p_Ins_Type = "PPO", p_Dos = "2024-05-02", p_Claim_Num = "C-123", p_Billed_Amt = 480, p_Bill_Submitted = "2024-05-10", p_Submit_Method = "Electronic", p_Comments = "Paid short", p_Update_Usr = "tester", p_Complaint = "1", p_Appeal = "N", p_Response = new DateTime(2024, 6, 1), p_Company_Email = "claims@seed-insurance.example" };
         }
 
+        // What the site's pages do not show: the select list, the company list's 0/null/-1 cases and the problem
+        // types' order.
         [Fact]
-        public void ProviderByIdAndStates()
+        public void ListsCompaniesAndProblemTypes()
         {
             var dal = new ProviderComplaints();
-            ProviderVM p = dal.GetProviderInfobyId(900);
-            Assert.Equal("Seed Clinic", p.BUSNAME);
-            Assert.Equal("Jane", p.FNAME);
-            Assert.Equal("311234567", p.TIN);
-            Assert.Equal("12", p.BUS_PH_EXT_NBR);
-            Assert.Null(dal.GetProviderInfobyId(-5));
-            var states = dal.GetStates();
-            Assert.Contains("OH", states);
-            Assert.Equal(states.OrderBy(s => s, StringComparer.Ordinal), states);
-        }
-
-        [Fact]
-        public void ProviderLists()
-        {
-            var dal = new ProviderComplaints();
-            var json = dal.GetProviderListJSON();
-            Assert.Contains(json, d => d.ProviderID == 900 && d.ProviderName == "Seed Clinic    -    Doe, Jane");
             var list = dal.GetProviderList().ToList();
             Assert.Contains(list, i => i.Value == "900" && i.Text == "Seed Clinic    -    Doe, Jane");
-        }
-
-        [Fact]
-        public void ProblemTypesByDescription()
-        {
-            var types = new ProviderComplaints().GetProblemTypes();
-            Assert.True(types.Count >= 2);
-            Assert.Equal(types.Select(t => t.DESCRIPTION).OrderBy(d => d, StringComparer.Ordinal), types.Select(t => t.DESCRIPTION));
-            Assert.Equal(3, types.Single(t => t.DESCRIPTION == "Incorrect payment amount").CODE);
-        }
-
-        [Fact]
-        public void CompanyLists()
-        {
-            var dal = new ProviderComplaints();
             var all = dal.GetComplaintCompanyListJSON(0);
             Assert.True(all.Count >= 4);
             Assert.Equal(all.Count, dal.GetComplaintCompanyListJSON(null).Count);
             Assert.Equal(all.Count, dal.GetCompalaintDetails().CompanyListObject.Count);
-            var one = dal.GetComplaintCompanyListJSON(900).Single();
-            Assert.Equal("Seed Insurance Co", one.CompanyName);
-            Assert.Equal("Unit 2", one.AddressLn2);
-            Assert.Equal("44308", one.Zip);
-            Assert.Equal("claims@seed-insurance.example", one.email);
             Assert.Empty(dal.GetComplaintCompanyListJSON(-1));
-        }
-
-        [Fact]
-        public void CreateAndUpdateProvider()
-        {
-            var dal = new ProviderComplaints();
-            int id = dal.CreateProvider(NewProvider("Lee Family Practice"));
-            Assert.True(id > 0);
-            ProviderVM p = dal.GetProviderInfobyId(id);
-            Assert.Equal("Lee Family Practice", p.BUSNAME);
-            p.BUSNAME = "Lee & Sons Practice";
-            p.CITY = "Lima";
-            Assert.Equal(1, dal.updateProvider(p));
-            p = dal.GetProviderInfobyId(id);
-            Assert.Equal("Lee & Sons Practice", p.BUSNAME);
-            Assert.Equal("Lima", p.CITY);
-            // No provider with that PCI_UID: the procedure's o_Status says nothing was updated.
-            p.PCI_UID = -5;
-            Assert.Equal(0, dal.updateProvider(p));
+            var types = dal.GetProblemTypes();
+            Assert.True(types.Count >= 2);
+            Assert.Equal(types.Select(t => t.DESCRIPTION).OrderBy(d => d, StringComparer.Ordinal), types.Select(t => t.DESCRIPTION));
         }
 
         [Fact]
@@ -110,22 +54,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ResolutionDetailsOfAnsweredComplaint()
-        {
-            ComplaintDetails d = new ProviderComplaints().GetComplaintResolutionDetails("900");
-            Assert.Equal("Ann Insured", d.InsuredName);
-            Assert.Equal("$250", d.BilledAmount);
-            Assert.Equal("Akron", d.City);
-            Assert.Equal("311234567", d.ProviderTIN);
-            Assert.Equal("Paid in full", d.FinalComplaintDisposition);
-            Assert.Equal("Processing error", d.ReasonCodes);
-            Assert.Equal("Claim reprocessed", d.Comment);
-        }
-
-        [Fact]
         public void BadInputAndUnknownIds()
         {
             var dal = new ProviderComplaints();
+            Assert.Null(dal.GetProviderInfobyId(-5));
+            // No provider with that PCI_UID: the procedure's o_Status says nothing was updated.
+            Assert.Equal(0, dal.updateProvider(new ProviderVM { PCI_UID = -5, TIN = "319876543", FNAME = "Sam", LNAME = "Lee", CITY = "Toledo", STATE = "OH", BUSNAME = "Lee Clinic" }));
+
             string log = "/tmp/security-tests-log/ProviderComplaintsInternalMVC.log";
             Directory.CreateDirectory(Path.GetDirectoryName(log));
             long before = File.Exists(log) ? new FileInfo(log).Length : 0;

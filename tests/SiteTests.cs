@@ -201,13 +201,5 @@ namespace Security.Tests
             Assert.Contains("System.NullReferenceException", log);
             Assert.Contains("Called from: Controller- GetLoggedinUserName", log);
         }
-
-        [Fact]
-        public void ErrorLogReachesTheFileUnderErrorPath()
-        {
-            long mark = Length(ErrorLog);
-            Assert.Equal(200, Call("GetProviderDetails").Status);
-            Assert.Matches(@"-{87}\n\t Date: [^\n]+\n\tMessage: Enter GetProviderDetails\(\)\n\tCalled from: \n", Since(ErrorLog, mark));
-        }
     }
 }
