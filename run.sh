@@ -12,8 +12,13 @@ PGBIN=/usr/lib/postgresql/15/bin
 PGPORT=5433
 export MONO_IOMAP=all
 mkdir -p "$RUN"
-# Stops the process named by a pidfile, if any, and drops the file.
-stop_pid() { [ -f "$1" ] && kill "$(cat "$1")" 2>/dev/null; rm -f "$1"; }
+# Stops the process named by a pidfile, if any, waits until it has ended, and drops the file.
+stop_pid() {
+    local pid
+    pid="$(cat "$1" 2>/dev/null)" && { kill "$pid" 2>/dev/null || true; }
+    for _ in $(seq 50); do [ -n "$pid" ] && kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+    rm -f "$1"
+}
 
 install_deps() {
     local need=""
@@ -119,7 +124,7 @@ start_site() {
     echo "the site did not answer on http://127.0.0.1:8080 (see .run/fastcgi.log)" >&2; return 1
 }
 stop_site() {
-    [ -f "$RUN/nginx/nginx.pid" ] && nginx -p "$ROOT/" -c web/nginx.conf -e .run/nginx/error.log -s stop 2>/dev/null
+    stop_pid "$RUN/nginx/nginx.pid"   # TERM: nginx's fast shutdown
     stop_pid "$RUN/fastcgi.pid"
     stop_pid "$RUN/smtp.pid"
 }
@@ -139,7 +144,8 @@ run_tests() {
     for try in 1 2 3; do
         if [ $try -gt 1 ]; then
             echo "Mono aborted the test run (exit $rc); running the tests again on fresh data"
-            load_db && start_ldap
+            stop_site   # the site's pooled connections would keep the stores from being dropped
+            load_db && start_ldap && start_site
         fi
         seed_tests
         rc=0
