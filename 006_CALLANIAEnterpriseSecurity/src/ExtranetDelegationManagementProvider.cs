@@ -433,7 +433,7 @@ namespace CALLANIA.Enterprise.Security
 
                     const GroupType groupType = GroupType.GlobalSecurity;
 
-                    using (deGroup)
+                    try
                     {
                         deGroup.Properties["objectClass"].Value = "group";
                         deGroup.Properties["groupType"].Add(unchecked((int)(uint)groupType).ToString());
@@ -454,6 +454,17 @@ namespace CALLANIA.Enterprise.Security
                         }
 
                         deGroup.CommitChanges();
+                    }
+                    finally
+                    {
+                        // Mono's LDAP client can throw NullReferenceException while it disconnects, as in ClosingDirectoryEntry.
+                        try
+                        {
+                            deGroup.Dispose();
+                        }
+                        catch (NullReferenceException)
+                        {
+                        }
                     }
                 }
                 return true;
