@@ -83,13 +83,7 @@ start_ldap() {
     ldapadd -x -H "ldap://127.0.0.1:$LDAPPORT" -D "cn=admin,dc=callania,dc=local" -w secret \
         -f "$ROOT/stubs/ldap/seed.ldif" >/dev/null
 }
-stop_ldap() {
-    local pid
-    pid="$(cat "$RUN/ldap/slapd.pid" 2>/dev/null)" || return 0
-    kill "$pid" 2>/dev/null || true
-    for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
-    rm -f "$RUN/ldap/slapd.pid"
-}
+stop_ldap() { stop_pid "$RUN/ldap/slapd.pid"; }
 # --- end [directory] ---
 
 start_servers() {
