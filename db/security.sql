@@ -448,7 +448,7 @@ END $$;
 
 -- ReturnCode 0: created; 1: the user id is taken.
 CREATE FUNCTION createexternaluser(callania_person_id text, callania_user_id text, quavetec_number text, quavetec_username text,
-                                   first_name text, last_name text, email text, callania_user_sid uuid, inserted_by int)
+                                   first_name text, last_name text, email text, callania_user_sid uuid, inserted_by text)
 RETURNS TABLE (returncode int) LANGUAGE plpgsql AS $$
 BEGIN
     IF EXISTS (SELECT 1 FROM callania_users c WHERE lower(c.user_id) = lower($2)) THEN
@@ -456,7 +456,7 @@ BEGIN
     ELSE
         INSERT INTO callania_users (user_sid, user_id, person_id, mail, fname, lname, q_number, q_username, user_type,
                                     mt_id, auth_status, q_created, ins_by)
-        VALUES ($8, $2, $1, $7, $5, $6, $3, $4, 'ExternalUser', 0, 'OnBoarded', now(), $9::text);
+        VALUES ($8, $2, $1, $7, $5, $6, $3, $4, 'ExternalUser', 0, 'OnBoarded', now(), $9);
         RETURN QUERY SELECT 0;
     END IF;
 END $$;

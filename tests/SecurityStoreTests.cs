@@ -66,16 +66,26 @@ namespace Security.Tests
             Assert.Equal("", s.IsExternalUserOnBoarded("nobody"));
             Assert.Equal("jdoe", s.GetCALLANIAUserDetailByQUAVETECUser("John.Doe@callania.test", "12345678"));
             Assert.Equal("", s.GetCALLANIAUserDetailByQUAVETECUser("john.doe@callania.test", "99999999"));
+
+            // A store it cannot reach (an Oracle-form connection string) fails instead of answering "none",
+            // and leaves the other instance's connection alone.
+            var unreachable = new SqlAuthorizationStoreClass();
+            unreachable.Initialize("PROD", "PCS");
+            Assert.ThrowsAny<ArgumentException>(() => unreachable.OpenApplication("PCS", null));
+            Assert.ThrowsAny<ArgumentException>(() => unreachable.GetAllRolesByUserAndApplication("PCS", "jdoe"));
+            Assert.ThrowsAny<ArgumentException>(() => unreachable.DoesOperationExists("PCS", "EditComplaint"));
+            Assert.True(s.DoesOperationExists("PCS", "EditComplaint"));
         }
 
         [Fact] // the provider test of job 7 runs the other create/update/delete calls
-        public void Store_SwallowsDuplicatesAndRemovesOneTaskOperation()
+        public void Store_RefusesDuplicatesAndRemovesOneTaskOperation()
         {
             string app = Unique("App");
             var s = Store(app);
             Assert.True(s.CreateApplication(app, "first"));
-            Assert.True(s.CreateApplication(app, "duplicate swallowed"));
+            Assert.Throws<PostgresException>(() => s.CreateApplication(app, "duplicate"));
             s.CreateOperation(app, "Read", "read", 1);
+            Assert.Throws<PostgresException>(() => s.CreateOperation(app, "Read", "again", 3));
             s.CreateOperation(app, "Write", "write", 2);
             s.CreateTask(app, "T1", "task one");
             s.CreateTaskOperation("T1", "Read");
@@ -92,9 +102,9 @@ namespace Security.Tests
         {
             var s = Store("PCS");
             string u1 = Unique("u"), u2 = Unique("u");
-            s.AddUsersToRoles("PCS", new[] { u1, u2 }, new[] { "Admin", "Manager", "NoSuchRole" });
-            Assert.Equal(new[] { "Admin", "Manager" }, s.GetAllRolesByUserAndApplication("PCS", u2));
-            s.AddUserToRole("PCS", u1, "Admin"); // an existing assignment: the error is swallowed
+            Assert.Throws<PostgresException>(() => s.AddUsersToRoles("PCS", new[] { u1, u2 }, new[] { "Admin", "Manager", "NoSuchRole" }));
+            Assert.Equal(new[] { "Admin", "Manager" }, s.GetAllRolesByUserAndApplication("PCS", u2)); // the pairs before the failure
+            Assert.Throws<PostgresException>(() => s.AddUserToRole("PCS", u1, "Admin")); // an existing assignment
             s.RemoveUsersFromRoles("PCS", new[] { u1, u2 }, new[] { "Manager" });
             Assert.Equal(new[] { "Admin" }, s.GetAllRolesByUserAndApplication("PCS", u1));
             s.RemoveUserFromRole("PCS", u1, "Admin");
@@ -191,9 +201,15 @@ namespace Security.Tests
             Assert.Equal("asmith|2|22222222-2222-2222-2222-222222222222", m.UserName + "|" + m.Matching_Type_ID + "|" + m.ProviderUserKey);
             var byId = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser("bnew");
             Assert.Equal("bnew|33333333-3333-3333-3333-333333333333", byId.UserName + "|" + byId.ProviderUserKey);
-            new ExtranetMemberShipQUAVETECUser(new QUAVETECConnectUser { Claims = new[] {
+            // Requests at the same time each keep their own connection.
+            System.Threading.Tasks.Parallel.For(0, 200, i => Assert.Equal(i % 2 == 0 ? "jdoe" : "asmith",
+                ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(i % 2 == 0 ? "jdoe" : "asmith", null).UserNameQUAVETEC));
+            var john = new ExtranetMemberShipQUAVETECUser(new QUAVETECConnectUser { Claims = new[] {
                 new QUAVETECClaim { Type = "userid", Value = "12345678" }, new QUAVETECClaim { Type = "claims/emailaddress", Value = "john.doe@callania.test" } } });
-            Assert.Equal("jdoe", ExtranetMemberShipQUAVETECUser.GetUser());
+            var ann = new ExtranetMemberShipQUAVETECUser(new QUAVETECConnectUser { Claims = new[] {
+                new QUAVETECClaim { Type = "userid", Value = "72345678" }, new QUAVETECClaim { Type = "claims/emailaddress", Value = "ann.smith@partner.test" } } });
+            Assert.Equal("jdoe", john.GetUser()); // each instance keeps its own claims
+            Assert.Equal("asmith", ann.GetUser());
         }
 
         [Fact]
@@ -215,8 +231,7 @@ namespace Security.Tests
             string id = Unique("ext"), mail = id + "@ext.test", other = Unique("ext"), number = "7" + new Random().Next(1000000).ToString("000000");
             Assert.Equal(0, ExtranetMembershipUser.CreateExternalUser("P1", id, "", "", "Eve", "Ext", mail, "7"));
             Assert.Equal(1, ExtranetMembershipUser.CreateExternalUser("P1", id, "", "", "Eve", "Ext", mail, "7"));
-            Assert.Equal(4, ExtranetMembershipUser.CreateExternalUser("P2", other, "", "", "X", "Y", "x@y", "admin")); // Inserted_By is a number
-            Assert.Equal(0, ExtranetMembershipUser.CreateExternalUser("P3", other, number, "old.q", "Old", "Q", other + "@ext.test", "7"));
+            Assert.Equal(0, ExtranetMembershipUser.CreateExternalUser("P3", other, number, "old.q", "Old", "Q", other + "@ext.test", "admin"));
 
             Assert.True(ExtranetMembershipUser.UpdateMatchingUser(mail, "7000001", 1, "eve.q"));
             Assert.Equal("7000001|eve.q|Auto Matched", Row(ExtranetMembershipUser.GetQUAVETECUserDetailBySearchParameters(id)));

@@ -42,8 +42,8 @@ namespace CALLANIA.Enterprise.Security
 
         public ExtranetMemberShipQUAVETECUser(QUAVETECConnectUser userConnect)
         {
-            OAKSId = userConnect.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;
-            emailAddress = userConnect.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault().Value;
+            OAKSId = userConnect.Claims.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
+            emailAddress = userConnect.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault()?.Value;
         }
 
         public ExtranetMemberShipQUAVETECUser()
@@ -55,11 +55,11 @@ namespace CALLANIA.Enterprise.Security
             return new ExtranetMemberShipQUAVETECUser();
         }
 
-        internal static DBManager dbLocal;
-        static string OAKSId;
-        static string emailAddress;
+        internal DBManager dbLocal;
+        string OAKSId;
+        string emailAddress;
 
-        public static string GetUser()
+        public string GetUser()
         {
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
 
@@ -84,6 +84,7 @@ namespace CALLANIA.Enterprise.Security
                     {
                         dBManager.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {

@@ -37,13 +37,8 @@ namespace CALLANIA.Enterprise.Security
         private System.Security.Principal.SecurityIdentifier sid;
         internal string _rdn = string.Empty;
         internal bool _isDomainUser = false;
-        /// <summary>
-        /// This static field is shared by all callers and is overwritten by every method that opens
-        /// a DBManager.
-        /// </summary>
-        internal static DBManager dbLocal;
-        static string OAKSId;
-        static string emailAddress;
+        string OAKSId;
+        string emailAddress;
 
         #endregion
 
@@ -65,13 +60,11 @@ namespace CALLANIA.Enterprise.Security
         /// <param name="userConnect"></param>
         public ExtranetMembershipUser(QUAVETECConnectUser userConnect)
         {
-            // These claim values go into static fields, so every instance shares the last values
-            // set. FirstOrDefault().Value throws NullReferenceException when no matching claim
-            // exists.
-            OAKSId = userConnect.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;
+            // A missing claim leaves its value null.
+            OAKSId = userConnect.Claims.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
             // Contains matches any claim type that includes "emailaddress", and the first such
             // claim wins.
-            emailAddress = userConnect.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault().Value;
+            emailAddress = userConnect.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault()?.Value;
         }
         /// <summary>Initializes a new instance of the <see cref="T:CALLANIA.Enterprise.Security.ExtranetMembershipUser"></see> class using the specified values.</summary>
         /// <exception cref="ArgumentException"> The <paramref name="providerUserKey"/> parameter is not a Security Identifier (SID). </exception>
@@ -397,14 +390,14 @@ namespace CALLANIA.Enterprise.Security
 
             catch (System.Exception ex)
             {
-                // Eat all the errors!
+                throw;
             }
 
         }
 
         /// <summary>
-        /// The static parameters hide the static fields of the same names, so those fields are not
-        /// read or changed here.
+        /// The static parameters have the names of the instance fields, so those fields are not read
+        /// or changed here.
         /// </summary>
         public static ExtranetMembershipUser GetCALLANIAUserDetailByQUAVETECUser(string emailAddress, string OAKSId)
         {
@@ -412,7 +405,7 @@ namespace CALLANIA.Enterprise.Security
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
            
-                dbLocal = new DBManager("AspNetSQLProvider");
+                DBManager dbLocal = new DBManager("AspNetSQLProvider");
                 using (dbLocal)
                 {
                     List<IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();                  
@@ -424,9 +417,9 @@ namespace CALLANIA.Enterprise.Security
                     {
                         DataTable dtMemberUserInfoDetail = dbLocal.GetDataTableNew("[GetCALLANIAUserDetailByQUAVETECUserByEmail]", CommandType.StoredProcedure, sqlParameterQUAVETEC.ToArray());
 
-                        // Every row overwrites the same instance, so the last row wins. No rows,
-                        // or a swallowed exception, returns a default user whose QUAVETEC fields are
-                        // null.
+                        // Every row overwrites the same instance, so the last row wins. No rows
+                        // returns a default user whose QUAVETEC fields are null; a database error is
+                        // thrown to the caller.
                         foreach (DataRow dataRow in dtMemberUserInfoDetail.Rows)
                         {
                             extranetMemberShipQUAVETECUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
@@ -440,7 +433,7 @@ namespace CALLANIA.Enterprise.Security
                             extranetMemberShipQUAVETECUser.MatchingType = dataRow["Matching_Type_ID"].ToString();
                             // IsActive is left false when the column is empty. Convert.ToBoolean
                             // accepts only "True" or "False" in any letter case, and other text
-                            // throws into the swallowed catch.
+                            // throws.
                             if (!string.IsNullOrEmpty(dataRow["IsActive"].ToString()))
                             {
                                 extranetMemberShipQUAVETECUser.IsActive = Convert.ToBoolean(dataRow["IsActive"].ToString());
@@ -448,7 +441,9 @@ namespace CALLANIA.Enterprise.Security
                         }
                     }
                     catch (Exception ex)
-                    { }
+                    {
+                        throw;
+                    }
                     finally
                     { }
 
@@ -474,7 +469,7 @@ namespace CALLANIA.Enterprise.Security
 
             List<ExtranetMembershipUser> lstResult = new List<ExtranetMembershipUser>();
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
                 List<System.Data.IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();
@@ -486,7 +481,7 @@ namespace CALLANIA.Enterprise.Security
                     DataTable dtMemberUserInfoDetail = dbLocal.GetDataTableNew("[GetCALLANIAUserDetailByEmailLikeSearch]", CommandType.StoredProcedure, sqlParameterQUAVETEC.ToArray());
 
                     // A fresh instance is created for each row, so the list items are independent.
-                    // On an empty result or an error, an empty list is returned.
+                    // On an empty result an empty list is returned; an error is thrown.
                     if (dtMemberUserInfoDetail != null && dtMemberUserInfoDetail.Rows.Count > 0)
                     {
                         foreach (DataRow dataRow in dtMemberUserInfoDetail.Rows)
@@ -506,7 +501,9 @@ namespace CALLANIA.Enterprise.Security
                     }
                 }
                 catch (Exception ex)
-                { }
+                {
+                    throw;
+                }
                 finally
                 { }
             }
@@ -519,7 +516,7 @@ namespace CALLANIA.Enterprise.Security
 
             List<ExtranetMembershipUser> lstExtranetMemberShipQUAVETECUser = new List<ExtranetMembershipUser>();
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -549,7 +546,9 @@ namespace CALLANIA.Enterprise.Security
                     }
                 }
                 catch (Exception ex)
-                { }
+                {
+                    throw;
+                }
                 finally
                 { }
             }
@@ -566,7 +565,7 @@ namespace CALLANIA.Enterprise.Security
 
             List<ExtranetMembershipUser> lstExtranetMemberShipQUAVETECUser = new List<ExtranetMembershipUser>();
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -597,7 +596,9 @@ namespace CALLANIA.Enterprise.Security
                     }
                 }
                 catch (Exception ex)
-                { }
+                {
+                    throw;
+                }
                 finally
                 { }
             }
@@ -608,7 +609,7 @@ namespace CALLANIA.Enterprise.Security
         {
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
             ExtranetMemberShipQUAVETECUser extranetMemberShipQUAVETECUser = new ExtranetMemberShipQUAVETECUser();
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -634,9 +635,10 @@ namespace CALLANIA.Enterprise.Security
                 catch (Exception ex)
                 {
                     // On failure, the shared current connection is closed if it is still open, and
-                    // the partly filled object is returned anyway.
+                    // the error is thrown to the caller.
                     if (DBManager.GetCurrentDatabaseConnection().State == ConnectionState.Open)
                         dbLocal.CloseConnection(DBManager.GetCurrentDatabaseConnection());
+                    throw;
                 }
                 finally
                 { }
@@ -652,7 +654,7 @@ namespace CALLANIA.Enterprise.Security
             string PIN = string.Empty;
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
                 byte[] randomBytes = new byte[4];
@@ -685,14 +687,14 @@ namespace CALLANIA.Enterprise.Security
                 {
                     if (DBManager.GetCurrentDatabaseConnection().State == ConnectionState.Open)
                         dbLocal.CloseConnection(DBManager.GetCurrentDatabaseConnection());
+                    throw;
                 }
                 finally
                 { }
 
 
             }
-            // The PIN is returned even when the insert throws, because the catch block only closes
-            // the connection.
+            // The PIN is returned only when the insert succeeded.
             return PIN;
         }
 
@@ -700,7 +702,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -751,7 +753,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -788,7 +790,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             int returnCode = 0;
             using (dbLocal)
             {
@@ -836,7 +838,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             int returnCode = 0;
             using (dbLocal)
             {
@@ -878,7 +880,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             // A new Guid is generated on every call and sent as the user's SID.
             Guid callaniaUserId = Guid.NewGuid();
             int returnCode = 0;
@@ -894,7 +896,7 @@ namespace CALLANIA.Enterprise.Security
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Last_Name", 80, lastName, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Email", 120, emailAddress, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@CALLANIA_User_SID", 9, callaniaUserId, DbType.Guid));
-                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Inserted_By", inserted_By, DbType.Int16));
+                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Inserted_By", 80, inserted_By, DbType.String));
 
                 //list userd to get parameters
                 try
@@ -926,7 +928,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             int returnCode = 0;
             using (dbLocal)
             {
@@ -979,7 +981,7 @@ namespace CALLANIA.Enterprise.Security
             ExtranetMemberShipQUAVETECUser extranetMemberShipQUAVETECUser = new ExtranetMemberShipQUAVETECUser();
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -1024,6 +1026,7 @@ namespace CALLANIA.Enterprise.Security
                 {
                     if (DBManager.GetCurrentDatabaseConnection().State == ConnectionState.Open)
                         dbLocal.CloseConnection(DBManager.GetCurrentDatabaseConnection());
+                    throw;
                 }
                 finally
                 { }
@@ -1035,7 +1038,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
                 List<System.Data.IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();
@@ -1073,7 +1076,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
                 List<System.Data.IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();
@@ -1108,7 +1111,7 @@ namespace CALLANIA.Enterprise.Security
             ExtranetMemberShipQUAVETECUser extranetMemberShipQUAVETECUser = new ExtranetMemberShipQUAVETECUser();
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -1147,8 +1150,7 @@ namespace CALLANIA.Enterprise.Security
                             if (!string.IsNullOrEmpty(dataRow["Merge_From_ID"].ToString()))
                             {
                                 // Merge_From_ID must fit in Int16 (-32768 to 32767). Otherwise the
-                                // conversion throws into the catch, and the partly filled object
-                                // is returned.
+                                // conversion throws.
                                 extranetMemberShipQUAVETECUser.Merge_From_ID = Convert.ToInt16(dataRow["Merge_From_ID"].ToString());
                             }
                             if (!string.IsNullOrEmpty(dataRow["QUAVETEC_CreatedDate"].ToString()))
@@ -1171,7 +1173,7 @@ namespace CALLANIA.Enterprise.Security
                 {
                     if (DBManager.GetCurrentDatabaseConnection().State == ConnectionState.Open)
                         dbLocal.CloseConnection(DBManager.GetCurrentDatabaseConnection());
-
+                    throw;
 
                 }
                 finally
@@ -1184,7 +1186,7 @@ namespace CALLANIA.Enterprise.Security
         public static int MergeAccount(string callaniaUsername, string callaniaEmail, string quavetecNumber, string quavetecUsername, string quavetecEmail)
         {
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             int returnCode = 0;
             using (dbLocal)
             {
@@ -1226,7 +1228,7 @@ namespace CALLANIA.Enterprise.Security
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
                 List<System.Data.IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();
@@ -1262,7 +1264,7 @@ namespace CALLANIA.Enterprise.Security
         {
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
             ExtranetMemberShipQUAVETECUser extranetMemberShipQUAVETECUser = new ExtranetMemberShipQUAVETECUser();
-            dbLocal = new DBManager("AspNetSQLProvider");
+            DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
             {
 
@@ -1306,6 +1308,7 @@ namespace CALLANIA.Enterprise.Security
                 {
                     if (DBManager.GetCurrentDatabaseConnection().State == ConnectionState.Open)
                         dbLocal.CloseConnection(DBManager.GetCurrentDatabaseConnection());
+                    throw;
                 }
                 finally
                 { }

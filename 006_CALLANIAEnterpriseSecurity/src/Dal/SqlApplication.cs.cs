@@ -39,7 +39,7 @@ namespace CALLANIA.Enterprise.Security.Dal
         public SqlRole CreateRole(string roleName, string Description)
         {
             System.Web.Security.Roles.CreateRole(roleName);
-            SqlRole role = new SqlRole();
+            SqlRole role = new SqlRole { Name = roleName, Description = Description };
 
             return role;
         }
@@ -86,19 +86,22 @@ namespace CALLANIA.Enterprise.Security.Dal
 
                 // The application name is passed as a string parameter of size 256.
                 paraList.Add(db.CreateParameter("@applicationName", 256, appliactionName, DbType.String));
-                IDataReader reader = db.GetDataReader("[GetRoleOperationTasksForApplication]", CommandType.StoredProcedure, paraList.ToArray());
-                // Any exception while reading ends the loop quietly; the rows added before it are
-                // kept and returned.
-                try
-                {                   
-                    while (reader.Read())
+                using (IDataReader reader = db.GetDataReader("[GetRoleOperationTasksForApplication]", CommandType.StoredProcedure, paraList.ToArray()))
+                {
+                    // An exception while reading is thrown to the caller.
+                    try
+                    {                   
+                        while (reader.Read())
+                        {
+                            // Each row gives role, operation and task names in that order.
+                            data.Add(Tuple.Create<string, string, string>(reader["RoleName"].ToString(), reader["OperationName"].ToString(), reader["TaskName"].ToString()));
+                        }                   
+                    }
+                    catch (Exception)
                     {
-                        // Each row gives role, operation and task names in that order.
-                        data.Add(Tuple.Create<string, string, string>(reader["RoleName"].ToString(), reader["OperationName"].ToString(), reader["TaskName"].ToString()));
-                    }                   
+                        throw;
+                    }
                 }
-                catch (Exception)
-                { }
             }
             return data;
         }

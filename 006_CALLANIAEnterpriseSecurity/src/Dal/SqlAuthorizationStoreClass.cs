@@ -8,8 +8,8 @@ using DataAccessHandler;
 namespace CALLANIA.Enterprise.Security.Dal
 {
     /// <summary>
-    /// Every query here runs through the static dbLocal, so all instances share one DBManager and
-    /// the last constructor or Initialize call decides the connection for everyone.
+    /// Every query here runs through the instance's dbLocal, set by the constructor or Initialize.
+    /// A database error is thrown to the caller, except by the two logging methods.
     /// </summary>
     public class SqlAuthorizationStoreClass : ISqlAuthorizationStore
     {
@@ -31,10 +31,10 @@ namespace CALLANIA.Enterprise.Security.Dal
         public string ApplicationName = string.Empty;
         public List<SqlApplication> Applications = new List<SqlApplication>();
         /// <summary>
-        /// Static and shared by all instances; each method wraps it in a using block, so it is
-        /// disposed at the end of every call that uses it.
+        /// This instance's manager; each method wraps it in a using block, so it is disposed at the
+        /// end of every call that uses it.
         /// </summary>
-        public static DBManager dbLocal;
+        public DBManager dbLocal;
 
         /// <summary>
         /// Loads all applications straight away; GetAllApplications has no catch, so a database
@@ -46,8 +46,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             Applications.AddRange(GetAllApplications());
         }
         /// <summary>
-        /// Leaves dbLocal as it is, so Initialize must run before any query unless another instance
-        /// has already set it.
+        /// Leaves dbLocal unset, so Initialize must run before any query.
         /// </summary>
         public SqlAuthorizationStoreClass()
         {
@@ -63,8 +62,8 @@ namespace CALLANIA.Enterprise.Security.Dal
         }
         /// <summary>
         /// Name is always set; Description and ApplicationID are overwritten per row, so the last
-        /// row's values remain. With no rows, or on an exception, the returned object carries only
-        /// the Name plus any operations already added. varReserved is not read.
+        /// row's values remain. With no rows the returned object carries only the Name. varReserved
+        /// is not read.
         /// </summary>
         public ISqlApplication OpenApplication(string bstrApplicationName, object varReserved)
         {
@@ -94,12 +93,11 @@ namespace CALLANIA.Enterprise.Security.Dal
                 }
                 catch (Exception ex)
                 {
-                    // Failures are swallowed here and the partly filled object is still returned
-                    // to the caller.
                     if (DBManager.GetCurrentDatabaseConnection().State == System.Data.ConnectionState.Open)
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -128,7 +126,7 @@ namespace CALLANIA.Enterprise.Security.Dal
 
         /// <summary>
         /// Roles form the outer loop, so all users are added to the first role before the second.
-        /// AddUserToRole swallows its own database errors, so a failed pair does not stop the loop.
+        /// A failed pair stops the loop; the pairs before it stay added.
         /// </summary>
         public void AddUsersToRoles(string applicaiton, string[] userNames, string[] roleNames)
         {
@@ -148,8 +146,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             }
         }
         /// <summary>
-        /// Same order as AddUsersToRoles; RemoveUserFromRole swallows its own database errors, so
-        /// the loop continues past a failed pair.
+        /// Same order as AddUsersToRoles; a failed pair stops the loop.
         /// </summary>
         public void RemoveUsersFromRoles(string applicaiton, string[] userNames, string[] roleNames)
         {
@@ -191,6 +188,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -203,7 +201,7 @@ namespace CALLANIA.Enterprise.Security.Dal
 
         /// <summary>
         /// Filters by the instance field ApplicationName, not by a parameter, so Initialize or an
-        /// assignment must set it first. Returns an empty list on error.
+        /// assignment must set it first.
         /// </summary>
         public List<SqlRole> GetAllRolesForApplication()
         {
@@ -229,6 +227,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -237,8 +236,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             return roles;
         }
         /// <summary>
-        /// Returns role names only; on error the list holds whatever rows were read before the
-        /// failure.
+        /// Returns role names only.
         /// </summary>
         public List<string> GetAllRolesByUserAndApplication(string applicationName, string username)
         {
@@ -264,6 +262,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -298,6 +297,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -332,6 +332,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -341,7 +342,7 @@ namespace CALLANIA.Enterprise.Security.Dal
         }
         /// <summary>
         /// Id and Identifier must be non-null and convertible to int; a conversion failure is
-        /// caught and the rows read so far are returned.
+        /// thrown.
         /// </summary>
         public virtual IEnumerable<SqlOperation> GetValidOperationByUserNameAndApplicationName(string userName, string applicationName)
         {
@@ -367,6 +368,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -375,10 +377,6 @@ namespace CALLANIA.Enterprise.Security.Dal
             return roles;
         }
 
-        /// <summary>
-        /// All of these operation queries return an empty or partial list on error rather than
-        /// throwing.
-        /// </summary>
         public virtual IEnumerable<SqlOperation> GetOperationsByAndApplicationNameAndRoleName(string applicationName, string roleName)
         {
             List<SqlOperation> operations = new List<SqlOperation>();
@@ -404,6 +402,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -438,6 +437,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -472,6 +472,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -502,6 +503,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -534,6 +536,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -566,6 +569,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -575,8 +579,7 @@ namespace CALLANIA.Enterprise.Security.Dal
         }
         /// <summary>
         /// Returns true as soon as the first row is read, so the row count beyond one is
-        /// irrelevant. A database error is caught and reads as false, the same as "not found". The
-        /// defaults "" and 0 are sent as real values, not omitted.
+        /// irrelevant. The defaults "" and 0 are sent as real values, not omitted.
         /// </summary>
         public bool DoesOperationExists(string applicationName, string operationName = "", int operationIdentifier = 0)
         {
@@ -595,7 +598,7 @@ namespace CALLANIA.Enterprise.Security.Dal
 
                     foreach (DataRow dr in dataTable.Rows)
                     {
-                        // Leaving the using block here still disposes the shared DBManager.
+                        // Leaving the using block here still disposes the DBManager.
                         return true;
                     }
                 }
@@ -605,6 +608,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -613,10 +617,6 @@ namespace CALLANIA.Enterprise.Security.Dal
             return false;
         }
 
-        /// <summary>
-        /// Returns true whether or not the insert succeeded, because the catch swallows the error;
-        /// callers cannot detect failure from the result.
-        /// </summary>
         public bool CreateOperation(string applicationName, string operationName, string description, int identifier)
         {
             ISqlApplication appObj = new SqlApplication();
@@ -638,6 +638,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -645,9 +646,6 @@ namespace CALLANIA.Enterprise.Security.Dal
             }
             return true;
         }
-        /// <summary>
-        /// Returns true even when the insert throws; a duplicate name shows up the same as success.
-        /// </summary>
         public bool CreateApplication(string applicationName, string description)
         {
             ISqlApplication appObj = new SqlApplication();
@@ -667,6 +665,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -674,9 +673,6 @@ namespace CALLANIA.Enterprise.Security.Dal
             }
             return true;
         }
-        /// <summary>
-        /// Returns true regardless of the outcome, like the other write methods.
-        /// </summary>
         public bool UpdateApplication(string applicationName, string description)
         {
             using (DBManager db = dbLocal)
@@ -694,6 +690,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -703,7 +700,6 @@ namespace CALLANIA.Enterprise.Security.Dal
         }
         /// <summary>
         /// Runs through db.Insert, not db.Delete; the stored procedure decides what is removed.
-        /// Always returns true.
         /// </summary>
         public bool DeleteApplication(string applicationName)
         {
@@ -722,6 +718,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -729,10 +726,6 @@ namespace CALLANIA.Enterprise.Security.Dal
             }
             return true;
         }
-        /// <summary>
-        /// The write methods from here on all catch every exception, close the connection if it is
-        /// open, and still return true.
-        /// </summary>
         public bool CreateTask(string applicationName, string taskName, string description)
         {
             using (DBManager db = dbLocal)
@@ -753,6 +746,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -780,6 +774,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -807,6 +802,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -833,6 +829,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -859,6 +856,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -888,6 +886,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -914,6 +913,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -941,6 +941,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -966,6 +967,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -994,6 +996,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1021,6 +1024,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1029,10 +1033,6 @@ namespace CALLANIA.Enterprise.Security.Dal
             return true;
         }
 
-        /// <summary>
-        /// Any database error, including one for an existing assignment, is swallowed and true is
-        /// returned.
-        /// </summary>
         public bool AddUserToRole(string applicationName, string userName, string roleName)
         {
             using (DBManager db = dbLocal)
@@ -1052,6 +1052,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1078,6 +1079,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1103,6 +1105,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1111,8 +1114,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             return true;
         }
         /// <summary>
-        /// Returns the AuthStatus of the first row, or an empty string when there are no rows or
-        /// the query fails, so "not found" and "error" look the same.
+        /// Returns the AuthStatus of the first row, or an empty string when there are no rows.
         /// </summary>
         public string IsExternalUserOnBoarded(string userName)
         {
@@ -1144,6 +1146,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1171,6 +1174,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1179,7 +1183,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             return true;
         }
         /// <summary>
-        /// Sent through db.Insert; always returns true.
+        /// Sent through db.Insert.
         /// </summary>
         public bool UpdateUserLastActivity(string applicationName, string username)
         {
@@ -1198,6 +1202,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
@@ -1216,7 +1221,7 @@ namespace CALLANIA.Enterprise.Security.Dal
 
             if (isLoggingEnabled == null || isLoggingEnabled == string.Empty || isLoggingEnabled == "false")
                 return true;
-            // Falls back to the "AspNetSQLProvider" connection only when no instance has set
+            // Falls back to the "AspNetSQLProvider" connection only when this instance has not set
             // dbLocal yet.
             if (dbLocal == null)
                 dbLocal = new DBManager("AspNetSQLProvider");
@@ -1281,7 +1286,7 @@ namespace CALLANIA.Enterprise.Security.Dal
 
         /// <summary>
         /// Returns the CALLANIA_User_ID of the first matching row, or an empty string when there is
-        /// no row or the query fails.
+        /// no row.
         /// </summary>
         public string GetCALLANIAUserDetailByQUAVETECUser(string userEmail, string OAKSId)
         {
@@ -1306,6 +1311,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                     {
                         db.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
+                    throw;
                 }
                 finally
                 {
