@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.Configuration.Provider;
 using System.IO;
 using System.Linq;
+using System.Runtime.Caching;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Security;
@@ -80,6 +81,22 @@ namespace Security.Tests
             Request();
             Assert.Equal("bnew|33333333-3333-3333-3333-333333333333|bob.new@partner.test|Bob|False", Show(FactoryMembership.GetUser("BNEW")));
             Assert.Null(FactoryMembership.GetUser("nobody").UserNameQUAVETEC);
+            Request("{\"UserNameQUAVETEC\":\"jdoe\"}");
+            Assert.Equal("jdoe||||False", Show(FactoryMembership.GetUser("jdoe")));                     // the cookie's own user, without claims
+            Request(Cookie("", "99999999", "nobody@x.test"));
+            Assert.Equal("||nobody@x.test||False", Show(FactoryMembership.GetUser()));                 // an SSO user the store does not know
+
+            // Outside a request, the identity an SSO request cached; neither a cookie nor a signed-in name: no user name.
+            MemoryCache.Default.Set("QUAVETECUserIdentity", Cookie(""), DateTimeOffset.Now.AddMinutes(1));
+            try
+            {
+                HttpContext.Current = null;
+                Assert.Equal("jdoe|" + JdoeSid + "|john.doe@callania.test||False", Show(FactoryMembership.GetUser()));
+                Assert.Equal("jdoe|" + JdoeSid + "|john.doe@callania.test||False", Show(FactoryMembership.GetUser((HttpContext)null)));
+            }
+            finally { MemoryCache.Default.Remove("QUAVETECUserIdentity"); }
+            Request();
+            Assert.Equal("", new MemberShipDetails().GetUserName());
         }
 
         [Fact]
@@ -261,6 +278,7 @@ namespace Security.Tests
             Assert.Contains("does not exist", error(() => p.SetUserApplicationRoles("jdoe", "PCS", new List<string> { "Nope" })));
             Assert.Contains("commas", error(() => p.ListUserApplicationRoles("a,b", "PCS", false)));
             Assert.Contains("not defined", error(() => p.ListUserApplicationRoles("jdoe", "Nope", false)));
+            Assert.Contains("Role Nope does not exist", error(() => p.GetRole("PCS", "Nope", false)));
             Assert.Equal(new[] { "Manager", "Reader" }, new SqlAuthorizationStoreClass("AspNetSQLProvider").GetAllRolesByUserAndApplication("PCS", "jdoe"));
         }
     }

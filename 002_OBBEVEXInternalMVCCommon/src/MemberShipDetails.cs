@@ -31,12 +31,15 @@ namespace OBBEVEX.Internal.MVC.Common
         }
 
         /// <summary>
-        /// Dereferences the user without a null check, so a failed lookup in GetUser surfaces here
-        /// as a NullReferenceException.
+        /// Returns an empty string when GetUser finds no user.
         /// </summary>
         public string GetUserSid()
         {
             var user = this.GetUser();
+            if (user == null)
+            {
+                return string.Empty;
+            }
 
             // Falls back to the base membership key when the ProviderUserKeyQUAVETEC key is absent.
             if (user.ProviderUserKeyQUAVETEC == null)
@@ -52,6 +55,10 @@ namespace OBBEVEX.Internal.MVC.Common
         public string GetUserName()
         {
             var user = this.GetUser();
+            if (user == null)
+            {
+                return string.Empty;
+            }
 
             // Prefers the base membership user name and uses UserNameQUAVETEC only when that name is
             // null.

@@ -30,11 +30,9 @@ namespace CALLANIA.Enterprise.Security {
             {
                 throw new ArgumentNullException("config", "Unable to initialize Extranet authorization management provider.");
             }
-            // The check reads the _name field, not the name argument. base.Initialize always
-            // receives the caller's name unchanged.
-            if (string.IsNullOrEmpty(_name))
+            if (string.IsNullOrEmpty(name))
             {
-                _name = "ExtranetAuthorizationManagementProvider";
+                name = "ExtranetAuthorizationManagementProvider";
             }
 
             // Remove comes before Add because NameValueCollection.Add appends to an existing key
@@ -1157,6 +1155,8 @@ namespace CALLANIA.Enterprise.Security {
                     // Role names are compared case-sensitively against the roles of the
                     // ApplicationName set above.
                     var daRole = sqlAuth.Roles.Where(r => r.Name == roleName).FirstOrDefault();
+                    if (daRole == null)
+                        throw new ProviderException(string.Format("Role {0} does not exist in the authorization data store.", roleName));
                     var daTasks = sqlAuth.GetTasksByAndApplicationNameAndRoleName(applicationName, roleName);
                     var daOperations = sqlAuth.GetOperationsByAndApplicationNameAndRoleName(applicationName, roleName);
                     var authRole = new AuthorizationRole()
@@ -1287,7 +1287,7 @@ namespace CALLANIA.Enterprise.Security {
                 throw new ProviderException("Extranet Authorization Management Provider is not initialized.");
             if (String.IsNullOrEmpty(userName))
                 throw new ProviderException("User Name may not be NULL or empty.");
-            if (userName.IndexOf(',') > 0)
+            if (userName.IndexOf(',') != -1)
                 throw new ProviderException("User Name may not contain commas.");
             ExtranetMembershipUser user = FactoryMembership.GetUser(userName); 
             if (user == null)
@@ -1411,7 +1411,7 @@ namespace CALLANIA.Enterprise.Security {
                     throw new ProviderException("Extranet Authorization Management Provider is not initialized.");
                 if (String.IsNullOrEmpty(roleName))
                     throw new ProviderException("Role Name may not be NULL or empty.");
-                if (roleName.IndexOf(',') > 0)
+                if (roleName.IndexOf(',') != -1)
                     throw new ProviderException("Role Name may not contain commas.");
                 // This method writes only to the Windows authorization store. The SQL role
                 // assignments are not changed.

@@ -200,7 +200,7 @@ namespace CALLANIA.Enterprise.Security
                     else
                     {
                         var user = FactoryMembership.GetUser();
-                        roleResult = sqlRoleprovider.GetSelectedRolesByUser(username == string.Empty ? user.UserNameQUAVETEC : username).Select(r => r.Name).ToArray();
+                        roleResult = sqlRoleprovider.GetSelectedRolesByUser(username.Trim() == string.Empty ? user.UserNameQUAVETEC : username).Select(r => r.Name).ToArray();
                     }
 
 

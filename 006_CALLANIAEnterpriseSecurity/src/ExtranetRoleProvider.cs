@@ -211,8 +211,7 @@ namespace CALLANIA.Enterprise.Security
         {
             if (!_initialized)
                 throw new ProviderException("Extranet Role Provider is not initialized properly.");
-            // "> 0" lets through a name whose only comma is in the first position.
-            if (roleName.IndexOf(',') > 0)
+            if (roleName.IndexOf(',') > -1)
                 throw new ArgumentException("Role names cannot contain commas.", "roleName");
             // RoleExists enforces the not-empty and comma rules and throws on a null or empty
             // name. The IndexOf call above has already thrown on null.
@@ -305,9 +304,8 @@ namespace CALLANIA.Enterprise.Security
             foreach (string userName in userNames)
             {
                 if (string.IsNullOrEmpty(userName)) throw new ArgumentException("User name is null or an empty string.", userName);
-                // "> 0" lets through a name whose only comma is in the first position. Role names
-                // are not checked in this method.
-                if (userName.IndexOf(',') > 0) throw new ArgumentException("User name contains a comma(s).");
+                // Role names are not checked in this method.
+                if (userName.IndexOf(',') > -1) throw new ArgumentException("User name contains a comma(s).");
                 ExtranetMembershipUser membershipUser = FactoryMembership.GetUser(userName);
                 if (membershipUser == null)
                     throw new ProviderException(string.Format("User {0} does not exist.", userName));

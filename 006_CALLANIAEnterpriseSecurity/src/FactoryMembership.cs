@@ -81,7 +81,7 @@ namespace CALLANIA.Enterprise.Security
 
             }
 
-            string CALLANIAAuthCookie = HttpContext.Current.Request["CALLANIAAuthCookie"];
+            string CALLANIAAuthCookie = HttpContext.Current?.Request["CALLANIAAuthCookie"];
             sql.LogMesssage("GetUser 2.1---- Request CALLANIAAuthCookie" + (string.IsNullOrEmpty(CALLANIAAuthCookie) ? " not present" : " present"));
 
             if (!string.IsNullOrEmpty(UserIdentity))
@@ -96,8 +96,8 @@ namespace CALLANIA.Enterprise.Security
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(UserIdentity);
                 if (quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
-                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;
-                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault().Value;
+                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
+                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault()?.Value;
                    
                     ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(UserEmail, OAKId);
                     if (!cache.Contains(CacheKey))
@@ -106,8 +106,11 @@ namespace CALLANIA.Enterprise.Security
                         policy.AbsoluteExpiration = DateTime.Now.AddHours(1);
                         cache.Add(CacheKey, UserIdentity, policy);
                     }
-                    HttpContext.Current.Session.Add("QUAVETECUserName", extUser.UserNameQUAVETEC);
-                    FormsAuthentication.SetAuthCookie(extUser.UserNameQUAVETEC, true);
+                    if (HttpContext.Current != null && HttpContext.Current.Session != null)
+                    {
+                        HttpContext.Current.Session.Add("QUAVETECUserName", extUser.UserNameQUAVETEC);
+                        FormsAuthentication.SetAuthCookie(extUser.UserNameQUAVETEC, true);
+                    }
                     member.UserNameQUAVETEC = extUser.UserNameQUAVETEC;
                     member.ProviderUserKeyQUAVETEC = extUser.ProviderUserKeyQUAVETEC;
                     member.Email = UserEmail;
@@ -161,6 +164,8 @@ namespace CALLANIA.Enterprise.Security
                     sql.LogMesssage("GetUser from ADLDS");
                     ExtranetMembershipUser member= (ExtranetMembershipUser)Membership.GetUser();
                     sql.LogMesssage("GetUser 5");
+                    if (member == null)
+                        return null;
                     member.UserNameQUAVETEC = member.UserName;
                     sql.LogMesssage("GetUser 6");
                     member.ProviderUserKeyQUAVETEC = member.ProviderUserKey == null ? string.Empty : member.ProviderUserKey.ToString();
@@ -198,7 +203,7 @@ namespace CALLANIA.Enterprise.Security
 
             }
 
-            string CALLANIAAuthCookie = context.Request["CALLANIAAuthCookie"];
+            string CALLANIAAuthCookie = context?.Request["CALLANIAAuthCookie"];
             sql.LogMesssage("GetUser 2.1---- Request CALLANIAAuthCookie" + (string.IsNullOrEmpty(CALLANIAAuthCookie) ? " not present" : " present"));
 
             if (!string.IsNullOrEmpty(UserIdentity))
@@ -213,8 +218,8 @@ namespace CALLANIA.Enterprise.Security
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(UserIdentity);
                 if (quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
-                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;
-                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault().Value;
+                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
+                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault()?.Value;
                     ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(UserEmail, OAKId);
                     if (!cache.Contains(CacheKey))
                     {
@@ -222,8 +227,11 @@ namespace CALLANIA.Enterprise.Security
                         policy.AbsoluteExpiration = DateTime.Now.AddHours(1);
                         cache.Add(CacheKey, UserIdentity, policy);
                     }
-                    context.Session.Add("QUAVETECUserName", extUser.UserNameQUAVETEC);
-                    FormsAuthentication.SetAuthCookie(extUser.UserNameQUAVETEC, true);
+                    if (context != null && context.Session != null)
+                    {
+                        context.Session.Add("QUAVETECUserName", extUser.UserNameQUAVETEC);
+                        FormsAuthentication.SetAuthCookie(extUser.UserNameQUAVETEC, true);
+                    }
                     member.UserNameQUAVETEC = extUser.UserNameQUAVETEC;
                     member.ProviderUserKeyQUAVETEC = extUser.ProviderUserKeyQUAVETEC;
                     member.Email = UserEmail;
@@ -277,6 +285,8 @@ namespace CALLANIA.Enterprise.Security
                     sql.LogMesssage("GetUser from ADLDS");
                     ExtranetMembershipUser member= (ExtranetMembershipUser)Membership.GetUser();
                     sql.LogMesssage("GetUser 5");
+                    if (member == null)
+                        return null;
                     member.UserNameQUAVETEC = member.UserName;
                     sql.LogMesssage("GetUser 6");
                     member.ProviderUserKeyQUAVETEC = member.ProviderUserKey == null ? string.Empty : member.ProviderUserKey.ToString();
@@ -300,8 +310,8 @@ namespace CALLANIA.Enterprise.Security
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(userIdentity);
                 if (quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
-                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;
-                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault().Value;
+                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
+                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault()?.Value;
                     ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(UserEmail, OAKId);
                    
                     
@@ -337,6 +347,8 @@ namespace CALLANIA.Enterprise.Security
                 sql.LogMesssage("GetUser from ADLDS");
                 ExtranetMembershipUser member = (ExtranetMembershipUser)Membership.GetUser();
                 sql.LogMesssage("GetUser 5");
+                if (member == null)
+                    return null;
                 member.UserNameQUAVETEC = member.UserName;
                 sql.LogMesssage("GetUser 6");
                 member.ProviderUserKeyQUAVETEC = member.ProviderUserKey == null ? string.Empty : member.ProviderUserKey.ToString();
@@ -374,8 +386,8 @@ namespace CALLANIA.Enterprise.Security
                 if (quavetecUser != null && quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
                     sql.LogMesssage("Inside UserNameQUAVETEC == string.Empty");
-                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;
-                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault().Value;
+                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
+                    string UserEmail = quavetecUser.Claims.Where(t => t.Type.Contains("emailaddress")).FirstOrDefault()?.Value;
                     sql.LogMesssage("SP Call - GetCALLANIAUserDetailByQUAVETECUserByEmail - oaksid - "+ OAKId + " useremail - "+ UserEmail);
                     ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(UserEmail, OAKId);
                     if (extUser != null)
@@ -427,7 +439,7 @@ namespace CALLANIA.Enterprise.Security
                         HttpContext.Current.Session.Add("QUAVETECUserName", quavetecUser.UserNameQUAVETEC);
                     }
                     FormsAuthentication.SetAuthCookie(userName, true);
-                    string OAKId = quavetecUser.Claims.Where(t => t.Type == "userid").FirstOrDefault().Value;                   
+                    string OAKId = quavetecUser.Claims?.Where(t => t.Type == "userid").FirstOrDefault()?.Value;
                     if(OAKId !=null)
                     {
                         if(OAKId.StartsWith("7"))
@@ -590,6 +602,8 @@ namespace CALLANIA.Enterprise.Security
         public string GetUserSid()
         {
             ExtranetMembershipUser member = GetUser();
+            if (member == null)
+                return string.Empty;
             return member.ProviderUserKey == null ? member.ProviderUserKeyQUAVETEC : member.ProviderUserKey.ToString();
         }
 
@@ -600,6 +614,8 @@ namespace CALLANIA.Enterprise.Security
         public string GetUserName()
         {
             ExtranetMembershipUser member = GetUser();
+            if (member == null)
+                return string.Empty;
             return member.UserName == null ? member.UserNameQUAVETEC : member.UserName;
         }
     }
