@@ -55,7 +55,7 @@ namespace Security.Tests
 
             var g = p.GetDelegationGroup("Test Delegates");
             Assert.Equal("Test Delegates", g.Name);
-            Assert.Equal("\nClaims staff", g.Description);
+            Assert.Equal("Claims staff", g.Description);
             Assert.Equal(new[] { "Claims", "PCS" }, g.ApplicationNameList.OrderBy(a => a));
             Assert.Equal(new[] { Asmith, Jdoe }, g.MemberNameList.OrderBy(m => m));
 
@@ -76,7 +76,7 @@ namespace Security.Tests
 
             Assert.True(p.UpdateDelegationGroup("Update Delegates", "new", new List<string> { "Audit" }, new List<string> { Asmith }));
             var g = p.GetDelegationGroup("Update Delegates");
-            Assert.Equal("\nnew", g.Description);
+            Assert.Equal("new", g.Description);
             Assert.Equal(new[] { "Audit" }, g.ApplicationNameList);
             Assert.Equal(new[] { Asmith }, g.MemberNameList);
             Assert.Equal(new[] { "Seeded Delegates" }, p.GetMemberDelegationGroups(Jdoe));
@@ -146,6 +146,13 @@ namespace Security.Tests
                 var ex = Assert.Throws<ProviderException>(() => new ExtranetDelegationManagementProvider().Initialize("d", config));
                 Assert.Equal(c.Item3, ex.Message);
             }
+
+            // Without a name the provider takes its own; before Initialize every call is refused.
+            var unnamed = new ExtranetDelegationManagementProvider();
+            unnamed.Initialize("", Settings());
+            Assert.Equal("ExtranetDelegationManagementProvider", unnamed.Name);
+            Assert.Equal("Delegation management provider is not initialized.",
+                Assert.Throws<ProviderException>(() => new ExtranetDelegationManagementProvider().FindDelegationGroups("*")).Message);
 
             // The service account binds when the provider starts: a wrong password is refused there.
             var wrong = Settings();

@@ -25,7 +25,7 @@ namespace CALLANIA.Enterprise.Security
 
         #region Private Fields
 
-        private bool _initialized = true;
+        private bool _initialized = false;
         private string _name = string.Empty;
         private DirectoryInfo _directoryInfo;
         private AuthType _authTypeForValidation;
@@ -58,9 +58,9 @@ namespace CALLANIA.Enterprise.Security
                 throw new ArgumentNullException("config", "Unable to initialize Extranet Delegation Management provider.");
             }
 
-            if (string.IsNullOrEmpty(_name))
+            if (string.IsNullOrEmpty(name))
             {
-                _name = "ExtranetDelegationManagementProvider";
+                name = "ExtranetDelegationManagementProvider";
             }
 
             if (string.IsNullOrEmpty(config["description"]))
@@ -544,7 +544,7 @@ namespace CALLANIA.Enterprise.Security
                         {
                             deGroup.Properties["applicationNames"].Clear();
                         }
-                        deGroup.Properties["applicationNames"].AddRange(applicationNames.ToArray());
+                        deGroup.Properties["applicationNames"].AddRange((applicationNames ?? new List<string>()).ToArray());
 
                         if (deGroup.Properties.Contains("member"))
                         {
@@ -892,95 +892,97 @@ namespace CALLANIA.Enterprise.Security
 
                 using (DirectoryEntry deDirectory = directoryEntryHolder.DirectoryEntry)
                 {
-                    var searcher = new DirectorySearcher(deDirectory)
+                    using (var searcher = new DirectorySearcher(deDirectory)
                                    {
                                        Filter =
                                            string.Format("(&(objectClass=group)(name={0}))", EscapeLdapFilterPattern(nameSearchPattern)),
                                        SearchScope = SearchScope.Subtree
-                                   };
-
-                    if (_directoryInfo.ClientSearchTimeout != (-1))
+                                   })
                     {
-                        searcher.ClientTimeout = new TimeSpan(0, _directoryInfo.ClientSearchTimeout, 0);
-                    }
-
-                    if (_directoryInfo.ServerSearchTimeout != (-1))
-                    {
-                        searcher.ServerPageTimeLimit = new TimeSpan(0, _directoryInfo.ServerSearchTimeout, 0);
-                    }
-
-                    SearchResultCollection foundEntries = searcher.FindAll();
-
-                    foreach (SearchResult searchResult in foundEntries)
-                    {
-                        if (null != searchResult)
+                        if (_directoryInfo.ClientSearchTimeout != (-1))
                         {
-                            var foundGroup = new DelegationGroup()
-                                                 {
-                                                     ApplicationNameList = new List<string>(),
-                                                     MemberNameList = new List<string>()
-                                                 };
+                            searcher.ClientTimeout = new TimeSpan(0, _directoryInfo.ClientSearchTimeout, 0);
+                        }
 
-                            DirectoryEntry deGroup = searchResult.GetDirectoryEntry();
+                        if (_directoryInfo.ServerSearchTimeout != (-1))
+                        {
+                            searcher.ServerPageTimeLimit = new TimeSpan(0, _directoryInfo.ServerSearchTimeout, 0);
+                        }
 
-                            if (deGroup.Properties.Contains("name"))
+                        using (SearchResultCollection foundEntries = searcher.FindAll())
+                        {
+                            foreach (SearchResult searchResult in foundEntries)
                             {
-                                foundGroup.Name = (string) deGroup.Properties["name"].Value;
-                            }
-
-                            if (deGroup.Properties.Contains("description"))
-                            {
-                                object[] descriptions = deGroup.Properties["description"].Count > 1
-                                                            ? (object[]) deGroup.Properties["description"].Value
-                                                            : new[] {deGroup.Properties["description"].Value};
-                                foreach (string description in descriptions)
-                                    foundGroup.Description = string.Format("{0}\n{1}", foundGroup.Description, description);
-                            }
-
-                            if (deGroup.Properties.Contains("member"))
-                            {
-                                object[] members = deGroup.Properties["member"].Count > 1
-                                                       ? (object[])deGroup.Properties["member"].Value
-                                                       : new[]
-                                                             {
-                                                                 deGroup.Properties["member"].Value
-                                                             };
-
-                                if (null != members)
+                                if (null != searchResult)
                                 {
-                                    foreach (string member in members)
+                                    var foundGroup = new DelegationGroup()
+                                                         {
+                                                             ApplicationNameList = new List<string>(),
+                                                             MemberNameList = new List<string>()
+                                                         };
+
+                                    DirectoryEntry deGroup = searchResult.GetDirectoryEntry();
+
+                                    if (deGroup.Properties.Contains("name"))
                                     {
-                                        using (DirectoryEntry deUser =
-                                                        ActiveDirectoryConnectionHelper.GetDirectoryEntry
-                                                        (_directoryInfo, member, true).DirectoryEntry)
-                                            {
-                                                if (deUser.Properties.Contains("userPrincipalName"))
-                                                {
-                                                    foundGroup.MemberNameList.Add(
-                                                        (string) deUser.Properties["userPrincipalName"].Value);
-                                                }
-                                            }
+                                        foundGroup.Name = (string) deGroup.Properties["name"].Value;
                                     }
+
+                                    if (deGroup.Properties.Contains("description"))
+                                    {
+                                        object[] descriptions = deGroup.Properties["description"].Count > 1
+                                                                    ? (object[]) deGroup.Properties["description"].Value
+                                                                    : new[] {deGroup.Properties["description"].Value};
+                                        foreach (string description in descriptions)
+                                            foundGroup.Description = foundGroup.Description == null ? description : string.Format("{0}\n{1}", foundGroup.Description, description);
+                                    }
+
+                                    if (deGroup.Properties.Contains("member"))
+                                    {
+                                        object[] members = deGroup.Properties["member"].Count > 1
+                                                               ? (object[])deGroup.Properties["member"].Value
+                                                               : new[]
+                                                                     {
+                                                                         deGroup.Properties["member"].Value
+                                                                     };
+
+                                        if (null != members)
+                                        {
+                                            foreach (string member in members)
+                                            {
+                                                using (DirectoryEntry deUser =
+                                                                ActiveDirectoryConnectionHelper.GetDirectoryEntry
+                                                                (_directoryInfo, member, true).DirectoryEntry)
+                                                    {
+                                                        if (deUser.Properties.Contains("userPrincipalName"))
+                                                        {
+                                                            foundGroup.MemberNameList.Add(
+                                                                (string) deUser.Properties["userPrincipalName"].Value);
+                                                        }
+                                                    }
+                                            }
+                                        }
+                                    }
+
+                                    if (deGroup.Properties.Contains("applicationNames"))
+                                    {
+                                        object[] apps = deGroup.Properties["applicationNames"].Count > 1
+                                                               ? (object[])deGroup.Properties["applicationNames"].Value
+                                                               : new[]
+                                                                     {
+                                                                         deGroup.Properties["applicationNames"].Value
+                                                                     };
+
+                                        foreach (string app in apps)
+                                            foundGroup.ApplicationNameList.Add(app);
+                                    }
+                                    delegationGroupsList.Add(foundGroup);
                                 }
                             }
 
-                            if (deGroup.Properties.Contains("applicationNames"))
-                            {
-                                object[] apps = deGroup.Properties["applicationNames"].Count > 1
-                                                       ? (object[])deGroup.Properties["applicationNames"].Value
-                                                       : new[]
-                                                             {
-                                                                 deGroup.Properties["applicationNames"].Value
-                                                             };
-
-                                foreach (string app in apps)
-                                    foundGroup.ApplicationNameList.Add(app);
-                            }
-                            delegationGroupsList.Add(foundGroup);
+                            return delegationGroupsList;
                         }
                     }
-
-                    return delegationGroupsList;
                 }
             }
             catch (Exception ex)
@@ -1048,7 +1050,7 @@ namespace CALLANIA.Enterprise.Security
                                                         ? (object[])deGroup.Properties["description"].Value
                                                         : new[] { deGroup.Properties["description"].Value };
                             foreach (string description in descriptions)
-                                foundGroup.Description = string.Format("{0}\n{1}", foundGroup.Description, description);
+                                foundGroup.Description = foundGroup.Description == null ? description : string.Format("{0}\n{1}", foundGroup.Description, description);
                         }
 
                         if (deGroup.Properties.Contains("member"))
