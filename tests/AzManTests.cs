@@ -254,6 +254,8 @@ namespace Security.Tests
             var p = Provider<APIManagementprovider>();
             var token = p.GetAuthToken(new Reservation { Id = 4, Name = "api-user", StartLocation = "secret" });
             Assert.Matches("^[A-Za-z0-9+/=]+\\.[A-Za-z0-9+/=]+$", token);
+            // The service refuses a reservation without a name: its error body is no token.
+            Assert.Throws<System.Net.Http.HttpRequestException>(() => p.GetAuthToken(new Reservation { Id = 4, Name = "", StartLocation = "secret" }));
         }
     }
 }

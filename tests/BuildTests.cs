@@ -43,6 +43,22 @@ namespace Security.Tests
 
             serializer.Serialize(writer = new StringWriter(), new SerializableDictionary<string, string>());
             Assert.Empty((SerializableDictionary<string, string>)serializer.Deserialize(new StringReader(writer.ToString())));
+
+            // As a member of another object, the reader must end after the dictionary's own element.
+            var holderSerializer = new XmlSerializer(typeof(Holder));
+            foreach (var dictionary in new[] { properties, new SerializableDictionary<string, string>() })
+            {
+                holderSerializer.Serialize(writer = new StringWriter(), new Holder { Properties = dictionary, After = "kept" });
+                var holder = (Holder)holderSerializer.Deserialize(new StringReader(writer.ToString()));
+                Assert.Equal(dictionary, holder.Properties);
+                Assert.Equal("kept", holder.After);
+            }
+        }
+
+        public class Holder
+        {
+            public SerializableDictionary<string, string> Properties;
+            public string After;
         }
 
         [Fact]

@@ -1642,60 +1642,66 @@ namespace CALLANIA.Enterprise.Security
 
         public string retriveToken(Reservation reservation)
         {
-            SqlConnection cn = GetSqlConnection();
-            var cmdText = "sp_GetToken";
-            SqlCommand cmd = new SqlCommand(cmdText, cn);
-            cmd.CommandType = CommandType.StoredProcedure;
-            // The token is cached per client id and user name, the same pair that InsertToken
-            // writes.
-            SqlParameter param = cmd.Parameters.Add("@ClientId", SqlDbType.Int);
-            param.Value = reservation.Id;
-            param = cmd.Parameters.Add("@UserName", SqlDbType.NVarChar);
-            param.Value = reservation.Name;
-            cn.Open();
-            string resString = String.Empty;
+            using (SqlConnection cn = GetSqlConnection())
+            {
+                var cmdText = "sp_GetToken";
+                SqlCommand cmd = new SqlCommand(cmdText, cn);
+                cmd.CommandType = CommandType.StoredProcedure;
+                // The token is cached per client id and user name, the same pair that InsertToken
+                // writes.
+                SqlParameter param = cmd.Parameters.Add("@ClientId", SqlDbType.Int);
+                param.Value = reservation.Id;
+                param = cmd.Parameters.Add("@UserName", SqlDbType.NVarChar);
+                param.Value = reservation.Name;
+                cn.Open();
+                string resString = String.Empty;
 
-            SqlDataReader reader = cmd.ExecuteReader();
-            // The token is taken from the second column, index 1, of the last row returned. An
-            // empty result means nothing is cached, so a new token is requested and stored.
-            if (reader.HasRows)
-            {
-                while (reader.Read())
+                using (SqlDataReader reader = cmd.ExecuteReader())
                 {
-                    string s1 = reader.GetString(1);
-                    resString = s1;
+                    // The token is taken from the second column, index 1, of the last row returned. An
+                    // empty result means nothing is cached, so a new token is requested and stored.
+                    if (reader.HasRows)
+                    {
+                        while (reader.Read())
+                        {
+                            string s1 = reader.GetString(1);
+                            resString = s1;
+                        }
+                    }
+                    else
+                    {
+                        resString = GetAuthToken(reservation);
+                        // The token is fetched and inserted while the lookup connection is still open.
+                        // InsertToken uses its own connection, and no expiry is checked by this code.
+                        InsertToken(reservation, resString);
+                    }
                 }
+                cn.Close();
+                return resString;
             }
-            else
-            {
-                resString = GetAuthToken(reservation);
-                // The token is fetched and inserted while the lookup connection is still open.
-                // InsertToken uses its own connection, and no expiry is checked by this code.
-                InsertToken(reservation, resString);
-            }
-            cn.Close();
-            return resString;
         }
 
         public void InsertToken(Reservation reservation, string token)
         {
-            SqlConnection cn = GetSqlConnection();
-            var cmdText = "sp_InsertToken";
-            SqlCommand cmd = new SqlCommand(cmdText, cn);
-            cmd.CommandType = CommandType.StoredProcedure;
-            SqlParameter param = cmd.Parameters.Add("@ClientId", SqlDbType.Int);
-            param.Value = reservation.Id;
-            param = cmd.Parameters.Add("@UserName", SqlDbType.NVarChar);
-            param.Value = reservation.Name;
-            param = cmd.Parameters.Add("@ClientSecret", SqlDbType.NVarChar);
-            param.Value = reservation.StartLocation;
-            param = cmd.Parameters.Add("@Token", SqlDbType.NVarChar);
-            param.Value = token;
-            cn.Open();
-            // The stored procedure also receives the client secret alongside the token. The
-            // affected-row count is not checked.
-            int result = cmd.ExecuteNonQuery();
-            cn.Close();
+            using (SqlConnection cn = GetSqlConnection())
+            {
+                var cmdText = "sp_InsertToken";
+                SqlCommand cmd = new SqlCommand(cmdText, cn);
+                cmd.CommandType = CommandType.StoredProcedure;
+                SqlParameter param = cmd.Parameters.Add("@ClientId", SqlDbType.Int);
+                param.Value = reservation.Id;
+                param = cmd.Parameters.Add("@UserName", SqlDbType.NVarChar);
+                param.Value = reservation.Name;
+                param = cmd.Parameters.Add("@ClientSecret", SqlDbType.NVarChar);
+                param.Value = reservation.StartLocation;
+                param = cmd.Parameters.Add("@Token", SqlDbType.NVarChar);
+                param.Value = token;
+                cn.Open();
+                // The stored procedure also receives the client secret alongside the token. The
+                // affected-row count is not checked.
+                int result = cmd.ExecuteNonQuery();
+                cn.Close();
+            }
         }
 
         public string GetAuthToken(Reservation reservation)
@@ -1705,9 +1711,10 @@ namespace CALLANIA.Enterprise.Security
             string resString = string.Empty;
             using (var httpClient = new HttpClient())
             {
-                // Blocking on .Result makes this call synchronous. The status code is not checked
-                // before the body is parsed.
+                // Blocking on .Result makes this call synchronous. An error status throws before the
+                // body is parsed.
                 var response = httpClient.PostAsync("http://localhost:8888/api/Auth/authenticate", content).Result;
+                response.EnsureSuccessStatusCode();
                 resString = response.Content.ReadAsStringAsync().Result;
                 var json = (JToken)JsonConvert.DeserializeObject(resString);
                 // The token is taken as the value of the last property of the top-level JSON

@@ -36,6 +36,8 @@ namespace CALLANIA.Enterprise.Security
             if (wasEmpty)
                 return;
 
+            reader.MoveToContent();
+            bool noMembers = reader.IsEmptyElement;
             reader.ReadStartElement("Properties");
             while (reader.NodeType != XmlNodeType.EndElement)
             {
@@ -54,6 +56,9 @@ namespace CALLANIA.Enterprise.Security
                 reader.ReadEndElement();
                 reader.MoveToContent();         
             }
+            // The end of Properties, when it had members, and then the end of the wrapper element.
+            if (!noMembers)
+                reader.ReadEndElement();
             reader.ReadEndElement();
         }
 
