@@ -99,11 +99,19 @@ namespace Security.Tests
         public void CreateAndUpdateProvider()
         {
             string[] fields = { "TIN", "555", "FNAME", "Site", "LNAME", "Tester", "CITY", "Toledo", "STATE", "OH", "BUSNAME", "Site Test Clinic", "EMAIL_ADDR", "site@clinic.example" };
-            int id = int.Parse(Call("CreateProvider", Form(fields)).Body);
+            // The form's anti-forgery token and its cookie: a save without them, or by a link (GET), is refused.
+            var page = Call("ProviderInfo");
+            string token = "&__RequestVerificationToken=" + Uri.EscapeDataString(
+                Regex.Match(page.Body, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
+            string cookie = Regex.Match(page.SetCookie ?? "", "__RequestVerificationToken[^=]*=[^;]+").Value;
+            Assert.Equal(404, Call("CreateProvider?" + Form(fields) + token, cookie: cookie).Status);
+            Assert.Equal(500, Call("CreateProvider", Form(fields)).Status);
+            int id = int.Parse(Call("CreateProvider", Form(fields) + token, cookie).Body);
             Assert.True(id > 0);
             Assert.Contains("value=\"Site Test Clinic\"", Call("ProviderInfo/" + id).Body);
             fields[5] = "Renamed";
-            Assert.Equal(id.ToString(), Call("UpdateProvider", Form(fields) + "&PCI_UID=" + id).Body);
+            Assert.Equal(500, Call("UpdateProvider", Form(fields) + "&PCI_UID=" + id).Status);
+            Assert.Equal(id.ToString(), Call("UpdateProvider", Form(fields) + "&PCI_UID=" + id + token, cookie).Body);
             Assert.Contains("name=\"LNAME\" type=\"text\" value=\"Renamed\"", Call("ProviderInfo/" + id).Body);
         }
 
@@ -197,9 +205,7 @@ namespace Security.Tests
             Assert.Equal("\"jdoe\"", Call("GetLoggedinUserName", cookie: forms).Body);
             long mark = Length(ErrorLog);
             Assert.Equal("\"\"", Call("GetLoggedinUserName").Body);
-            string log = Since(ErrorLog, mark);
-            Assert.Contains("System.NullReferenceException", log);
-            Assert.Contains("Called from: Controller- GetLoggedinUserName", log);
+            Assert.DoesNotContain("NullReferenceException", Since(ErrorLog, mark)); // neither: no user, and no error
         }
     }
 }

@@ -79,6 +79,8 @@ namespace OBBEVEX.Internal.MVC.Controllers
         /// </summary>
         /// <param name="newProvider"></param>
         /// <returns></returns>
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult CreateProvider(ProviderVM newProvider)
         {
             ProviderComplaints obj = new ProviderComplaints();
@@ -86,6 +88,8 @@ namespace OBBEVEX.Internal.MVC.Controllers
             return Json(returnPciUid, JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult UpdateProvider(ProviderVM updateprovider)
         {
             ProviderComplaints obj = new ProviderComplaints();

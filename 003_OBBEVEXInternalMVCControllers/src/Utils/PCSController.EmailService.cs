@@ -169,8 +169,13 @@ namespace OBBEVEX.Internal.MVC.Controllers.Utils
                 mailProvider.IsBodyHtml = true;
 
                 #endregion
-                Sendsmtp.Send(mailCompany);
-                Sendsmtp.Send(mailProvider);
+                using (Sendsmtp)
+                using (mailCompany)
+                using (mailProvider)
+                {
+                    Sendsmtp.Send(mailCompany);
+                    Sendsmtp.Send(mailProvider);
+                }
                 return true;
             }
             catch (SmtpException e)
