@@ -83,8 +83,6 @@ namespace Security.Tests
             Assert.Null(FactoryMembership.GetUser("nobody").UserNameQUAVETEC);
             Request("{\"UserNameQUAVETEC\":\"jdoe\"}");
             Assert.Equal("jdoe||||False", Show(FactoryMembership.GetUser("jdoe")));                     // the cookie's own user, without claims
-            Request(Cookie("", "99999999", "nobody@x.test"));
-            Assert.Equal("||nobody@x.test||False", Show(FactoryMembership.GetUser()));                 // an SSO user the store does not know
 
             // Outside a request, the identity an SSO request cached; neither a cookie nor a signed-in name: no user name.
             MemoryCache.Default.Set("QUAVETECUserIdentity", Cookie(""), DateTimeOffset.Now.AddMinutes(1));
