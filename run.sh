@@ -58,7 +58,7 @@ load_db() {
 }
 stop_pg() { su postgres -c "cd / && $PGBIN/pg_ctl -D $PGDIR/data -m fast stop" >/dev/null 2>&1 || true; }
 
-# --- [azman] token service stand-in (stubs/AuthApi) on 127.0.0.1:8888 ---
+# --- token service stand-in (stubs/AuthApi) on 127.0.0.1:8888 ---
 AUTHAPI="$ROOT/stubs/AuthApi/bin/Debug/net48/AuthApi.exe"
 start_authapi() {
     stop_authapi
@@ -68,9 +68,8 @@ start_authapi() {
     echo "AuthApi did not start, see $RUN/authapi.log" >&2; return 1
 }
 stop_authapi() { stop_pid "$RUN/authapi.pid"; }
-# --- end [azman] ---
 
-# --- [directory] ADAM stand-in: slapd on 127.0.0.1:3389 (stubs/ldap), data under .run/ldap, reseeded at each start ---
+# --- ADAM stand-in: slapd on 127.0.0.1:3389 (stubs/ldap), data under .run/ldap, reseeded at each start ---
 LDAPPORT=3389
 start_ldap() {
     stop_ldap
@@ -84,7 +83,6 @@ start_ldap() {
         -f "$ROOT/stubs/ldap/seed.ldif" >/dev/null
 }
 stop_ldap() { stop_pid "$RUN/ldap/slapd.pid"; }
-# --- end [directory] ---
 
 start_servers() {
     start_pg
@@ -98,7 +96,7 @@ stop_servers() {
     stop_pg
 }
 
-# --- [site] the Provider Complaint System: SMTP receiver, fastcgi-mono-server4, nginx on 127.0.0.1:8080 ---
+# --- the Provider Complaint System: SMTP receiver, fastcgi-mono-server4, nginx on 127.0.0.1:8080 ---
 SITE_LOG=/tmp/pcs-site-log   # ErrorPath in web/Web.config
 start_site() {
     stop_site

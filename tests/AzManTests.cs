@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // [azman] APIManagementprovider and the AzMan steps of ExtranetAuthorizationManagementProvider over the
+    // APIManagementprovider and the AzMan steps of ExtranetAuthorizationManagementProvider over the
     // XML store of stubs/AzRoles (connection string AzManStore in app.config), and GetAuthToken over stubs/AuthApi.
     public class AzManTests
     {
@@ -39,7 +39,7 @@ namespace Security.Tests
             return s;
         }
 
-        [Fact] // job 1
+        [Fact]
         public void ApiProvider_KeepsApplicationsOperationsTasksAndRolesInTheStore()
         {
             var p = Provider<APIManagementprovider>();
@@ -172,7 +172,7 @@ namespace Security.Tests
             return p;
         }
 
-        [Fact] // job 2: users through Membership.GetUser (the [directory] provider over slapd) and their SIDs
+        [Fact] // users through Membership.GetUser (the membership provider over slapd) and their SIDs
         public void ApiProvider_AssignsDirectoryUsersToRolesBySid()
         {
             var p = UserStore();
@@ -211,7 +211,7 @@ namespace Security.Tests
             return App("PCS").Elements("AzRole").Single(r => (string)r.Attribute("Name") == role).Elements("Member").Select(m => m.Value).ToArray();
         }
 
-        [Fact] // job 4: the seeded SQL store (PCS, users jdoe and asmith) and an AzMan store holding PCS
+        [Fact] // the seeded SQL store (PCS, users jdoe and asmith) and an AzMan store holding PCS
         public void ExtranetProvider_WritesOperationsAndRoleMembersToTheAzManStore()
         {
             var api = Provider<APIManagementprovider>();
@@ -248,7 +248,7 @@ namespace Security.Tests
             Assert.Contains("Unable to add users", Assert.Throws<ProviderException>(() => p.SetApplicationRoleUsers("Reader", "PCS", new List<string>())).Message);
         }
 
-        [Fact] // job 3: needs the AuthApi stand-in on 127.0.0.1:8888 (run.sh starts it)
+        [Fact] // needs the AuthApi stand-in on 127.0.0.1:8888 (run.sh starts it)
         public void GetAuthToken_ReturnsTheServiceToken()
         {
             var p = Provider<APIManagementprovider>();

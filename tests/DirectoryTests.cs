@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // [directory] ExtranetDelegationManagementProvider and ExtranetMembershipProvider over the ADAM stand-in
+    // ExtranetDelegationManagementProvider and ExtranetMembershipProvider over the ADAM stand-in
     // (slapd on 127.0.0.1:3389, seeded from stubs/ldap/seed.ldif; connection strings ADAMUsers/ADAMGroups in app.config).
     public class DirectoryTests
     {
@@ -44,7 +44,7 @@ namespace Security.Tests
             return s;
         }
 
-        [Fact] // job 1
+        [Fact]
         public void DelegationProvider_CreatesFindsAndDeletesGroupsInTheDirectory()
         {
             var p = Provider("Test Delegates");
@@ -160,7 +160,7 @@ namespace Security.Tests
             Assert.ThrowsAny<Exception>(() => new ExtranetDelegationManagementProvider().Initialize("d", wrong));
         }
 
-        [Fact] // job 2
+        [Fact]
         public void Membership_GetUserByNameAndBySid_ReadsTheDirectory()
         {
             var user = Assert.IsType<ExtranetMembershipUser>(Membership.GetUser(Jdoe));

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // [security-store] FactoryMembership, ExtranetRoleProvider, ExtranetAuthorizationProvider and the SQL-store
+    // FactoryMembership, ExtranetRoleProvider, ExtranetAuthorizationProvider and the SQL-store
     // side of ExtranetAuthorizationManagementProvider over the PostgreSQL store and the seed rows.
     public class SecurityProviderTests
     {
@@ -51,7 +51,7 @@ namespace Security.Tests
             return string.Join("|", u.UserNameQUAVETEC, u.ProviderUserKeyQUAVETEC, u.Email, u.FirstName, u.IsDomainUserQUAVETEC);
         }
 
-        [Fact] // job 4
+        [Fact]
         public void FactoryMembership_GetUser_FromCookieClaimsOrSignedInName()
         {
             var context = Request(Cookie("jdoe"));
@@ -116,7 +116,7 @@ namespace Security.Tests
             return (ExtranetRoleProvider)Roles.Provider;
         }
 
-        [Fact] // job 5
+        [Fact]
         public void RoleProvider_AnswersFromTheStore()
         {
             var p = RoleProvider();
@@ -166,7 +166,7 @@ namespace Security.Tests
             return p;
         }
 
-        [Fact] // job 6
+        [Fact]
         public void AuthorizationProvider_ChecksOperationsAndRoles()
         {
             var p = AuthProvider();
@@ -206,7 +206,7 @@ namespace Security.Tests
             return p;
         }
 
-        [Fact] // job 7
+        [Fact]
         public void ManagementProvider_ManagesTheSqlStore()
         {
             var p = Management();

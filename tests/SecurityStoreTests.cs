@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // [security-store] SqlAuthorizationStoreClass, SqlApplication and ExtranetMembershipUser's statics over the
+    // SqlAuthorizationStoreClass, SqlApplication and ExtranetMembershipUser's statics over the
     // PostgreSQL store (db/security.sql + tests/data/security-seed.sql, connection AspNetSQLProvider).
     public class SecurityStoreTests
     {
@@ -36,7 +36,7 @@ namespace Security.Tests
             return new SqlAuthorizationStoreClass("AspNetSQLProvider") { ApplicationName = app };
         }
 
-        [Fact] // job 1
+        [Fact]
         public void Store_ReadsApplicationsRolesTasksOperationsAndUsers()
         {
             var s = Store("PCS");
@@ -77,7 +77,7 @@ namespace Security.Tests
             Assert.True(s.DoesOperationExists("PCS", "EditComplaint"));
         }
 
-        [Fact] // the provider test of job 7 runs the other create/update/delete calls
+        [Fact] // the role provider test runs the other create/update/delete calls
         public void Store_RefusesDuplicatesAndRemovesOneTaskOperation()
         {
             string app = Unique("App");
@@ -166,7 +166,7 @@ namespace Security.Tests
             Assert.Equal(499, (int)Sql("select length(log_text) from log_messages where log_text like @p0", m + " long%"));
         }
 
-        [Fact] // job 2
+        [Fact]
         public void SqlApplication_GivesRolesAndRoleOperationTasks()
         {
             HttpContext.Current = null;
@@ -177,7 +177,7 @@ namespace Security.Tests
             Assert.Single(app.GetRoleOperationTasksForApplication("NoSuchApp"));
         }
 
-        [Fact] // job 3
+        [Fact]
         public void MembershipUser_LooksUpCallaniaUsers()
         {
             var byMail = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser("john.doe@callania.test", "12345678");

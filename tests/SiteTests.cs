@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Security.Tests
 {
-    // [site] The Provider Complaint System as hosted: nginx on 127.0.0.1:8080 in front of fastcgi-mono-server4,
+    // The Provider Complaint System as hosted: nginx on 127.0.0.1:8080 in front of fastcgi-mono-server4,
     // started by `./run.sh test` (start_site), on the seed data of tests/data (provider, company and case 900).
     public class SiteTests
     {
