@@ -31,10 +31,7 @@ namespace OBBEVEX.Internal.MVC.Common
             string Details = sbMessage.ToString();
             // A backslash is always inserted, so the "ErrorPath" setting should not end with one
             // or the path gets a doubled separator.
-            if (SaveErrorFile(logFilePath + "\\ProviderComplaintsInternalMVC.log", ref Details, true))
-                return true;
-            else
-                return false;
+            return SaveErrorFile(logFilePath + "\\ProviderComplaintsInternalMVC.log", ref Details, true);
         }
         /// <summary>
         /// Same entry as the three-argument overload, without the "Data Values" line.
@@ -52,10 +49,7 @@ namespace OBBEVEX.Internal.MVC.Common
             sbMessage.Append("\tCalled from: " + Module + NewLine);
 
             string Details = sbMessage.ToString();
-            if (SaveErrorFile(logFilePath + "\\ProviderComplaintsInternalMVC.log", ref Details, true))
-                return true;
-            else
-                return false;
+            return SaveErrorFile(logFilePath + "\\ProviderComplaintsInternalMVC.log", ref Details, true);
         }
         /// <summary>
         /// Returns false only for IOException; other exceptions, such as access denial, propagate

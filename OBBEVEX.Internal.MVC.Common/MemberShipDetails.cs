@@ -1,5 +1,4 @@
 using System;
-using System.Web.Security;
 using OBBEVEX.Internal.MVC.Interfaces;
 using CALLANIA.Enterprise.Security;
 
@@ -44,7 +43,7 @@ namespace OBBEVEX.Internal.MVC.Common
             // Falls back to the base membership key when the ProviderUserKeyQUAVETEC key is absent.
             if (user.ProviderUserKeyQUAVETEC == null)
             {
-                return ((MembershipUser)user).ProviderUserKey.ToString();
+                return user.ProviderUserKey.ToString();
             }
             else
             {
@@ -62,13 +61,13 @@ namespace OBBEVEX.Internal.MVC.Common
 
             // Prefers the base membership user name and uses UserNameQUAVETEC only when that name is
             // null.
-            if (((MembershipUser)user).UserName == null)
+            if (user.UserName == null)
             {
                 return user.UserNameQUAVETEC;
             }
             else
             {
-                return ((MembershipUser)user).UserName;
+                return user.UserName;
             }
         }
     }

@@ -4,7 +4,6 @@ namespace OBBEVEX.Internal.MVC.Common
 {
     public class ProviderComplaintsConstants
     {
-        private const string productName = "Visual C#";
         string GatewayPath= "/UI/CALLANIA.Saap.Gateway.UI/Home.mvc/ListApplications";
         string CALLANIAAdmin = "/CALLANIAAdmin/CALLANIAUserAdminGateway.aspx";
         string LogOffPath= "/UI/CALLANIA.Saap.Gateway.UI/Account.mvc/LogOff";
@@ -47,8 +46,8 @@ namespace OBBEVEX.Internal.MVC.Common
                     // Skips the first 12 characters of the connection string and takes the text
                     // before the first dot as the server name, e.g. "Data Source=APPSQA.corp"
                     // gives "APPSQA".
-                    string databaseserver = System.Configuration.ConfigurationManager.ConnectionStrings["Prod"].ConnectionString.Substring(12)
-                        .Split(new char[] { '.' }, System.StringSplitOptions.RemoveEmptyEntries)[0].ToString();
+                    string databaseserver = System.Configuration.ConfigurationManager.ConnectionStrings["PROD"].ConnectionString.Substring(12)
+                        .Split(new char[] { '.' }, System.StringSplitOptions.RemoveEmptyEntries)[0];
                     // Only the exact, case-sensitive name "APPSQA" selects QA; every other server
                     // selects production.
                     if (databaseserver == "APPSQA")

@@ -23,7 +23,7 @@ namespace OBBEVEX.Internal.MVC.Controllers
         /// <returns></returns>
         public ActionResult PCSMenu()
         {
-            string strUserName = GetLoggedinUserNameString();
+            GetLoggedinUserNameString();
             return View();
         }
 
@@ -39,13 +39,13 @@ namespace OBBEVEX.Internal.MVC.Controllers
         /// <returns></returns>
         public ActionResult ProviderInfo(string id)
         {
-            ProviderComplaints providerInfo = new ProviderComplaints();
+            ProviderComplaints providerComplaints = new ProviderComplaints();
             ProviderVM providerNPIInfo = new ProviderVM();
             if (id != null && id != "null")
             {
-                providerNPIInfo = providerInfo.GetProviderInfobyId(int.Parse(id));
+                providerNPIInfo = providerComplaints.GetProviderInfobyId(int.Parse(id));
             }
-            providerNPIInfo.States = providerInfo.GetStates();
+            providerNPIInfo.States = providerComplaints.GetStates();
             return this.View(providerNPIInfo);
         }
 
@@ -83,8 +83,8 @@ namespace OBBEVEX.Internal.MVC.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult CreateProvider(ProviderVM newProvider)
         {
-            ProviderComplaints obj = new ProviderComplaints();
-            int returnPciUid = obj.CreateProvider(newProvider);
+            ProviderComplaints providerComplaints = new ProviderComplaints();
+            int returnPciUid = providerComplaints.CreateProvider(newProvider);
             return Json(returnPciUid, JsonRequestBehavior.AllowGet);
         }
 
@@ -92,8 +92,8 @@ namespace OBBEVEX.Internal.MVC.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult UpdateProvider(ProviderVM updateprovider)
         {
-            ProviderComplaints obj = new ProviderComplaints();
-            obj.updateProvider(updateprovider);
+            ProviderComplaints providerComplaints = new ProviderComplaints();
+            providerComplaints.updateProvider(updateprovider);
             return Json(updateprovider.PCI_UID, JsonRequestBehavior.AllowGet);
         }
 
@@ -105,26 +105,25 @@ namespace OBBEVEX.Internal.MVC.Controllers
         public object GetProviderDetails()
         {
             ErrorLog.Write("Enter GetProviderDetails()");
-            ProviderComplaints obj = new ProviderComplaints();
-            List<ProviderDetails> providerlist = obj.GetProviderListJSON();
+            ProviderComplaints providerComplaints = new ProviderComplaints();
+            List<ProviderDetails> providerlist = providerComplaints.GetProviderListJSON();
             return Json(providerlist, JsonRequestBehavior.AllowGet);
         }
 
         [HttpGet]
         public object GetComplaintCompanyList()
         {
-            ProviderComplaints obj = new ProviderComplaints();
-            int nullVar = 0;
-            List<ComplaintCompanyList> complaintcompanylist = obj.GetComplaintCompanyListJSON(nullVar);
+            ProviderComplaints providerComplaints = new ProviderComplaints();
+            List<ComplaintCompanyList> complaintcompanylist = providerComplaints.GetComplaintCompanyListJSON(0);
             return Json(complaintcompanylist, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult ProviderComplaintForm(string id, string provider)
         {
             ComplaintFormVM objComplaintFormVM = new ComplaintFormVM();
-            ProviderComplaints obj = new ProviderComplaints();
-            objComplaintFormVM.ObjCompany = obj.GetComplaintCompanyListJSON(int.Parse(id)).First();
-            objComplaintFormVM.ProblemType = obj.GetProblemTypes();
+            ProviderComplaints providerComplaints = new ProviderComplaints();
+            objComplaintFormVM.ObjCompany = providerComplaints.GetComplaintCompanyListJSON(int.Parse(id)).First();
+            objComplaintFormVM.ProblemType = providerComplaints.GetProblemTypes();
             objComplaintFormVM.p_Org_Id = objComplaintFormVM.ObjCompany.CompanyID;
             objComplaintFormVM.p_Fk_Pci_Uid = int.Parse(provider);
             objComplaintFormVM.p_Company_Email = objComplaintFormVM.ObjCompany.email;
@@ -138,18 +137,18 @@ namespace OBBEVEX.Internal.MVC.Controllers
         [HttpPost]
         public ActionResult CreateComplaint(ComplaintFormVM newcomplaint)
         {
-            ProviderComplaints obj = new ProviderComplaints();
+            ProviderComplaints providerComplaints = new ProviderComplaints();
 
             bool isEmailSent = false;
             //added for updated login id
-            MemberShipDetails wins = new MemberShipDetails();
-            newcomplaint.p_Update_Usr = wins.GetUserName();
+            MemberShipDetails memberShipDetails = new MemberShipDetails();
+            newcomplaint.p_Update_Usr = memberShipDetails.GetUserName();
 
-            int newid = obj.CreateComplaint(newcomplaint);
+            int newid = providerComplaints.CreateComplaint(newcomplaint);
 
             if (newid > 0)
             {
-                ProviderVM objProviderVM = obj.GetProviderInfobyId(newcomplaint.p_Fk_Pci_Uid);
+                ProviderVM objProviderVM = providerComplaints.GetProviderInfobyId(newcomplaint.p_Fk_Pci_Uid);
 
                 isEmailSent = new Utils.EmailService().SendEmail(
                   newid,
@@ -160,7 +159,7 @@ namespace OBBEVEX.Internal.MVC.Controllers
                  DateTime.Today);
             }
 
-            string res = makemessage(newid, isEmailSent);
+            string res = MakeMessage(newid, isEmailSent);
             var result = new { message = res };
 
             return Json(result, JsonRequestBehavior.AllowGet);
@@ -224,7 +223,7 @@ namespace OBBEVEX.Internal.MVC.Controllers
             return name;
         }
 
-        private string makemessage(int newid, bool emailstatus)
+        private string MakeMessage(int newid, bool emailstatus)
         {
             string msg = null;
 

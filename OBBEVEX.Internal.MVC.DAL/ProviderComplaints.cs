@@ -25,17 +25,15 @@ namespace OBBEVEX.Internal.MVC.DAL
         public String SQL_GET_ALLAPPLICATIONLIST = @"select busname ||'    '|| '-' ||'    '|| lname || ', ' || fname As ProviderDtls, pci_uid from cmp_prov_comp_internal order by busname, lname"; 
         private readonly string SQL_GET_PROVIDER_BY_ID = @"SELECT TIN,PCI_UID,FNAME,LNAME,BUSNAME,BUS_PH_NBR,BUS_PH_EXT_NBR,CITY,STATE,EMAIL_ADDR,MNAME FROM CMP_PROV_COMP_INTERNAL WHERE PCI_UID = :PCI_UID";
         private readonly string SQL_GET_STATES = @"SELECT  CODE FROM WEB_LOOKUP WHERE FIELD_NAME = 'ST_CD' ORDER BY CODE";
-        private readonly string SQL_GET_Problem_TYPES = @"SELECT CODE,DESCRIPTION FROM WEB_LOOKUP WHERE FIELD_NAME = 'PRVDRCMP' ORDER BY DESCRIPTION ASC";
+        private readonly string SQL_GET_PROBLEM_TYPES = @"SELECT CODE,DESCRIPTION FROM WEB_LOOKUP WHERE FIELD_NAME = 'PRVDRCMP' ORDER BY DESCRIPTION ASC";
         private readonly string INVALID_ID = "The Record Number entered is not valid";
-        private readonly string SQL_GET_COMPLAINTSTAUS = "OITSHARE.complaint_pkg.getcomplaintresolutiondetails";
+        private readonly string SQL_GET_COMPLAINTSTATUS = "OITSHARE.complaint_pkg.getcomplaintresolutiondetails";
         #endregion
         #region Create and Edit Provider Complaint
 
         public IEnumerable<SelectListItem> GetProviderList()
         {
             ErrorLog.Write("GetProviderList() ", "Enter");
-            List<ProviderDetails> SelectList = new List<ProviderDetails>();
-
             try
             {
                 if (Connectionstring == null)
@@ -44,22 +42,22 @@ namespace OBBEVEX.Internal.MVC.DAL
                 }
                 // This reads the PROD connection string directly, so the Connectionstring field
                 // loaded just above is not used here.
-                using (OracleConnection Conn = new OracleConnection(ConfigurationManager.ConnectionStrings["PROD"].ToString()))
+                using (OracleConnection conn = new OracleConnection(ConfigurationManager.ConnectionStrings["PROD"].ToString()))
                 {
                     // Dapper's non-generic Query returns dynamic rows whose member names follow
                     // the column names. The alias ProviderDtls is reached as r.PROVIDERDTLS, so
                     // this relies on member lookup ignoring case.
-                    return Conn.Query(SQL_GET_ALLAPPLICATIONLIST).Select(r => new SelectListItem
+                    return conn.Query(SQL_GET_ALLAPPLICATIONLIST).Select(r => new SelectListItem
                     {
                         Value = Convert.ToString(r.PCI_UID),
                         Text = Convert.ToString(r.PROVIDERDTLS),
                     }).AsEnumerable();
                 }
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
                 // Any failure gives null, so callers must check for null before binding the list.
-                ErrorLog.Write(Exception.ToString(), "DAL- GetProviderList", "None");
+                ErrorLog.Write(ex.ToString(), "DAL- GetProviderList", "None");
                 return null;
             }
         }
@@ -70,20 +68,18 @@ namespace OBBEVEX.Internal.MVC.DAL
      
             try
             {
-                using (OracleConnection Conn = new OracleConnection(ConfigurationManager.ConnectionStrings["PROD"].ToString()))
+                using (OracleConnection conn = new OracleConnection(ConfigurationManager.ConnectionStrings["PROD"].ToString()))
                 {
-
-                    ProviderVM provider = new ProviderVM();
 
                     // Returns null when no row has this PCI_UID, which is the same value returned
                     // after an exception.
-                    return Conn.Query<ProviderVM>(SQL_GET_PROVIDER_BY_ID, new { PCI_UID = Id}).ToList().FirstOrDefault();
+                    return conn.Query<ProviderVM>(SQL_GET_PROVIDER_BY_ID, new { PCI_UID = Id}).ToList().FirstOrDefault();
                     
                 }
             }
-             catch(Exception Exception)
+             catch(Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- GetProviderInfobyId", "None");
+                ErrorLog.Write(ex.ToString(), "DAL- GetProviderInfobyId", "None");
                 return null;
             }
         }
@@ -93,15 +89,15 @@ namespace OBBEVEX.Internal.MVC.DAL
         {
             try
             {
-                using (OracleConnection Conn = new OracleConnection(ConfigurationManager.ConnectionStrings["PROD"].ToString()))
+                using (OracleConnection conn = new OracleConnection(ConfigurationManager.ConnectionStrings["PROD"].ToString()))
                 {
                     // Returns the state codes in code order; null means the query failed.
-                    return Conn.Query<string>(SQL_GET_STATES).ToList();
+                    return conn.Query<string>(SQL_GET_STATES).ToList();
                 }
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- GetStates", "None");
+                ErrorLog.Write(ex.ToString(), "DAL- GetStates", "None");
                 return null;
             }
         }
@@ -111,7 +107,7 @@ namespace OBBEVEX.Internal.MVC.DAL
         public List<ProviderDetails> GetProviderListJSON()
         {
             ErrorLog.Write("GetProviderListJSON() ", "Enter");
-            var ProviderList = new List<ProviderDetails>();
+            var providerList = new List<ProviderDetails>();
               
             try
             {             
@@ -126,13 +122,13 @@ namespace OBBEVEX.Internal.MVC.DAL
                     // reads the cursor as the query result, so the parameter name must match the
                     // procedure's argument.
                     dyParams.Add("p_ProviderList", null, OracleType.Cursor, ParameterDirection.Output);
-                    ProviderList = conn.Query<ProviderDetails>("complaint_pkg.GetProviderList ", dyParams, commandType: CommandType.StoredProcedure).ToList();
+                    providerList = conn.Query<ProviderDetails>("complaint_pkg.GetProviderList ", dyParams, commandType: CommandType.StoredProcedure).ToList();
                }
-               return ProviderList;
+               return providerList;
              }
-            catch (Exception Exception)
+            catch (Exception ex)
              {
-                ErrorLog.Write(Exception.ToString(), "DAL- GetProviderListJSON", "No parameter");
+                ErrorLog.Write(ex.ToString(), "DAL- GetProviderListJSON", "No parameter");
                 return null;
              }
         }
@@ -140,7 +136,7 @@ namespace OBBEVEX.Internal.MVC.DAL
         #region ProblemtYpeDDL create complaint
         public IList<ProblemTypes> GetProblemTypes()
         {
-            IList<ProblemTypes> ProblemType = new List<ProblemTypes>();
+            IList<ProblemTypes> problemTypes = new List<ProblemTypes>();
             try
             {
                 if (Connectionstring == null)
@@ -151,15 +147,15 @@ namespace OBBEVEX.Internal.MVC.DAL
                 {
                     // The rows are sorted by DESCRIPTION, not CODE, so the drop-down lists entries
                     // alphabetically by the text users see.
-                    ProblemType = conn.Query<ProblemTypes>(SQL_GET_Problem_TYPES).ToList();
+                    problemTypes = conn.Query<ProblemTypes>(SQL_GET_PROBLEM_TYPES).ToList();
                 }             
 
 
-              return ProblemType;
+              return problemTypes;
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- GetProblemTypes", "None");
+                ErrorLog.Write(ex.ToString(), "DAL- GetProblemTypes", "None");
                 return null;
             }
         }
@@ -167,7 +163,7 @@ namespace OBBEVEX.Internal.MVC.DAL
         #region CompanyUid Details
         public List<ComplaintCompanyList> GetComplaintCompanyListJSON(int? companyid)
         {
-            var List = new List<ComplaintCompanyList>();
+            var companies = new List<ComplaintCompanyList>();
             try
             {
                 if (Connectionstring == null)
@@ -182,23 +178,23 @@ namespace OBBEVEX.Internal.MVC.DAL
                     // calls GetCompanyById, which also needs the p_Company_Id input parameter.
                     if (!companyid.HasValue || companyid == default(int))
                     {
-                        List = conn.Query<ComplaintCompanyList>("complaint_pkg.GetCompanyList", dyParams, commandType: CommandType.StoredProcedure).ToList();
+                        companies = conn.Query<ComplaintCompanyList>("complaint_pkg.GetCompanyList", dyParams, commandType: CommandType.StoredProcedure).ToList();
 
-                        return List;
+                        return companies;
                     }
                     dyParams.Add("p_Company_Id", companyid, OracleType.Int32, ParameterDirection.Input);
-                    List = conn.Query<ComplaintCompanyList>("Complaint_Pkg.GetCompanyById", dyParams, commandType: CommandType.StoredProcedure).ToList();
+                    companies = conn.Query<ComplaintCompanyList>("Complaint_Pkg.GetCompanyById", dyParams, commandType: CommandType.StoredProcedure).ToList();
                 }
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- GetComplaintCompanyListJSON", companyid.ToString());
+                ErrorLog.Write(ex.ToString(), "DAL- GetComplaintCompanyListJSON", companyid.ToString());
                 
             }
 
             // After an exception this returns the empty list created at the start, not null. So a
             // failed lookup looks the same to callers as a lookup with no companies.
-            return List;
+            return companies;
 
         }
         #endregion
@@ -207,86 +203,83 @@ namespace OBBEVEX.Internal.MVC.DAL
         public ComplaintDetails GetCompalaintDetails()
         {
             int p_Org_Id = 0;
-            var Comp_det = new ComplaintDetails();
+            var complaintDetails = new ComplaintDetails();
 
             // The id is 0, so this always takes the full-list branch of
             // GetComplaintCompanyListJSON.
-            Comp_det.CompanyListObject = GetComplaintCompanyListJSON(p_Org_Id);
+            complaintDetails.CompanyListObject = GetComplaintCompanyListJSON(p_Org_Id);
 
-            return Comp_det;
+            return complaintDetails;
         }
 
 
         public ComplaintDetails GetComplaintResolutionDetails(string value)
         {
 
-            OracleCommand oCmd = new OracleCommand();
-            OracleParameter oP = new OracleParameter();
             using (OracleConnection conn = new OracleConnection(GetConnection()))
             {
-                OracleDataAdapter oda = new OracleDataAdapter();
-                OracleCommand oCmd1 = new OracleCommand();
-                oCmd1.Connection = conn;
-                oCmd1.CommandText = SQL_GET_COMPLAINTSTAUS;
-                oCmd1.CommandType = CommandType.StoredProcedure;
+                OracleCommand oCmd = new OracleCommand();
+                oCmd.Connection = conn;
+                oCmd.CommandText = SQL_GET_COMPLAINTSTATUS;
+                oCmd.CommandType = CommandType.StoredProcedure;
                 // Convert.ToInt32 throws on a null, empty or non-numeric value before the try
                 // block is entered, so that exception is not logged here and reaches the caller.
-                oCmd1.Parameters.Add("p_Complaintuid", OracleType.Int32).Value = Convert.ToInt32(value);  
+                oCmd.Parameters.Add("p_Complaintuid", OracleType.Int32).Value = Convert.ToInt32(value);  
 
-                oCmd1.Parameters.Add("p_detail", OracleType.Cursor).Direction = ParameterDirection.Output;
+                oCmd.Parameters.Add("p_detail", OracleType.Cursor).Direction = ParameterDirection.Output;
 
                 ComplaintDetails compRes = new ComplaintDetails();
 
                 try
                 {
                     conn.Open();
-                    OracleDataReader res_read = oCmd1.ExecuteReader();
-                    if (res_read.Read())
+                    OracleDataReader reader = oCmd.ExecuteReader();
+                    if (reader.Read())
                     {
 
                         // Only the first row of the p_detail cursor is read; any further rows are
                         // ignored.
                         return new ComplaintDetails
                         {
-                            ComplaintDate = Convert.ToString(res_read["CMP_DATE"]),
-                            InsuredName = Convert.ToString(res_read["INS_FNAME"]) + " " + Convert.ToString(res_read["INS_LNAME"]),
-                            PatientName = Convert.ToString(res_read["PX_FNAME"]) + " " + Convert.ToString(res_read["PX_LNAME"]),
-                            PolicyID = Convert.ToString(res_read["POLICY_ID"]),
-                            GroupNumber = Convert.ToString(res_read["GROUP_NUM"]),
-                            InsuranceType = Convert.ToString(res_read["INS_TYPE"]),
-                            GroupName = Convert.ToString(res_read["GROUP_NAME"]),
-                            DateofService = Convert.ToString(res_read["DOS"]),
-                            ClaimNumber = Convert.ToString(res_read["CLAIM_NUM"]),
-                            BilledAmount = "$" + Convert.ToString(res_read["BILLED_AMT"]),
-                            SubmissionType = Convert.ToString(res_read["SUBMIT_METHOD"]),
-                            DateofSubmission = Convert.ToString(res_read["BILL_SUBMITTED"]),
-                            ProblemType = Convert.ToString(res_read["COMPLAINT_DESC"]),
-                            Comments = Convert.ToString(res_read["COMMENTS"]),
+                            ComplaintDate = Convert.ToString(reader["CMP_DATE"]),
+                            InsuredName = Convert.ToString(reader["INS_FNAME"]) + " " + Convert.ToString(reader["INS_LNAME"]),
+                            PatientName = Convert.ToString(reader["PX_FNAME"]) + " " + Convert.ToString(reader["PX_LNAME"]),
+                            PolicyID = Convert.ToString(reader["POLICY_ID"]),
+                            GroupNumber = Convert.ToString(reader["GROUP_NUM"]),
+                            InsuranceType = Convert.ToString(reader["INS_TYPE"]),
+                            GroupName = Convert.ToString(reader["GROUP_NAME"]),
+                            DateofService = Convert.ToString(reader["DOS"]),
+                            ClaimNumber = Convert.ToString(reader["CLAIM_NUM"]),
+                            BilledAmount = "$" + Convert.ToString(reader["BILLED_AMT"]),
+                            SubmissionType = Convert.ToString(reader["SUBMIT_METHOD"]),
+                            DateofSubmission = Convert.ToString(reader["BILL_SUBMITTED"]),
+                            ProblemType = Convert.ToString(reader["COMPLAINT_DESC"]),
+                            Comments = Convert.ToString(reader["COMMENTS"]),
 
-                            ProviderName = Convert.ToString(res_read["BUSNAME"]),
-                            ContactPerson = Convert.ToString(res_read["FNAME"]) + " " + Convert.ToString(res_read["LNAME"]),
-                            PhoneNumber = Convert.ToString(res_read["BUS_PH_NBR"]), 
-                            ProviderTIN = Convert.ToString(res_read["TIN"]), 
-                            EmailAddress = Convert.ToString(res_read["EMAIL_ADDR"]),
-
-
-
-                            CompanyName = Convert.ToString(res_read["ORG_NAME"]),
-                            Address1 = Convert.ToString(res_read["LINE_ONE_ADDR"]),
-                            Address2 = Convert.ToString(res_read["LINE_TWO_ADDR"]),
-                            City = Convert.ToString(res_read["CITY_NAME"]),
-                            State = Convert.ToString(res_read["ST_CD"]),
-                            PostalCode = Convert.ToString(res_read["PSTL_CD"]), 
+                            ProviderName = Convert.ToString(reader["BUSNAME"]),
+                            ContactPerson = Convert.ToString(reader["FNAME"]) + " " + Convert.ToString(reader["LNAME"]),
+                            PhoneNumber = Convert.ToString(reader["BUS_PH_NBR"]), 
+                            ProviderTIN = Convert.ToString(reader["TIN"]), 
+                            EmailAddress = Convert.ToString(reader["EMAIL_ADDR"]),
 
 
-                            ResolutionDate = Convert.ToString(res_read["RESOLUTION_DATE"]),
-                            CompanyContacted = Convert.ToString(res_read["CONTACT_PROVIDER"]),
-                            TypeofInsurance = Convert.ToString(res_read["INSTYPE"]),
-                            FinalComplaintDisposition = Convert.ToString(res_read["CLM_DISPOSITION_DESC"]),
-                            DateClaimReceived = Convert.ToString(res_read["CLAIM_RECEIVED_DATE"]),
-                            ReasonCodes = Convert.ToString(res_read["RESOLUTIONDESC"]),
-                            InformationRequestFrom = Convert.ToString(res_read["INFORMATIONDESC"]),
-                            Comment = Convert.ToString(res_read["COMPANY_COMMENTS"]), 
+
+                            CompanyName = Convert.ToString(reader["ORG_NAME"]),
+                            Address1 = Convert.ToString(reader["LINE_ONE_ADDR"]),
+                            Address2 = Convert.ToString(reader["LINE_TWO_ADDR"]),
+                            City = Convert.ToString(reader["CITY_NAME"]),
+                            State = Convert.ToString(reader["ST_CD"]),
+                            PostalCode = Convert.ToString(reader["PSTL_CD"]), 
+
+
+                            ResolutionDate = Convert.ToString(reader["RESOLUTION_DATE"]),
+                            CompanyContacted = Convert.ToString(reader["CONTACT_PROVIDER"]),
+                            TypeofInsurance = Convert.ToString(reader["INSTYPE"]),
+                            FinalComplaintDisposition = Convert.ToString(reader["CLM_DISPOSITION_DESC"]),
+                            DateClaimReceived = Convert.ToString(reader["CLAIM_RECEIVED_DATE"]),
+                            ReasonCodes = Convert.ToString(reader["RESOLUTIONDESC"]),
+                            InformationRequestFrom = Convert.ToString(reader["INFORMATIONDESC"]),
+                            Comment = Convert.ToString(reader["COMPANY_COMMENTS"]), 
                         };
 
                     }
@@ -314,9 +307,8 @@ namespace OBBEVEX.Internal.MVC.DAL
         #endregion
 
         #region CreateComplaint
-        public int CreateComplaint(ComplaintFormVM obj)
+        public int CreateComplaint(ComplaintFormVM complaint)
         {
-            string connectionstring = string.Empty;
             if (Connectionstring == null)
             {
                 GetConnection();
@@ -330,7 +322,7 @@ namespace OBBEVEX.Internal.MVC.DAL
                     // DateTime.Parse throws when p_Dos or p_Bill_Submitted is null or not a date.
                     // The exception is logged and the method returns 0, so the complaint is not
                     // inserted.
-                    var prmtrs = new DynamicParameters(new { p_Org_Id = obj.p_Org_Id, p_Type_Cd = obj.p_Type_Cd, p_Contracting = obj.p_Contracting, p_Reviewed_Contract = obj.p_Reviewed_Contract, p_Followed_Proc = obj.p_Followed_Proc, p_Appeal = obj.p_Appeal, p_Response = obj.p_Response, p_Appeal_Responded = obj.p_Appeal_Responded, p_Ins_Fname = obj.p_Ins_Fname, p_Ins_Lname = obj.p_Ins_Lname, p_Px_Fname = obj.p_Px_Fname, p_Px_Lname = obj.p_Px_Lname, p_Policy_Id = obj.p_Policy_Id, p_Group_Num = obj.p_Group_Num, p_Group_Name = obj.p_Group_Name, p_Ins_Type = obj.p_Ins_Type, p_Dx_Code = obj.p_Dx_Code, p_Dos = DateTime.Parse(obj.p_Dos), p_Claim_Num = obj.p_Claim_Num, p_Billed_Amt = obj.p_Billed_Amt, p_Px_Accnt_Num = obj.p_Px_Accnt_Num, p_Bill_Submitted = DateTime.Parse(obj.p_Bill_Submitted), p_Submit_Method = obj.p_Submit_Method, p_Submit_Confirm_Num = obj.p_Submit_Confirm_Num, p_Simular_Cmp = obj.p_Simular_Cmp, p_Comments = obj.p_Comments, p_Update_Usr = obj.p_Update_Usr, p_Complaint = obj.p_Complaint, p_Form_Callania_Received = obj.p_Form_Callania_Received, p_Fk_Pci_Uid = obj.p_Fk_Pci_Uid, p_Company_Email = obj.p_Company_Email });
+                    var prmtrs = new DynamicParameters(new { p_Org_Id = complaint.p_Org_Id, p_Type_Cd = complaint.p_Type_Cd, p_Contracting = complaint.p_Contracting, p_Reviewed_Contract = complaint.p_Reviewed_Contract, p_Followed_Proc = complaint.p_Followed_Proc, p_Appeal = complaint.p_Appeal, p_Response = complaint.p_Response, p_Appeal_Responded = complaint.p_Appeal_Responded, p_Ins_Fname = complaint.p_Ins_Fname, p_Ins_Lname = complaint.p_Ins_Lname, p_Px_Fname = complaint.p_Px_Fname, p_Px_Lname = complaint.p_Px_Lname, p_Policy_Id = complaint.p_Policy_Id, p_Group_Num = complaint.p_Group_Num, p_Group_Name = complaint.p_Group_Name, p_Ins_Type = complaint.p_Ins_Type, p_Dx_Code = complaint.p_Dx_Code, p_Dos = DateTime.Parse(complaint.p_Dos), p_Claim_Num = complaint.p_Claim_Num, p_Billed_Amt = complaint.p_Billed_Amt, p_Px_Accnt_Num = complaint.p_Px_Accnt_Num, p_Bill_Submitted = DateTime.Parse(complaint.p_Bill_Submitted), p_Submit_Method = complaint.p_Submit_Method, p_Submit_Confirm_Num = complaint.p_Submit_Confirm_Num, p_Simular_Cmp = complaint.p_Simular_Cmp, p_Comments = complaint.p_Comments, p_Update_Usr = complaint.p_Update_Usr, p_Complaint = complaint.p_Complaint, p_Form_Callania_Received = complaint.p_Form_Callania_Received, p_Fk_Pci_Uid = complaint.p_Fk_Pci_Uid, p_Company_Email = complaint.p_Company_Email });
                     // The procedure writes its result into Returnvalue. It can be read only after
                     // Execute returns. A caught exception makes the method return 0.
                     prmtrs.Add("Returnvalue", dbType: DbType.Int32, direction: ParameterDirection.Output);
@@ -339,9 +331,9 @@ namespace OBBEVEX.Internal.MVC.DAL
                 }
                 return result;
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL - CreateComplaint", obj.ToString());
+                ErrorLog.Write(ex.ToString(), "DAL - CreateComplaint", complaint.ToString());
                 return 0;
             }
 
@@ -349,7 +341,7 @@ namespace OBBEVEX.Internal.MVC.DAL
         #endregion
 
         #region  CreateProvider
-        public int CreateProvider(ProviderVM obj)
+        public int CreateProvider(ProviderVM provider)
         {
             if (Connectionstring == null)
             {
@@ -362,23 +354,23 @@ namespace OBBEVEX.Internal.MVC.DAL
                 {
                     // P_USER_ID is always sent as the fixed number 12345, whatever the calling
                     // user is.
-                    var prmtrs = new DynamicParameters(new { p_TIN = obj.TIN, p_FNAME = obj.FNAME,  p_LNAME = obj.LNAME, p_MNAME = obj.MNAME, p_CITY = obj.CITY, p_STATE = obj.STATE, p_BUSNAME = obj.BUSNAME, p_BUS_PH_NBR = obj.BUS_PH_NBR, p_BUS_PH_EXT_NBR = obj.BUS_PH_EXT_NBR, p_EMAIL_ADDR = obj.EMAIL_ADDR, P_USER_ID = 12345 });
+                    var prmtrs = new DynamicParameters(new { p_TIN = provider.TIN, p_FNAME = provider.FNAME,  p_LNAME = provider.LNAME, p_MNAME = provider.MNAME, p_CITY = provider.CITY, p_STATE = provider.STATE, p_BUSNAME = provider.BUSNAME, p_BUS_PH_NBR = provider.BUS_PH_NBR, p_BUS_PH_EXT_NBR = provider.BUS_PH_EXT_NBR, p_EMAIL_ADDR = provider.EMAIL_ADDR, P_USER_ID = 12345 });
                     prmtrs.Add("Returnvalue", OracleType.Int32, direction: ParameterDirection.Output);
                     conn.Execute("Complaint_Pkg.Insert_Cmp_Prov_Internal", prmtrs, commandType: CommandType.StoredProcedure);
                     result = prmtrs.Get<int>("Returnvalue");
                 }
                 return result;
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- CreateProvider", obj.ToString());
+                ErrorLog.Write(ex.ToString(), "DAL- CreateProvider", provider.ToString());
                 return 0;
             }
         }
         #endregion
 
         #region UpdateProvider
-        public int updateProvider(ProviderVM obj)
+        public int updateProvider(ProviderVM provider)
         {
             if (Connectionstring == null)
             {
@@ -391,7 +383,7 @@ namespace OBBEVEX.Internal.MVC.DAL
                 {
                     // p_USER_ID is always sent as the fixed text "appuser".
                     var prmtrs = new DynamicParameters(new
-                    { p_PCI_UID = obj.PCI_UID, p_TIN = obj.TIN, p_FNAME = obj.FNAME, p_LNAME = obj.LNAME, p_MNAME = obj.MNAME, p_CITY = obj.CITY, p_STATE = obj.STATE, p_BUSNAME = obj.BUSNAME, p_BUS_PH_NBR = obj.BUS_PH_NBR, p_BUS_PH_EXT_NBR = obj.BUS_PH_EXT_NBR, p_EMAIL_ADDR = obj.EMAIL_ADDR, p_USER_ID = "appuser"});
+                    { p_PCI_UID = provider.PCI_UID, p_TIN = provider.TIN, p_FNAME = provider.FNAME, p_LNAME = provider.LNAME, p_MNAME = provider.MNAME, p_CITY = provider.CITY, p_STATE = provider.STATE, p_BUSNAME = provider.BUSNAME, p_BUS_PH_NBR = provider.BUS_PH_NBR, p_BUS_PH_EXT_NBR = provider.BUS_PH_EXT_NBR, p_EMAIL_ADDR = provider.EMAIL_ADDR, p_USER_ID = "appuser"});
                     prmtrs.Add("o_Status", dbType: DbType.Int32, direction: ParameterDirection.Output);
                     // The size must be set for a string output parameter so the provider allots a
                     // buffer. A message longer than 3000 characters is not expected from the
@@ -405,9 +397,9 @@ namespace OBBEVEX.Internal.MVC.DAL
                 }
                 return result;
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- updateProvider", obj.ToString());
+                ErrorLog.Write(ex.ToString(), "DAL- updateProvider", provider.ToString());
                 return 0;
             }
         }
@@ -424,16 +416,16 @@ namespace OBBEVEX.Internal.MVC.DAL
         {
             try
             {
-                if ((ConfigurationManager.ConnectionStrings["PROD"]) != null)
+                if (ConfigurationManager.ConnectionStrings["PROD"] != null)
                 {
                     Connectionstring = ConfigurationManager.ConnectionStrings["PROD"].ToString();
                 }
                 
                 return Connectionstring;
             }
-            catch(Exception Exception)
+            catch(Exception ex)
             {
-                ErrorLog.Write(Exception.ToString(), "DAL- GetConnection", "None");
+                ErrorLog.Write(ex.ToString(), "DAL- GetConnection", "None");
                 return null;
             }
         }

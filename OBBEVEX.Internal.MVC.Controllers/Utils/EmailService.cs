@@ -39,11 +39,11 @@ namespace OBBEVEX.Internal.MVC.Controllers.Utils
 
             try
             {
-                SmtpClient Sendsmtp = new SmtpClient(gMailServerAddress);
+                SmtpClient smtpClient = new SmtpClient(gMailServerAddress);
 
                 
                 sbEmail.AppendLine(Environment.NewLine + Environment.NewLine);
-                sbEmail.AppendLine(string.Format(@"The Northwind Regulatory Office is forwarding a complaint to your attention on behalf of the Provider of Service."));
+                sbEmail.AppendLine(@"The Northwind Regulatory Office is forwarding a complaint to your attention on behalf of the Provider of Service.");
                 sbEmail.AppendLine(@"<br /><br />");
                 sbEmail.Append(@"The complaint was submitted to  " + strOrgNameHtml + " on " + CompletionDate.ToLongDateString() + ", by " + strProviderNameHtml);
                 sbEmail.AppendLine("<br /><br />");
@@ -169,12 +169,12 @@ namespace OBBEVEX.Internal.MVC.Controllers.Utils
                 mailProvider.IsBodyHtml = true;
 
                 #endregion
-                using (Sendsmtp)
+                using (smtpClient)
                 using (mailCompany)
                 using (mailProvider)
                 {
-                    Sendsmtp.Send(mailCompany);
-                    Sendsmtp.Send(mailProvider);
+                    smtpClient.Send(mailCompany);
+                    smtpClient.Send(mailProvider);
                 }
                 return true;
             }
