@@ -11,6 +11,6 @@ namespace CALLANIA.Enterprise.Security.Dal
         string Description { get; set; }
         string ApplicationID { get; set; }
         List<SqlOperation> Operations { get; }
-        SqlRole CreateRole(string roleName, string Description);
+        SqlRole CreateRole(string roleName, string description);
     }
 }

@@ -19,16 +19,16 @@ namespace CALLANIA.Enterprise.Security.Dal
         public string ApplicationID { get; set; } = string.Empty;
         public string Description { get; set; } = string.Empty;
         public string Version { get; set; } = string.Empty;
-        public List<SqlRole> GetAllSqlRoles(string appliactionName)
+        public List<SqlRole> GetAllSqlRoles(string applicationName)
         {
             List<SqlRole> roles = new List<SqlRole>();
 
             SqlAuthorizationStoreClass sqlAuth = new SqlAuthorizationStoreClass("AspNetSQLProvider");
-            sqlAuth.ApplicationName = appliactionName;
+            sqlAuth.ApplicationName = applicationName;
             // Role names are copied into an array before the loop logs and wraps each one.
-            var allroles = sqlAuth.GetAllRolesForApplication().Select(r => r.Name).ToArray();
+            var roleNames = sqlAuth.GetAllRolesForApplication().Select(r => r.Name).ToArray();
            
-            foreach (string role in allroles)
+            foreach (string role in roleNames)
             {              
                 sqlAuth.LogMesssage(role);
                 roles.Add(new SqlRole { Name = role });
@@ -36,14 +36,14 @@ namespace CALLANIA.Enterprise.Security.Dal
             return roles;
         }
 
-        public SqlRole CreateRole(string roleName, string Description)
+        public SqlRole CreateRole(string roleName, string description)
         {
             System.Web.Security.Roles.CreateRole(roleName);
-            SqlRole role = new SqlRole { Name = roleName, Description = Description };
+            SqlRole role = new SqlRole { Name = roleName, Description = description };
 
             return role;
         }
-        public SqlTask CreateTask(string roleName, string Description)
+        public SqlTask CreateTask(string taskName, string description)
         {
             SqlTask task = new SqlTask();
            
@@ -67,12 +67,12 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// Calls made through ISqlApplication reach this method and throw, while calls on
         /// SqlApplication itself reach the public CreateRole above.
         /// </summary>
-        SqlRole ISqlApplication.CreateRole(string roleName, string Description)
+        SqlRole ISqlApplication.CreateRole(string roleName, string description)
         {
             throw new NotSupportedException();
         }
 
-        public List<Tuple<string, string, string>> GetRoleOperationTasksForApplication(string appliactionName)
+        public List<Tuple<string, string, string>> GetRoleOperationTasksForApplication(string applicationName)
         {
             var data = new List<Tuple<string, string, string>>();
             // The result always starts with one entry of three empty strings, so an application
@@ -85,7 +85,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                 List<IDbDataParameter> paraList = new List<IDbDataParameter>();
 
                 // The application name is passed as a string parameter of size 256.
-                paraList.Add(db.CreateParameter("@applicationName", 256, appliactionName, DbType.String));
+                paraList.Add(db.CreateParameter("@applicationName", 256, applicationName, DbType.String));
                 using (IDataReader reader = db.GetDataReader("[GetRoleOperationTasksForApplication]", CommandType.StoredProcedure, paraList.ToArray()))
                 {
                     // An exception while reading is thrown to the caller.

@@ -128,7 +128,7 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// Roles form the outer loop, so all users are added to the first role before the second.
         /// A failed pair stops the loop; the pairs before it stay added.
         /// </summary>
-        public void AddUsersToRoles(string applicaiton, string[] userNames, string[] roleNames)
+        public void AddUsersToRoles(string applicationName, string[] userNames, string[] roleNames)
         {
             try
             {
@@ -136,7 +136,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                 {
                     foreach (string userName in userNames)
                     {
-                        AddUserToRole(applicaiton, userName, roleName);
+                        AddUserToRole(applicationName, userName, roleName);
                     }
                 }
             }
@@ -148,7 +148,7 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// <summary>
         /// Same order as AddUsersToRoles; a failed pair stops the loop.
         /// </summary>
-        public void RemoveUsersFromRoles(string applicaiton, string[] userNames, string[] roleNames)
+        public void RemoveUsersFromRoles(string applicationName, string[] userNames, string[] roleNames)
         {
             try
             {
@@ -156,7 +156,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                 {
                     foreach (string userName in userNames)
                     {
-                        RemoveUserFromRole(applicaiton, userName, roleName);
+                        RemoveUserFromRole(applicationName, userName, roleName);
                     }
                 }
             }
@@ -346,7 +346,7 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// </summary>
         public virtual IEnumerable<SqlOperation> GetValidOperationByUserNameAndApplicationName(string userName, string applicationName)
         {
-            List<SqlOperation> roles = new List<SqlOperation>();
+            List<SqlOperation> operations = new List<SqlOperation>();
             using (DBManager db = dbLocal)
             {
                 List<IDbDataParameter> parameters = new List<IDbDataParameter>();
@@ -359,7 +359,7 @@ namespace CALLANIA.Enterprise.Security.Dal
 
                     foreach (DataRow dr in dataTable.Rows)
                     {
-                        roles.Add(new SqlOperation() { Name = dr["Name"].ToString(), OperationId = Convert.ToInt32(dr["Id"]), OperationIdentifer = Convert.ToInt32(dr["Identifier"]) });
+                        operations.Add(new SqlOperation() { Name = dr["Name"].ToString(), OperationId = Convert.ToInt32(dr["Id"]), OperationIdentifer = Convert.ToInt32(dr["Identifier"]) });
                     }
                 }
                 catch (Exception ex)
@@ -374,7 +374,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                 {
                 }
             }
-            return roles;
+            return operations;
         }
 
         public virtual IEnumerable<SqlOperation> GetOperationsByAndApplicationNameAndRoleName(string applicationName, string roleName)
@@ -449,14 +449,14 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// <summary>
         /// This procedure returns the operation name in column OperationName, not Name.
         /// </summary>
-        public virtual IEnumerable<SqlOperation> GetOperationsByAndApplicationNameAndTaskName(string applicationName, string tasktame)
+        public virtual IEnumerable<SqlOperation> GetOperationsByAndApplicationNameAndTaskName(string applicationName, string taskName)
         {
             List<SqlOperation> operations = new List<SqlOperation>();
             using (DBManager db = dbLocal)
             {
                 List<IDbDataParameter> parameters = new List<IDbDataParameter>();
                 parameters.Add(db.CreateParameter("@applicationName", 256, applicationName, DbType.String));
-                parameters.Add(db.CreateParameter("taskName", 256, tasktame, DbType.String));
+                parameters.Add(db.CreateParameter("taskName", 256, taskName, DbType.String));
                 try
                 {
                     DataTable dataTable = db.GetDataTableNew("[GetAllOperationsAndTaskName]", CommandType.StoredProcedure,
@@ -583,7 +583,6 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// </summary>
         public bool DoesOperationExists(string applicationName, string operationName = "", int operationIdentifier = 0)
         {
-            List<SqlOperation> operations = new List<SqlOperation>();
             using (DBManager db = dbLocal)
             {
                 List<IDbDataParameter> parameters = new List<IDbDataParameter>();
@@ -619,8 +618,6 @@ namespace CALLANIA.Enterprise.Security.Dal
 
         public bool CreateOperation(string applicationName, string operationName, string description, int identifier)
         {
-            ISqlApplication appObj = new SqlApplication();
-
             using (DBManager db = dbLocal)
             {
                 List<IDbDataParameter> parameters = new List<IDbDataParameter>();
@@ -648,8 +645,6 @@ namespace CALLANIA.Enterprise.Security.Dal
         }
         public bool CreateApplication(string applicationName, string description)
         {
-            ISqlApplication appObj = new SqlApplication();
-
             using (DBManager db = dbLocal)
             {
                 List<IDbDataParameter> parameters = new List<IDbDataParameter>();
@@ -1154,7 +1149,7 @@ namespace CALLANIA.Enterprise.Security.Dal
             }
             return string.Empty;
         }
-        public bool CreateTaskOperationForRole(string applicationName, string roleName, string taskName, string OperationName)
+        public bool CreateTaskOperationForRole(string applicationName, string roleName, string taskName, string operationName)
         {
             using (DBManager db = dbLocal)
             {
@@ -1162,7 +1157,7 @@ namespace CALLANIA.Enterprise.Security.Dal
                 parameters.Add(db.CreateParameter("@applicationName", 512, applicationName, DbType.String));
                 parameters.Add(db.CreateParameter("@roleName", 1000, roleName, DbType.String));
                 parameters.Add(db.CreateParameter("@TaskName", 256, taskName, DbType.String));
-                parameters.Add(db.CreateParameter("@OperationName", 256, OperationName, DbType.String));
+                parameters.Add(db.CreateParameter("@OperationName", 256, operationName, DbType.String));
                 try
                 {
                     db.Insert("CreateOperationForTaskRole", CommandType.StoredProcedure,
@@ -1217,9 +1212,9 @@ namespace CALLANIA.Enterprise.Security.Dal
         /// </summary>
         public bool LogMesssage(string message)
         {
-            var isLoggingEnabled = ConfigurationManager.AppSettings["LogMesssage"];
+            var loggingSetting = ConfigurationManager.AppSettings["LogMesssage"];
 
-            if (isLoggingEnabled == null || isLoggingEnabled == string.Empty || isLoggingEnabled == "false")
+            if (loggingSetting == null || loggingSetting == string.Empty || loggingSetting == "false")
                 return true;
             // Falls back to the "AspNetSQLProvider" connection only when this instance has not set
             // dbLocal yet.
