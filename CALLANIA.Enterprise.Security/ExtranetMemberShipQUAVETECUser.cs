@@ -64,15 +64,15 @@ namespace CALLANIA.Enterprise.Security
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
 
             dbLocal = new DBManager("AspNetSQLProvider");
-            using (DBManager dBManager = dbLocal)
+            using (DBManager dbManager = dbLocal)
             {
                 List<IDbDataParameter> spParam = new List<IDbDataParameter>();
-                spParam.Add(dBManager.CreateParameter("@UserEmail", 256, emailAddress, DbType.String));
-                spParam.Add(dBManager.CreateParameter("@OAKSId", 256, OAKSId, DbType.String));
+                spParam.Add(dbManager.CreateParameter("@UserEmail", 256, emailAddress, DbType.String));
+                spParam.Add(dbManager.CreateParameter("@OAKSId", 256, OAKSId, DbType.String));
 
                 try
                 {
-                    DataTable dt = dBManager.GetDataTableNew("[GetCALLANIAUserDetailByQUAVETECUser]", CommandType.StoredProcedure, spParam.ToArray());
+                    DataTable dt = dbManager.GetDataTableNew("[GetCALLANIAUserDetailByQUAVETECUser]", CommandType.StoredProcedure, spParam.ToArray());
                     foreach (DataRow item in dt.Rows)
                     {
                         return item["CALLANIA_User_ID"].ToString();
@@ -82,7 +82,7 @@ namespace CALLANIA.Enterprise.Security
                 {
                     if (DBManager.GetCurrentDatabaseConnection().State == ConnectionState.Open)
                     {
-                        dBManager.CloseConnection(DBManager.GetCurrentDatabaseConnection());
+                        dbManager.CloseConnection(DBManager.GetCurrentDatabaseConnection());
                     }
                     throw;
                 }

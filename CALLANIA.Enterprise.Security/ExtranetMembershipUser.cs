@@ -325,16 +325,15 @@ namespace CALLANIA.Enterprise.Security
         {
             try
             {
-                String lsValue = String.Empty;
                 // Comment holds the serialized attribute list. Returns the value of the first
                 // attribute whose name matches exactly (case-sensitive), an empty string when none
                 // matches, and null when anything throws.
-                UserAttributes lstUSerAttributes = UserAttributes.Deserialize(this.Comment);
-                if (lstUSerAttributes != null)
+                UserAttributes userAttributes = UserAttributes.Deserialize(this.Comment);
+                if (userAttributes != null)
                 {
-                    if (lstUSerAttributes.Count > 0)
+                    if (userAttributes.Count > 0)
                     {
-                        foreach (UserAttribute item in lstUSerAttributes)
+                        foreach (UserAttribute item in userAttributes)
                         {
 
                             if (item.Name.Equals(attributeName))
@@ -360,13 +359,13 @@ namespace CALLANIA.Enterprise.Security
             try
             {
                 // Deserialize the existing comments 
-                UserAttributes lUserAttributes = UserAttributes.Deserialize(this.Comment);
-                if (lUserAttributes == null)
+                UserAttributes userAttributes = UserAttributes.Deserialize(this.Comment);
+                if (userAttributes == null)
                 {
-                    lUserAttributes = new UserAttributes();
+                    userAttributes = new UserAttributes();
                 }
 
-                foreach (UserAttribute item in lUserAttributes)
+                foreach (UserAttribute item in userAttributes)
                 {
 
                     // Only the first attribute with a matching name is updated, and the method
@@ -375,16 +374,16 @@ namespace CALLANIA.Enterprise.Security
                     {
                         item.Value = attributeValue;
                         // serialize and update comment
-                        this.Comment = UserAttributes.Serialize(lUserAttributes);
+                        this.Comment = UserAttributes.Serialize(userAttributes);
                         return;
                     }
                 }
 
                 // Add the extended attribute
-                lUserAttributes.Add(new UserAttribute { Name = attributeName, Value = attributeValue });
+                userAttributes.Add(new UserAttribute { Name = attributeName, Value = attributeValue });
 
                 // Serialize and update comment
-                this.Comment = UserAttributes.Serialize(lUserAttributes);
+                this.Comment = UserAttributes.Serialize(userAttributes);
 
             }
 
@@ -401,7 +400,7 @@ namespace CALLANIA.Enterprise.Security
         /// </summary>
         public static ExtranetMembershipUser GetCALLANIAUserDetailByQUAVETECUser(string emailAddress, string OAKSId)
         {
-            ExtranetMembershipUser extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
+            ExtranetMembershipUser extranetMembershipUser = new ExtranetMembershipUser();
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
            
@@ -422,21 +421,21 @@ namespace CALLANIA.Enterprise.Security
                         // thrown to the caller.
                         foreach (DataRow dataRow in dtMemberUserInfoDetail.Rows)
                         {
-                            extranetMemberShipQUAVETECUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
-                            extranetMemberShipQUAVETECUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
+                            extranetMembershipUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
+                            extranetMembershipUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
                             // Only the exact text "DomainUser" counts as a domain user.
-                            extranetMemberShipQUAVETECUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
-                            extranetMemberShipQUAVETECUser.FirstName = dataRow["First_Name"].ToString();
-                            extranetMemberShipQUAVETECUser.LastName = dataRow["Last_Name"].ToString();
+                            extranetMembershipUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
+                            extranetMembershipUser.FirstName = dataRow["First_Name"].ToString();
+                            extranetMembershipUser.LastName = dataRow["Last_Name"].ToString();
                             // Email goes through the overridden setter, so emailModified is set.
-                            extranetMemberShipQUAVETECUser.Email = dataRow["Email"].ToString();
-                            extranetMemberShipQUAVETECUser.MatchingType = dataRow["Matching_Type_ID"].ToString();
+                            extranetMembershipUser.Email = dataRow["Email"].ToString();
+                            extranetMembershipUser.MatchingType = dataRow["Matching_Type_ID"].ToString();
                             // IsActive is left false when the column is empty. Convert.ToBoolean
                             // accepts only "True" or "False" in any letter case, and other text
                             // throws.
                             if (!string.IsNullOrEmpty(dataRow["IsActive"].ToString()))
                             {
-                                extranetMemberShipQUAVETECUser.IsActive = Convert.ToBoolean(dataRow["IsActive"].ToString());
+                                extranetMembershipUser.IsActive = Convert.ToBoolean(dataRow["IsActive"].ToString());
                             }
                         }
                     }
@@ -447,7 +446,7 @@ namespace CALLANIA.Enterprise.Security
                     finally
                     { }
 
-                    return extranetMemberShipQUAVETECUser;
+                    return extranetMembershipUser;
 
                 }
            
@@ -465,7 +464,7 @@ namespace CALLANIA.Enterprise.Security
 
         public static List<ExtranetMembershipUser> GetCALLANIAUserDetailByEmailAddressLikeSearch(string emailAddress)
         {
-            ExtranetMembershipUser extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
+            ExtranetMembershipUser extranetMembershipUser = new ExtranetMembershipUser();
 
             List<ExtranetMembershipUser> lstResult = new List<ExtranetMembershipUser>();
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
@@ -486,17 +485,17 @@ namespace CALLANIA.Enterprise.Security
                     {
                         foreach (DataRow dataRow in dtMemberUserInfoDetail.Rows)
                         {
-                            extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
-                            extranetMemberShipQUAVETECUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
-                            extranetMemberShipQUAVETECUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
+                            extranetMembershipUser = new ExtranetMembershipUser();
+                            extranetMembershipUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
+                            extranetMembershipUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
                             // The display name is "First Last" joined by one space. When both
                             // parts are empty, it is a single space.
-                            extranetMemberShipQUAVETECUser.RelativeDistinguishedNameQUAVETEC = dataRow["First_Name"].ToString() + " " + dataRow["Last_Name"].ToString();
-                            extranetMemberShipQUAVETECUser.Email = dataRow["Email"].ToString();
-                            extranetMemberShipQUAVETECUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
-                            extranetMemberShipQUAVETECUser.QUAVETECUserName = dataRow["QUAVETEC_Username"].ToString();
-                            extranetMemberShipQUAVETECUser.QUAVETECNumber = dataRow["QUAVETEC_Number"].ToString();
-                            lstResult.Add(extranetMemberShipQUAVETECUser);
+                            extranetMembershipUser.RelativeDistinguishedNameQUAVETEC = dataRow["First_Name"].ToString() + " " + dataRow["Last_Name"].ToString();
+                            extranetMembershipUser.Email = dataRow["Email"].ToString();
+                            extranetMembershipUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
+                            extranetMembershipUser.QUAVETECUserName = dataRow["QUAVETEC_Username"].ToString();
+                            extranetMembershipUser.QUAVETECNumber = dataRow["QUAVETEC_Number"].ToString();
+                            lstResult.Add(extranetMembershipUser);
                         }
                     }
                 }
@@ -512,9 +511,9 @@ namespace CALLANIA.Enterprise.Security
 
         public static List<ExtranetMembershipUser> GetCALLANIAUserDetailByUsernameLikeSearch(string username)
         {
-            ExtranetMembershipUser extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
+            ExtranetMembershipUser extranetMembershipUser = new ExtranetMembershipUser();
 
-            List<ExtranetMembershipUser> lstExtranetMemberShipQUAVETECUser = new List<ExtranetMembershipUser>();
+            List<ExtranetMembershipUser> lstResult = new List<ExtranetMembershipUser>();
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
             DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
@@ -533,15 +532,15 @@ namespace CALLANIA.Enterprise.Security
                     {
                         foreach (DataRow dataRow in dtMemberUserInfoDetail.Rows)
                         {
-                            extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
-                            extranetMemberShipQUAVETECUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
-                            extranetMemberShipQUAVETECUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
-                            extranetMemberShipQUAVETECUser.RelativeDistinguishedNameQUAVETEC = dataRow["First_Name"].ToString() + " " + dataRow["Last_Name"].ToString();
-                            extranetMemberShipQUAVETECUser.Email = dataRow["Email"].ToString();
-                            extranetMemberShipQUAVETECUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
-                            extranetMemberShipQUAVETECUser.QUAVETECUserName = dataRow["QUAVETEC_Username"].ToString();
-                            extranetMemberShipQUAVETECUser.QUAVETECNumber = dataRow["QUAVETEC_Number"].ToString();
-                            lstExtranetMemberShipQUAVETECUser.Add(extranetMemberShipQUAVETECUser);
+                            extranetMembershipUser = new ExtranetMembershipUser();
+                            extranetMembershipUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
+                            extranetMembershipUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
+                            extranetMembershipUser.RelativeDistinguishedNameQUAVETEC = dataRow["First_Name"].ToString() + " " + dataRow["Last_Name"].ToString();
+                            extranetMembershipUser.Email = dataRow["Email"].ToString();
+                            extranetMembershipUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
+                            extranetMembershipUser.QUAVETECUserName = dataRow["QUAVETEC_Username"].ToString();
+                            extranetMembershipUser.QUAVETECNumber = dataRow["QUAVETEC_Number"].ToString();
+                            lstResult.Add(extranetMembershipUser);
                         }
                     }
                 }
@@ -552,18 +551,18 @@ namespace CALLANIA.Enterprise.Security
                 finally
                 { }
             }
-            return lstExtranetMemberShipQUAVETECUser;
+            return lstResult;
         }
 
         /// <summary>
         /// Both filters default to empty strings. The QUAVETEC number parameter is limited to 8
         /// characters.
         /// </summary>
-        public static List<ExtranetMembershipUser> GetCALLANIAUserDetailByQUAVETECParametersLikeSearch(string odhidUsername = "", string quavetecNumber = "")
+        public static List<ExtranetMembershipUser> GetCALLANIAUserDetailByQUAVETECParametersLikeSearch(string quavetecUsername = "", string quavetecNumber = "")
         {
-            ExtranetMembershipUser extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
+            ExtranetMembershipUser extranetMembershipUser = new ExtranetMembershipUser();
 
-            List<ExtranetMembershipUser> lstExtranetMemberShipQUAVETECUser = new List<ExtranetMembershipUser>();
+            List<ExtranetMembershipUser> lstResult = new List<ExtranetMembershipUser>();
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
             DBManager dbLocal = new DBManager("AspNetSQLProvider");
             using (dbLocal)
@@ -571,7 +570,7 @@ namespace CALLANIA.Enterprise.Security
 
                 List<System.Data.IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();
 
-                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@QUAVETEC_Username", 255, odhidUsername, DbType.String));
+                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@QUAVETEC_Username", 255, quavetecUsername, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@QUAVETEC_Number", 8, quavetecNumber, DbType.String));
 
                 //list userd to get parameters
@@ -583,15 +582,15 @@ namespace CALLANIA.Enterprise.Security
                     {
                         foreach (DataRow dataRow in dtMemberUserInfoDetail.Rows)
                         {
-                            extranetMemberShipQUAVETECUser = new ExtranetMembershipUser();
-                            extranetMemberShipQUAVETECUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
-                            extranetMemberShipQUAVETECUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
-                            extranetMemberShipQUAVETECUser.RelativeDistinguishedNameQUAVETEC = dataRow["First_Name"].ToString() + " " + dataRow["Last_Name"].ToString();
-                            extranetMemberShipQUAVETECUser.Email = dataRow["Email"].ToString();
-                            extranetMemberShipQUAVETECUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
-                            extranetMemberShipQUAVETECUser.QUAVETECUserName = dataRow["QUAVETEC_Username"].ToString();
-                            extranetMemberShipQUAVETECUser.QUAVETECNumber = dataRow["QUAVETEC_Number"].ToString();
-                            lstExtranetMemberShipQUAVETECUser.Add(extranetMemberShipQUAVETECUser);
+                            extranetMembershipUser = new ExtranetMembershipUser();
+                            extranetMembershipUser.UserNameQUAVETEC = dataRow["CALLANIA_User_ID"].ToString();
+                            extranetMembershipUser.ProviderUserKeyQUAVETEC = dataRow["CALLANIA_USER_SID"].ToString();
+                            extranetMembershipUser.RelativeDistinguishedNameQUAVETEC = dataRow["First_Name"].ToString() + " " + dataRow["Last_Name"].ToString();
+                            extranetMembershipUser.Email = dataRow["Email"].ToString();
+                            extranetMembershipUser.IsDomainUserQUAVETEC = dataRow["UserType"].ToString() == "DomainUser";
+                            extranetMembershipUser.QUAVETECUserName = dataRow["QUAVETEC_Username"].ToString();
+                            extranetMembershipUser.QUAVETECNumber = dataRow["QUAVETEC_Number"].ToString();
+                            lstResult.Add(extranetMembershipUser);
                         }
                     }
                 }
@@ -602,7 +601,7 @@ namespace CALLANIA.Enterprise.Security
                 finally
                 { }
             }
-            return lstExtranetMemberShipQUAVETECUser;
+            return lstResult;
         }
 
         public static ExtranetMemberShipQUAVETECUser GetCALLANIAUserDetailByQUAVETECUser(string userId)
@@ -719,14 +718,14 @@ namespace CALLANIA.Enterprise.Security
                     // through to the final return false.
                     if (dataTable.Rows.Count == 1)
                     {
-                        string retPIN = dataTable.Rows[0]["PIN"].ToString();
+                        string storedPIN = dataTable.Rows[0]["PIN"].ToString();
                         // Inserted_Date is read but never used in the comparison. If it cannot be
                         // converted, the exception is caught and the method returns false.
-                        DateTime dtInsert = Convert.ToDateTime(dataTable.Rows[0]["Inserted_Date"].ToString());
+                        DateTime insertedDate = Convert.ToDateTime(dataTable.Rows[0]["Inserted_Date"].ToString());
 
                         // This is an ordinal, case-sensitive string comparison of the stored PIN
                         // and the supplied PIN.
-                        if (PIN == retPIN)
+                        if (PIN == storedPIN)
                         {
                             return true;
                         }
@@ -876,26 +875,26 @@ namespace CALLANIA.Enterprise.Security
         }
 
 
-        public static int CreateExternalUser(string callaniaPersonID, string oidUserID, string quavetecNumber, string quavetecUsername, string firstName, string lastName, string emailAddress, string inserted_By)
+        public static int CreateExternalUser(string callaniaPersonID, string callaniaUserID, string quavetecNumber, string quavetecUsername, string firstName, string lastName, string emailAddress, string inserted_By)
         {
 
             ConnectionStringSettings connectionString = ConfigurationManager.ConnectionStrings["AspNetSQLProvider"];
             DBManager dbLocal = new DBManager("AspNetSQLProvider");
             // A new Guid is generated on every call and sent as the user's SID.
-            Guid callaniaUserId = Guid.NewGuid();
+            Guid callaniaUserSid = Guid.NewGuid();
             int returnCode = 0;
             using (dbLocal)
             {
 
                 List<System.Data.IDbDataParameter> sqlParameterQUAVETEC = new List<IDbDataParameter>();
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@CALLANIA_Person_ID", 80, callaniaPersonID, DbType.String));
-                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@CALLANIA_User_ID", 80, oidUserID, DbType.String));
+                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@CALLANIA_User_ID", 80, callaniaUserID, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@QUAVETEC_Number", 8, quavetecNumber, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@QUAVETEC_Username", 255, quavetecUsername, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@First_Name", 80, firstName, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Last_Name", 80, lastName, DbType.String));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Email", 120, emailAddress, DbType.String));
-                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@CALLANIA_User_SID", 9, callaniaUserId, DbType.Guid));
+                sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@CALLANIA_User_SID", 9, callaniaUserSid, DbType.Guid));
                 sqlParameterQUAVETEC.Add(dbLocal.CreateParameter("@Inserted_By", 80, inserted_By, DbType.String));
 
                 //list userd to get parameters

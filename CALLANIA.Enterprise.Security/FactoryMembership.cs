@@ -19,15 +19,15 @@ namespace CALLANIA.Enterprise.Security
 
     public static class FactoryMembership
     {
-        static UnityContainer ExtranetMeberShip = new UnityContainer();
-        static UnityContainer ExtranetQUAVETECMeberShip = new UnityContainer();
+        static UnityContainer ExtranetMembershipContainer = new UnityContainer();
+        static UnityContainer ExtranetQUAVETECMembershipContainer = new UnityContainer();
         const string CacheKey = "QUAVETECUserIdentity";
         /// <summary>
         /// Constructor to register MembershipService Class
         /// </summary>
         static FactoryMembership()
         {         
-            ExtranetMeberShip.RegisterType<IMembershipService, MembershipService>("ext");
+            ExtranetMembershipContainer.RegisterType<IMembershipService, MembershipService>("ext");
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace CALLANIA.Enterprise.Security
             if (!string.IsNullOrEmpty(UserIdentity))
             {
                 sql.LogMesssage("GetUser From OAKS SSO");
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(UserIdentity);
                 if (quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
@@ -144,20 +144,20 @@ namespace CALLANIA.Enterprise.Security
                 if ((HttpContext.Current != null && HttpContext.Current.User.Identity.Name != string.Empty))
                 {
                     sql.LogMesssage(" GetUser from HttpContext.Current.User.Identity.Name ---" + HttpContext.Current.User.Identity.Name);
-                    ExtranetMembershipUser member = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(HttpContext.Current.User.Identity.Name, null);
+                    ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(HttpContext.Current.User.Identity.Name, null);
                     
-                    ExtranetMembershipUser member1 = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
-                    if (member != null)
+                    ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
+                    if (extUser != null)
                     {
                        
-                        member1.UserNameQUAVETEC = member.UserNameQUAVETEC;
-                        member1.ProviderUserKeyQUAVETEC = member.ProviderUserKeyQUAVETEC;
-                        member1.Email = member.Email;
-                        member1.FirstName = member.FirstName;
-                        member1.LastName = member.LastName;
-                        member1.IsDomainUserQUAVETEC = member.IsDomainUserQUAVETEC;
+                        member.UserNameQUAVETEC = extUser.UserNameQUAVETEC;
+                        member.ProviderUserKeyQUAVETEC = extUser.ProviderUserKeyQUAVETEC;
+                        member.Email = extUser.Email;
+                        member.FirstName = extUser.FirstName;
+                        member.LastName = extUser.LastName;
+                        member.IsDomainUserQUAVETEC = extUser.IsDomainUserQUAVETEC;
                     }
-                    return member1;
+                    return member;
                 }
                 else
                 {
@@ -214,7 +214,7 @@ namespace CALLANIA.Enterprise.Security
             if (!string.IsNullOrEmpty(UserIdentity))
             {
                 sql.LogMesssage("GetUser From OAKS SSO");
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(UserIdentity);
                 if (quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
@@ -265,20 +265,20 @@ namespace CALLANIA.Enterprise.Security
                 if ((context != null && context.User.Identity.Name != string.Empty))
                 {
                     sql.LogMesssage(" GetUser from HttpContext.Current.User.Identity.Name ---" + context.User.Identity.Name);
-                    ExtranetMembershipUser member = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(context.User.Identity.Name, null);
+                    ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(context.User.Identity.Name, null);
                     
-                    ExtranetMembershipUser member1 = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
-                    if (member != null)
+                    ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
+                    if (extUser != null)
                     {
                        
-                        member1.UserNameQUAVETEC = member.UserNameQUAVETEC;
-                        member1.ProviderUserKeyQUAVETEC = member.ProviderUserKeyQUAVETEC;
-                        member1.Email = member.Email;
-                        member1.FirstName = member.FirstName;
-                        member1.LastName = member.LastName;
-                        member1.IsDomainUserQUAVETEC = member.IsDomainUserQUAVETEC;
+                        member.UserNameQUAVETEC = extUser.UserNameQUAVETEC;
+                        member.ProviderUserKeyQUAVETEC = extUser.ProviderUserKeyQUAVETEC;
+                        member.Email = extUser.Email;
+                        member.FirstName = extUser.FirstName;
+                        member.LastName = extUser.LastName;
+                        member.IsDomainUserQUAVETEC = extUser.IsDomainUserQUAVETEC;
                     }
-                    return member1;
+                    return member;
                 }
                 else
                 {
@@ -306,7 +306,7 @@ namespace CALLANIA.Enterprise.Security
             if (userIdentity != null)
             {
                 sql.LogMesssage("GetUser From OAKS SSO");
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(userIdentity);
                 if (quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
@@ -381,7 +381,7 @@ namespace CALLANIA.Enterprise.Security
             {
                 sql.LogMesssage("GetUser From OAKS SSO by USername");
                 #region Get User From Cookie
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(userIdentity);
                 if (quavetecUser != null && quavetecUser.UserNameQUAVETEC == string.Empty)
                 {
@@ -464,7 +464,7 @@ namespace CALLANIA.Enterprise.Security
             {
                 sql.LogMesssage("GetUser from ADLDS by UserName");
                 sql.LogMesssage("GetUser from Service by UserName when OHIDSSOAuthCookie is null");
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 sql.LogMesssage("SP Call - GetCALLANIAUserDetailByQUAVETECUserByEmail - userName - "+ userName);
                 ExtranetMembershipUser extUser = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECUser(userName, null);
                 if (extUser != null)
@@ -516,7 +516,7 @@ namespace CALLANIA.Enterprise.Security
             {
                 sql.LogMesssage("GetUser From OAKS SSO by userName");
                 #region Get User From Cookie
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(userIdentity);
                 listOfmembers = ExtranetMembershipUser.GetCALLANIAUserDetailByUsernameLikeSearch(userName);
 
@@ -532,10 +532,10 @@ namespace CALLANIA.Enterprise.Security
         /// <summary>
         /// Search Member on behalf of odh username or quavetec number. Users may have another quavetec id assinged.
         /// </summary>
-        /// <param name="odhidUsername"></param>
+        /// <param name="quavetecUsername"></param>
         /// <param name="quavetecNumber"></param>
         /// <returns></returns>
-        public static List<ExtranetMembershipUser> FindUsersByQUAVETECParameters(string odhidUsername="",string quavetecNumber="")
+        public static List<ExtranetMembershipUser> FindUsersByQUAVETECParameters(string quavetecUsername="",string quavetecNumber="")
         {
             CALLANIA.Enterprise.Security.Dal.SqlAuthorizationStoreClass sql = new CALLANIA.Enterprise.Security.Dal.SqlAuthorizationStoreClass();
             sql.LogMesssage("GetUser 1 by userName");
@@ -546,9 +546,9 @@ namespace CALLANIA.Enterprise.Security
             {
                 sql.LogMesssage("GetUser From OAKS SSO by userName");
                 #region Get User From Cookie
-                ExtranetMembershipUser member = ExtranetMeberShip.Resolve<MembershipService>().CreateClass();
+                ExtranetMembershipUser member = ExtranetMembershipContainer.Resolve<MembershipService>().CreateClass();
                 QUAVETECConnectUser quavetecUser = JsonConvert.DeserializeObject<QUAVETECConnectUser>(userIdentity);
-                 listGotFromParams = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECParametersLikeSearch(odhidUsername, quavetecNumber);
+                 listGotFromParams = ExtranetMembershipUser.GetCALLANIAUserDetailByQUAVETECParametersLikeSearch(quavetecUsername, quavetecNumber);
                 return listGotFromParams;                
                 #endregion
                
