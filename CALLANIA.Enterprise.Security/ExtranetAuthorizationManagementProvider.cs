@@ -188,7 +188,7 @@ namespace CALLANIA.Enterprise.Security {
                             return authOperations;
                         }
                     }
-                    return authOperations.ToList();
+                    return authOperations;
                 }
                 throw new ProviderException(string.Format("Application {0} is not defined in the specified authorization store", applicationName));
 
@@ -227,14 +227,14 @@ namespace CALLANIA.Enterprise.Security {
                     // Refreshes the store cache so that OpenApplication sees the current data.
                     objStore.UpdateCache(null);
 
-                    IAzApplication objApp = objStore.OpenApplication(applicationName, null) as IAzApplication;
+                    IAzApplication objApp = objStore.OpenApplication(applicationName, null);
 
                     IAzOperation objOper;
                     // If the application cannot be opened in the Windows store, that step is
                     // skipped. The operation is still created in the SQL store below.
                     if (objApp != null)
                     {
-                        objOper = objApp.CreateOperation(operationName, null) as IAzOperation;
+                        objOper = objApp.CreateOperation(operationName, null);
                         // Set the operation number
                         objOper.OperationID = operationIdentifier;
                         // Set the description of the operation
@@ -611,8 +611,8 @@ namespace CALLANIA.Enterprise.Security {
                     sqlAuth.ApplicationName = applicationName;
                     // Task names are compared case-sensitively, while application names are
                     // compared case-insensitively.
-                    var task = sqlAuth.GetAllTasksForApplication().Where(t => t.Name == taskName);
-                    return task.Any();
+                    var matchingTasks = sqlAuth.GetAllTasksForApplication().Where(t => t.Name == taskName);
+                    return matchingTasks.Any();
                 }
                 throw new ProviderException(string.Format("Application {0} is not defined in the specified authorization store", applicationName));
 
@@ -787,11 +787,11 @@ namespace CALLANIA.Enterprise.Security {
                     {
                         // When taskNames is non-empty, the operations are attached to those tasks
                         // rather than to taskName, which keeps none after the removal above.
-                        foreach (var newTask in taskNames)
+                        foreach (var newTaskName in taskNames)
                         {
                             foreach (var operationName in operationNames)
                             {
-                                sqlAuth.CreateTaskOperation(newTask, operationName);
+                                sqlAuth.CreateTaskOperation(newTaskName, operationName);
                             }
                         }
   
@@ -925,8 +925,8 @@ namespace CALLANIA.Enterprise.Security {
                     //Get Store
                     var sqlAuth = new SqlAuthorizationStoreClass("AspNetSQLProvider");
                     sqlAuth.ApplicationName = applicationName;
-                    var role = sqlAuth.GetAllRolesForApplication().Where(r => r.Name == roleName);
-                    return role.Any();
+                    var matchingRoles = sqlAuth.GetAllRolesForApplication().Where(r => r.Name == roleName);
+                    return matchingRoles.Any();
                 }
                 throw new ProviderException(string.Format("Application {0} is not defined in the specified authorization store", applicationName));
 
@@ -1017,20 +1017,20 @@ namespace CALLANIA.Enterprise.Security {
                         //Add Task and Operations for existence role
                         if (taskNames.Count > 0 && operationNames.Count == 0)
                         {
-                            foreach (var task in taskNames)
+                            foreach (var taskName in taskNames)
                             {
-                                sqlAuth.CreateTaskForRole(applicationName, roleName, task);
+                                sqlAuth.CreateTaskForRole(applicationName, roleName, taskName);
                             }
                         }
                         else if (taskNames.Count > 0 && operationNames.Count > 0)
                         {
                             // Every task is paired with every operation. For example, 2 tasks and
                             // 3 operations give 6 links.
-                            foreach (var task in taskNames)
+                            foreach (var taskName in taskNames)
                             {
-                                foreach (var operation in operationNames)
+                                foreach (var operationName in operationNames)
                                 {
-                                    sqlAuth.CreateTaskOperationForRole(applicationName, roleName,task, operation);
+                                    sqlAuth.CreateTaskOperationForRole(applicationName, roleName,taskName, operationName);
                                 }
                             }
                         }
@@ -1078,17 +1078,17 @@ namespace CALLANIA.Enterprise.Security {
                     sqlAuth.RemoveTaskOperationsForRole(roleName);
                     if (taskNames.Count > 0 && operationNames.Count == 0)
                     {
-                        foreach (var task in taskNames)
+                        foreach (var taskName in taskNames)
                         {
-                            sqlAuth.CreateTaskForRole(applicationName, roleName, task);
+                            sqlAuth.CreateTaskForRole(applicationName, roleName, taskName);
                         }
                     } else if (taskNames.Count > 0 && operationNames.Count > 0)
                     {
-                        foreach (var task in taskNames)
+                        foreach (var taskName in taskNames)
                         {
-                            foreach (var operation in operationNames)
+                            foreach (var operationName in operationNames)
                             {
-                                sqlAuth.CreateTaskOperationForRole(applicationName, roleName,task, operation);
+                                sqlAuth.CreateTaskOperationForRole(applicationName, roleName,taskName, operationName);
                             }
                         }
 
@@ -1225,12 +1225,12 @@ namespace CALLANIA.Enterprise.Security {
                                       };
 
                     //Get Roles By User
-                    var roles = sqlAuth.GetAllRolesByUserAndApplication(applicationName, user.UserName ?? user.UserNameQUAVETEC);
-                    if (roles != null && roles.Any())
+                    var userRoleNames = sqlAuth.GetAllRolesByUserAndApplication(applicationName, user.UserName ?? user.UserNameQUAVETEC);
+                    if (userRoleNames != null && userRoleNames.Any())
                     {
                         // Each role triggers one full GetRole call, which rechecks the application
                         // and reads that role's tasks and operations.
-                        foreach (var roleName in roles) authRoles.Add(GetRole(applicationName, roleName, getChildren));
+                        foreach (var roleName in userRoleNames) authRoles.Add(GetRole(applicationName, roleName, getChildren));
                     }
                     return authRoles;
                 }
@@ -1311,11 +1311,11 @@ namespace CALLANIA.Enterprise.Security {
                     var sqlAuth = new SqlAuthorizationStoreClass("AspNetSQLProvider");
                     sqlAuth.ApplicationName = applicationName;
                     //Get User Roles
-                    var removeUserNames = sqlAuth.GetAllRolesByUserAndApplication(applicationName, user.UserName ?? user.UserNameQUAVETEC);
+                    var currentRoleNames = sqlAuth.GetAllRolesByUserAndApplication(applicationName, user.UserName ?? user.UserNameQUAVETEC);
                     //Remove User From Roles
                     sqlAuth.RemoveUsersFromRoles(applicationName, 
                                                     new[] { user.UserName ?? user.UserNameQUAVETEC }, 
-                                                    removeUserNames.ToArray());
+                                                    currentRoleNames.ToArray());
 
                     // Skips the add call for an empty list, so clearing roles takes only the
                     // removal above.
@@ -1418,14 +1418,14 @@ namespace CALLANIA.Enterprise.Security {
                 if (ApplicationExists(applicationName))
                 {
                     //Open Store
-                    IAzAuthorizationStore objStore = new AzAuthorizationStoreClass() as IAzAuthorizationStore;
+                    IAzAuthorizationStore objStore = new AzAuthorizationStoreClass();
                     objStore.Initialize(0, ConnectionString, null);
                     objStore.UpdateCache(null);
                     //Open Application
-                    IAzApplication objApp = objStore.OpenApplication(applicationName, null) as IAzApplication;
+                    IAzApplication objApp = objStore.OpenApplication(applicationName, null);
                     if (objApp != null)
                     {
-                        IAzRole azRole = objApp.OpenRole(roleName, null) as IAzRole;
+                        IAzRole azRole = objApp.OpenRole(roleName, null);
                         if (azRole != null)
                         {
                             //Delete All User ID Members
@@ -1441,9 +1441,9 @@ namespace CALLANIA.Enterprise.Security {
                                 if (user != null)
                                 {
                                     //Get User SID 
-                                    var objADMIdentityMember = user.ProviderUserKey == null ? user.ProviderUserKeyQUAVETEC : user.ProviderUserKey.ToString();
+                                    var userSid = user.ProviderUserKey == null ? user.ProviderUserKeyQUAVETEC : user.ProviderUserKey.ToString();
                                     //Add User               
-                                    azRole.AddMember(objADMIdentityMember, null);
+                                    azRole.AddMember(userSid, null);
                                 }
                             }
                             //Submit

@@ -67,7 +67,7 @@ namespace CALLANIA.Enterprise.Security
         {
             try
             {
-                var _auth = new SqlAuthorizationStoreClass();
+                var store = new SqlAuthorizationStoreClass();
                 //Ensure that this object has been properly initialized.
                 if (!_initialized) throw new ProviderException("Authorization Provider is not initialized properly.");
 
@@ -102,12 +102,12 @@ namespace CALLANIA.Enterprise.Security
 
                 // The store must be initialized with the provider name and application before any
                 // operation query.
-                _auth.Initialize("AspNetSQLProvider", ApplicationName);
+                store.Initialize("AspNetSQLProvider", ApplicationName);
 
                 // The empty user name asks the store for the baseline operation list. That list is
                 // used only when no operation names are passed in.
-                var unAuthenticatedOperations = _auth.GetValidOperationByUserNameAndApplicationName("", ApplicationName);
-                var authenticatedOperations = _auth.GetValidOperationByUserNameAndApplicationName(userIdentifier, ApplicationName);
+                var unAuthenticatedOperations = store.GetValidOperationByUserNameAndApplicationName("", ApplicationName);
+                var authenticatedOperations = store.GetValidOperationByUserNameAndApplicationName(userIdentifier, ApplicationName);
 
                 if (operationNames != null && operationNames.Count > 0)
                 {
@@ -185,9 +185,9 @@ namespace CALLANIA.Enterprise.Security
                 // stays false.
                 if (!string.IsNullOrEmpty(applicationName))  //Hard stop in case of bad implementation.
                 {
-                    //Use the role provider to return a list of roles the user has been assigned.
-                    var sqlRoleprovider = new SqlAuthorizationStoreClass("AspNetSQLProvider");
-                    sqlRoleprovider.ApplicationName = applicationName;
+                    //Use the authorization store to return a list of roles the user has been assigned.
+                    var store = new SqlAuthorizationStoreClass("AspNetSQLProvider");
+                    store.ApplicationName = applicationName;
 
                     //check to see if a specific username was supplied - bug 4571 - allow for authroization checks for specified user in same application/membership profile
                     string[] roleResult;
@@ -195,12 +195,12 @@ namespace CALLANIA.Enterprise.Security
                     // name with text is looked up directly instead of the current user.
                     if (username.Trim() != string.Empty)
                     {
-                        roleResult = sqlRoleprovider.GetSelectedRolesByUser(username).Select(r => r.Name).ToArray();
+                        roleResult = store.GetSelectedRolesByUser(username).Select(r => r.Name).ToArray();
                     }
                     else
                     {
                         var user = FactoryMembership.GetUser();
-                        roleResult = sqlRoleprovider.GetSelectedRolesByUser(username.Trim() == string.Empty ? user.UserNameQUAVETEC : username).Select(r => r.Name).ToArray();
+                        roleResult = store.GetSelectedRolesByUser(username.Trim() == string.Empty ? user.UserNameQUAVETEC : username).Select(r => r.Name).ToArray();
                     }
 
 

@@ -18,7 +18,7 @@ namespace CALLANIA.Enterprise.Security
     /// </summary>
     public class ExtranetDelegationManagementProvider : DelegationManagementProvider
     {
-        #region Constent ERR
+        #region Constant ERR
         private const Int32 ERR_DS_ATTRIBUTE_OR_VALUE_EXISTS = unchecked((Int32)0x8007200D);
         private const Int32 ERR_DS_NO_ATTRIBUTE_OR_VALUE = unchecked((Int32)0x8007200A);
         #endregion
@@ -114,12 +114,12 @@ namespace CALLANIA.Enterprise.Security
             var credentials = new NetworkCredential(connectionUsername, connectionPassword);
 
             // Get LDAP connection string
-            ConnectionStringSettings connection =
+            ConnectionStringSettings connectionStringSettings =
                 ConfigurationManager.ConnectionStrings[config["connectionStringName"]];
 
-            if ((null != connection) && !string.IsNullOrEmpty(connection.ConnectionString))
+            if ((null != connectionStringSettings) && !string.IsNullOrEmpty(connectionStringSettings.ConnectionString))
             {
-                ConnectionString = connection.ConnectionString;
+                ConnectionString = connectionStringSettings.ConnectionString;
             }
             else
             {
@@ -290,7 +290,7 @@ namespace CALLANIA.Enterprise.Security
         /// </summary>
         /// <param name="userNames">AD user names.</param>
         /// <returns>The user DNs</returns>
-        private string[] getUserDNs(ICollection<string> userNames)
+        private string[] GetUserDNs(ICollection<string> userNames)
         {
             var list = new List<string>();
             if (null != userNames && userNames.Count > 0)
@@ -450,7 +450,7 @@ namespace CALLANIA.Enterprise.Security
 
                         if (null != memberNames && memberNames.Count > 0)
                         {
-                            deGroup.Properties["member"].AddRange(getUserDNs(memberNames));
+                            deGroup.Properties["member"].AddRange(GetUserDNs(memberNames));
                         }
 
                         deGroup.CommitChanges();
@@ -550,7 +550,7 @@ namespace CALLANIA.Enterprise.Security
                         {
                             deGroup.Properties["member"].Clear();
                         }
-                        deGroup.Properties["member"].AddRange(getUserDNs(memberNames));
+                        deGroup.Properties["member"].AddRange(GetUserDNs(memberNames));
 
                         deGroup.CommitChanges();
                     }
@@ -666,7 +666,7 @@ namespace CALLANIA.Enterprise.Security
                     if (null != foundEntry)
                     {
                         DirectoryEntry deGroup = foundEntry.GetDirectoryEntry();
-                        deGroup.Properties["member"].AddRange(getUserDNs((new List<string> {memberName})));
+                        deGroup.Properties["member"].AddRange(GetUserDNs((new List<string> {memberName})));
                         deGroup.CommitChanges();
                         return true;
                     }
@@ -747,7 +747,7 @@ namespace CALLANIA.Enterprise.Security
                     {
                         DirectoryEntry deGroup = foundEntry.GetDirectoryEntry();
 
-                        string[] userDNs = getUserDNs((new List<string> { memberName }));
+                        string[] userDNs = GetUserDNs((new List<string> { memberName }));
                         if (null != userDNs && userDNs.Length>0)
                         {
                             deGroup.Properties["member"].Remove(userDNs[0]);

@@ -166,9 +166,7 @@ namespace CALLANIA.Enterprise.Security
                 // Only the roles the store returns for this user are compared, with an exact,
                 // case-sensitive match on the name. The application name is read from the static
                 // Roles class, not from this instance's own field.
-                var res = storeClass.GetSelectedRolesByUser(userName).Where(r => r.Name == roleName).Any();
-
-                return res;
+                return storeClass.GetSelectedRolesByUser(userName).Where(r => r.Name == roleName).Any();
             }
             catch (Exception ex)
             {
@@ -221,8 +219,8 @@ namespace CALLANIA.Enterprise.Security
             {
                 // The application is looked up by this instance's _applicationName and may be null
                 // if none matches. Any failure from that surfaces as "Unable to create role."
-                ISqlApplication azApplication = getAzApplication();
-                ISqlRole role = azApplication.CreateRole(roleName, null);
+                ISqlApplication application = GetSqlApplication();
+                application.CreateRole(roleName, null);
             }
             catch (Exception ex)
             {
@@ -283,8 +281,7 @@ namespace CALLANIA.Enterprise.Security
             {
                 SqlAuthorizationStoreClass storeClass = new SqlAuthorizationStoreClass("AspNetSQLProvider");
 
-                var res = storeClass.GetAllRoles().Where(r => r.Name == roleName).Any();
-                return res;
+                return storeClass.GetAllRoles().Where(r => r.Name == roleName).Any();
             }
             catch (Exception ex)
             {
@@ -352,7 +349,7 @@ namespace CALLANIA.Enterprise.Security
             try
             {
                 SqlAuthorizationStoreClass storeClass = new SqlAuthorizationStoreClass("AspNetSQLProvider");
-                ISqlApplication azApplication = getAzApplication();
+                ISqlApplication application = GetSqlApplication();
                 foreach (string roleName in roleNames)
                 {
                     foreach(string userName in userNames)
@@ -407,7 +404,7 @@ namespace CALLANIA.Enterprise.Security
             }
         }
 
-        private ISqlApplication getAzApplication()
+        private ISqlApplication GetSqlApplication()
         {
             SqlAuthorizationStoreClass storeClass = new SqlAuthorizationStoreClass("AspNetSQLProvider");
             return storeClass.Applications.Where(a => a.Name == _applicationName).FirstOrDefault();
