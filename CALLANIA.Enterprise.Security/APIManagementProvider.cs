@@ -96,7 +96,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var ops = (IAzOperations)app.Operations;
+                        var ops = app.Operations;
                         if (ops != null)
                         {
                             foreach (IAzOperation2 op in ops)
@@ -134,7 +134,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var ops = (IAzOperations)app.Operations;
+                        var ops = app.Operations;
                         if (ops != null)
                         {
                             foreach (IAzOperation2 op in ops)
@@ -168,7 +168,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var ops = (IAzOperations)app.Operations;
+                        var ops = app.Operations;
                         if (ops != null)
                         {
                             foreach (IAzOperation2 op in ops)
@@ -210,7 +210,7 @@ namespace CALLANIA.Enterprise.Security
                     // mismatch returns an empty list rather than an error.
                     if (app != null && app.Name.Equals(applicationName, StringComparison.OrdinalIgnoreCase))
                     {
-                        var ops = (IAzOperations)app.Operations;
+                        var ops = app.Operations;
                         if (ops != null)
                         {
                             foreach (IAzOperation2 op in ops)
@@ -420,7 +420,7 @@ namespace CALLANIA.Enterprise.Security
                 store.Initialize(0, ConnectionString, null);
                 store.UpdateCache(null);
 
-                var apps = (IAzApplications)store.Applications;
+                var apps = store.Applications;
                 if (apps != null)
                 {
                     foreach (IAzApplication2 app in apps)
@@ -455,7 +455,7 @@ namespace CALLANIA.Enterprise.Security
                 store.Initialize(0, ConnectionString, null);
                 store.UpdateCache(null);
 
-                var apps = (IAzApplications)store.Applications;
+                var apps = store.Applications;
                 if (apps != null)
                 {
                     foreach (IAzApplication2 app in apps)
@@ -487,7 +487,7 @@ namespace CALLANIA.Enterprise.Security
             // The provider always sends this fixed reservation when getting a token. Its Id and
             // Name are the lookup key in the token table, and StartLocation is sent as the client
             // secret.
-            Reservation example = new Reservation
+            Reservation reservation = new Reservation
             {
                 Id = 4,
                 Name = "<api-user-name>",
@@ -495,17 +495,17 @@ namespace CALLANIA.Enterprise.Security
             };
             // The token is fetched outside the try block, so database or HTTP failures here reach
             // the caller unwrapped rather than as a ProviderException.
-            string responseToken =  (retriveToken(example));
+            string responseToken = retriveToken(reservation);
 
             try
             {
                 using (var httpClient = new HttpClient())
                 {
-                    var response = httpClient.GetAsync(webAPIUri).Result;
+                    var anonymousResponse = httpClient.GetAsync(webAPIUri).Result;
                     // The header is set between the two requests, so only the second request
                     // carries the bearer token.
                     httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", responseToken);
-                    var response1 = httpClient.GetAsync(webAPIUri).Result;
+                    var bearerResponse = httpClient.GetAsync(webAPIUri).Result;
                 }
                 // Callers always get null from this method.
                 return null;
@@ -573,7 +573,7 @@ namespace CALLANIA.Enterprise.Security
                     store.Initialize(0, ConnectionString, null);
                     store.UpdateCache(null);
 
-                    var apps = (IAzApplications)store.Applications;
+                    var apps = store.Applications;
                     if (apps != null)
                     {
                         foreach (IAzApplication2 app in apps)
@@ -663,7 +663,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var tasks = (IAzTasks)app.Tasks;
+                        var tasks = app.Tasks;
                         if (tasks != null)
                         {
                             foreach (IAzTask2 task in tasks)
@@ -711,7 +711,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var tasks = (IAzTasks)app.Tasks;
+                        var tasks = app.Tasks;
                         if (tasks != null && tasks.Count > 0)
                         {
                             foreach (IAzTask2 task in tasks)
@@ -991,7 +991,7 @@ namespace CALLANIA.Enterprise.Security
                     {
                         // Roles are found among the application's tasks by their role-definition
                         // flag, not through the AzMan role collection.
-                        var roles = (IAzTasks)app.Tasks;
+                        var roles = app.Tasks;
                         foreach (IAzTask2 role in roles)
                         {
                             // Name matching is case-insensitive across all tasks. A plain task
@@ -1038,7 +1038,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var roles = (IAzTasks)app.Tasks;
+                        var roles = app.Tasks;
                         if (roles != null && roles.Count > 0)
                         {
                             foreach (IAzTask2 role in roles)
@@ -1062,17 +1062,17 @@ namespace CALLANIA.Enterprise.Security
                                             foreach (var obj in operationsObjects)
                                                 item.OperationNames.Add((string)obj);
                                         }
-                                        var tasksObjects = (object[])role.Tasks;
-                                        if (tasksObjects != null && tasksObjects.Length > 0)
+                                        var taskObjects = (object[])role.Tasks;
+                                        if (taskObjects != null && taskObjects.Length > 0)
                                         {
-                                            foreach (var obj in tasksObjects)
+                                            foreach (var obj in taskObjects)
                                             {
                                                 // Each child name is opened to read its flag. A flag
                                                 // of 0 means a plain task and anything else means a
                                                 // nested role. A child name that cannot be opened
                                                 // makes the whole listing fail.
-                                                var task = app.OpenTask((string)obj, null);
-                                                if (task.IsRoleDefinition == 0)
+                                                var childTask = app.OpenTask((string)obj, null);
+                                                if (childTask.IsRoleDefinition == 0)
                                                     item.TaskNames.Add((string)obj);
                                                 else
                                                     item.RoleNames.Add((string)obj);
@@ -1139,7 +1139,7 @@ namespace CALLANIA.Enterprise.Security
                         // so that role.AddTask can refer to it by name.
                         task.Submit(0, null);
 
-                        IAzRole role = (IAzRole)app.CreateRole(roleName, null);
+                        IAzRole role = app.CreateRole(roleName, null);
                         // The AzMan role links only to its own definition task. All permissions
                         // live on that task, not on the role.
                         role.AddTask(roleName, null);
@@ -1192,9 +1192,9 @@ namespace CALLANIA.Enterprise.Security
                             // The definition task's child list is cleared and rebuilt from the
                             // arguments. Any child equal to the role's own name is kept instead of
                             // deleted. The comparison is ordinal and case-sensitive.
-                            foreach (string obj in taskObjects)
-                                if (!obj.Equals(roleName))
-                                    task.DeleteTask((string)obj, null);
+                            foreach (string childName in taskObjects)
+                                if (!childName.Equals(roleName))
+                                    task.DeleteTask(childName, null);
                         }
                         if (operationNames != null && operationNames.Count > 0)
                         {
@@ -1214,7 +1214,7 @@ namespace CALLANIA.Enterprise.Security
                         // The definition task is submitted first, then the AzMan role is reopened
                         // so its description stays in line with the task's description.
                         task.Submit(0, null);
-                        var role = (IAzRole)app.OpenRole(roleName, null);
+                        var role = app.OpenRole(roleName, null);
                         role.Description = roleDescription;
                         role.Submit(0, null);
                         app.Submit(0, null);
@@ -1310,13 +1310,13 @@ namespace CALLANIA.Enterprise.Security
                                     foreach (var obj in operationsObjects)
                                         item.OperationNames.Add((string)obj);
                                 }
-                                var taskobjs = (object[])task.Tasks;
-                                if (taskobjs != null && taskobjs.Length > 0)
+                                var taskObjects = (object[])task.Tasks;
+                                if (taskObjects != null && taskObjects.Length > 0)
                                 {
-                                    foreach (var obj in taskobjs)
+                                    foreach (var obj in taskObjects)
                                     {
-                                        var t = app.OpenTask((string)obj, null);
-                                        if (t.IsRoleDefinition == 0)
+                                        var childTask = app.OpenTask((string)obj, null);
+                                        if (childTask.IsRoleDefinition == 0)
                                             item.TaskNames.Add((string)obj);
                                         else
                                             item.RoleNames.Add((string)obj);
@@ -1398,8 +1398,8 @@ namespace CALLANIA.Enterprise.Security
                         var objRoles = (object[])context.GetRoles(string.Empty);
                         if (objRoles != null && objRoles.Length > 0)
                         {
-                            foreach (string objRole in objRoles)
-                                list.Add(GetRole(applicationName, objRole, getChildren));
+                            foreach (string currentRoleName in objRoles)
+                                list.Add(GetRole(applicationName, currentRoleName, getChildren));
                         }
 
                         return list;
@@ -1433,14 +1433,14 @@ namespace CALLANIA.Enterprise.Security
             // Every requested role is checked before anything changes, so a bad name or a missing
             // role leaves the user's membership untouched. A null roleNames list fails here with
             // an exception that is not a ProviderException.
-            foreach (string role in roleNames)
+            foreach (string roleName in roleNames)
             {
-                if (string.IsNullOrEmpty(role))
+                if (string.IsNullOrEmpty(roleName))
                     throw new ProviderException("Role Name may not be NULL or empty.");
-                if (role.IndexOf(',') != -1)
+                if (roleName.IndexOf(',') != -1)
                     throw new ProviderException("Role Name may not contain commas.");
-                if (!(RoleExists(applicationName, role)))
-                    throw new ProviderException(string.Format("Role {0} does not exist in the authorization data store.", role));
+                if (!(RoleExists(applicationName, roleName)))
+                    throw new ProviderException(string.Format("Role {0} does not exist in the authorization data store.", roleName));
             }
 
             try
@@ -1465,9 +1465,9 @@ namespace CALLANIA.Enterprise.Security
                         var objRoles = (object[])context.GetRoles(string.Empty);
                         if (objRoles != null && objRoles.Length > 0)
                         {
-                            foreach (string objRole in objRoles)
+                            foreach (string currentRoleName in objRoles)
                             {
-                                var azRole = (IAzRole)app.OpenRole(objRole, null);
+                                var azRole = app.OpenRole(currentRoleName, null);
                                 // Members are stored as SID strings. The same ProviderUserKey
                                 // string used to build the context is used to remove the member.
                                 azRole.DeleteMember(membershipUser.ProviderUserKey.ToString(), null);
@@ -1482,7 +1482,7 @@ namespace CALLANIA.Enterprise.Security
 
                         foreach (string roleName in roleNames)
                         {
-                            var azRole = (IAzRole)app.OpenRole(roleName, null);
+                            var azRole = app.OpenRole(roleName, null);
                             azRole.AddMember(membershipUser.ProviderUserKey.ToString(), null);
                             azRole.Submit(0, null);
                         }
@@ -1530,7 +1530,7 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var role = (IAzRole)app.OpenRole(roleName, null);
+                        var role = app.OpenRole(roleName, null);
                         if (role != null)
                         {
                             // Members come back as SID strings and are mapped to membership users
@@ -1583,24 +1583,24 @@ namespace CALLANIA.Enterprise.Security
                     var app = (IAzApplication2)store.OpenApplication(applicationName, null);
                     if (app != null)
                     {
-                        var role = (IAzRole)app.OpenRole(roleName, null);
+                        var role = app.OpenRole(roleName, null);
                         if (role != null)
                         {
                             // All existing members are removed before the new list is added, so
                             // the call replaces the role's membership. Everything is written by
                             // the single role Submit below.
-                            foreach (string objMember in ((object[])role.Members))
-                                role.DeleteMember(objMember, null);
+                            foreach (string memberSid in ((object[])role.Members))
+                                role.DeleteMember(memberSid, null);
 
                             foreach (string userName in userNames)
                             {
-                                MembershipUser memberhsipUser = Membership.GetUser(userName);
+                                MembershipUser membershipUser = Membership.GetUser(userName);
                                 // User names with no membership record are skipped without any
                                 // error. The role can end up with fewer members than were asked
                                 // for.
-                                if (memberhsipUser != null)
+                                if (membershipUser != null)
                                 {
-                                    string sid = memberhsipUser.ProviderUserKey.ToString();
+                                    string sid = membershipUser.ProviderUserKey.ToString();
                                     role.AddMember(sid, null);
                                 }
                             }
@@ -1634,10 +1634,8 @@ namespace CALLANIA.Enterprise.Security
         {
             // The token cache database is reached through this fixed connection string with
             // Windows authentication, separate from the AzMan store string in ConnectionString.
-            string v = "Server=sqldev.example\\apps;Database=IdentityDB112;Trusted_Connection=True;MultipleActiveResultSets=true";
-            var cn = new SqlConnection(v);
-
-            return cn;
+            string connectionString = "Server=sqldev.example\\apps;Database=IdentityDB112;Trusted_Connection=True;MultipleActiveResultSets=true";
+            return new SqlConnection(connectionString);
         }
 
         public string retriveToken(Reservation reservation)
@@ -1654,7 +1652,7 @@ namespace CALLANIA.Enterprise.Security
                 param = cmd.Parameters.Add("@UserName", SqlDbType.NVarChar);
                 param.Value = reservation.Name;
                 cn.Open();
-                string resString = String.Empty;
+                string token = String.Empty;
 
                 using (SqlDataReader reader = cmd.ExecuteReader())
                 {
@@ -1664,20 +1662,19 @@ namespace CALLANIA.Enterprise.Security
                     {
                         while (reader.Read())
                         {
-                            string s1 = reader.GetString(1);
-                            resString = s1;
+                            token = reader.GetString(1);
                         }
                     }
                     else
                     {
-                        resString = GetAuthToken(reservation);
+                        token = GetAuthToken(reservation);
                         // The token is fetched and inserted while the lookup connection is still open.
                         // InsertToken uses its own connection, and no expiry is checked by this code.
-                        InsertToken(reservation, resString);
+                        InsertToken(reservation, token);
                     }
                 }
                 cn.Close();
-                return resString;
+                return token;
             }
         }
 
@@ -1699,7 +1696,7 @@ namespace CALLANIA.Enterprise.Security
                 cn.Open();
                 // The stored procedure also receives the client secret alongside the token. The
                 // affected-row count is not checked.
-                int result = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 cn.Close();
             }
         }
