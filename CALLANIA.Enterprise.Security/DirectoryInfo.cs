@@ -19,7 +19,7 @@ namespace CALLANIA.Enterprise.Security
         private const string LdapPrefix = "LDAP://";
         private const int DefaultPort = 389;
         private const int DefaultSslPort = 636;
-        // supportedCapabilities OIDs: AD DS advertises the first, AD LDS (ADAM) the second.
+        // The supportedCapabilities OID that AD DS advertises and AD LDS (ADAM) does not.
         private const string ADCapability = "1.2.840.113556.1.4.800";
 
         private readonly NetworkCredential credentials;

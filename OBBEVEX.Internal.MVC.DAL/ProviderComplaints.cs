@@ -51,7 +51,7 @@ namespace OBBEVEX.Internal.MVC.DAL
                     {
                         Value = Convert.ToString(r.PCI_UID),
                         Text = Convert.ToString(r.PROVIDERDTLS),
-                    }).AsEnumerable();
+                    });
                 }
             }
             catch (Exception ex)
